@@ -2,6 +2,7 @@ using JetBrains.Application.Environment;
 using JetBrains.Application.FileSystemTracker;
 using JetBrains.Application.SynchronizationPoint;
 using JetBrains.Application.Threading;
+using JetBrains.DataFlow;
 using JetBrains.Lifetimes;
 using JetBrains.Util;
 using JetBrains.Annotations;

@@ -35,9 +35,9 @@ namespace JetBrains.CommandLine.InspectCode.Unattended
     public virtual IInspectCodeConsumer CreateConsumer(IEnumerable<IProjectModelElement> inspectScope, InspectCodeOutputFormat format,
                                                        bool useAbsolutePaths, FileSystemPath outputFile = null)
     {
-      // With no output file there is no report. The result is then null, and callers must cope
-      // with a missing consumer.
-      if (outputFile.IsNullOrEmpty())
+      // With no output file there is no report, and SARIF reports are another factory's. The result
+      // is then null, and callers must cope with a missing consumer.
+      if (outputFile.IsNullOrEmpty() || format is InspectCodeOutputFormat.Sarif or InspectCodeOutputFormat.Qodana)
         return null;
 
       return new InspectCodeConsumer(myCommandLine, myToolLogger, myShellLocks, myReportWriter, inspectScope, format, useAbsolutePaths, outputFile);

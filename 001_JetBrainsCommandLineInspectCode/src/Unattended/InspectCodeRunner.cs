@@ -69,19 +69,19 @@ namespace JetBrains.CommandLine.InspectCode.Unattended
         }
 
         public bool Run([NotNull] IEnumerable<IProjectModelElement> inspectScope, [NotNull] IProjectFile[] files,
-                               Settings.InspectCodeOutputFormat format, bool useAbsolutePaths, FileSystemPath outputFile = null)
+                               IEnumerable<(Settings.InspectCodeOutputFormat format, FileSystemPath outputFile)> outputs, bool useAbsolutePaths)
         {
             // Solution-wide analysis is used only when the setting resolved for this solution's
-            // context is exactly Enabled; any other value takes the plain inspection path.
+            // context is SOLUTION; PROJECT and NONE take the plain inspection path.
             var isSWEAEnabled =
                 mySettings.BindToContextTransient(ContextRange.Smart(mySolution.ToDataContext()))
-                          .GetValue((HighlightingSettings s) => s.AnalysisEnabled) == AnalysisScope.Enabled;
+                          .GetValue((HighlightingSettings s) => s.AnalysisEnabled) == AnalysisScope.SOLUTION;
 
             JetDispatcher.PumpMessagesOnce();
 
             // Factories that return null are skipped. If none yields a consumer there is nowhere
             // to write results, so the run fails before any analysis starts.
-            var consumers = myInspectCodeConsumerFactories.SelectNotNull(e => e.CreateConsumer(inspectScope, format, useAbsolutePaths, outputFile)).ToList();
+            var consumers = outputs.SelectMany(output => myInspectCodeConsumerFactories.SelectNotNull(e => e.CreateConsumer(inspectScope, output.format, useAbsolutePaths, output.outputFile))).ToList();
             if (consumers.IsEmpty())
             {
                 myLogger.ErrorOuterWorld("Output file is not specified.");

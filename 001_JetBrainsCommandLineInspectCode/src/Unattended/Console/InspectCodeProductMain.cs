@@ -102,7 +102,7 @@ namespace JetBrains.CommandLine.InspectCode.Unattended.Console
       {
         void DumpIssuesTypes(Stream stream)
         {
-          GetComponent<IssuesTypesWriter>(invocator, container).WriteIssuesTypesReport(NullProgressIndicator.Create(), stream);
+          GetComponent<InspectCodeIssuesTypesWriter>(invocator, container).WriteIssuesTypesReport(settings.Format.First(), NullProgressIndicator.Create(), stream);
         }
 
         if (outputFile.IsNullOrEmpty())
@@ -226,7 +226,7 @@ namespace JetBrains.CommandLine.InspectCode.Unattended.Console
         }
 
         var inspectCodeRunner = solution.GetComponent<InspectCodeRunner>();
-        if (!inspectCodeRunner.Run(scope, files, settings.Format, settings.UseAbsolutePaths, outputFile))
+        if (!inspectCodeRunner.Run(scope, files, settings.GetOutputFilesAndFormats(), settings.UseAbsolutePaths))
           return (int)ExitCodes.CriticalError;
 
         return (int) ExitCodes.Success;

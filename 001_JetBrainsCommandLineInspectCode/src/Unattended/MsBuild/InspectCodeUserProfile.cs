@@ -1,7 +1,8 @@
 using System.Collections.Generic;
 using JetBrains.Application;
 using JetBrains.Application.Settings;
-using JetBrains.CommandLine.Common.Console.Util;
+using JetBrains.CommandLine.InspectCode.Environment.Settings;
+using JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.Util;
 using JetBrains.CommandLine.InspectCode.Unattended.Settings;
 using JetBrains.ProjectModel.ProjectsHost;
 using JetBrains.ProjectModel.ProjectsHost.MsBuild;

@@ -21,7 +21,7 @@ namespace JetBrains.CommandLine.InspectCode.Unattended.Settings
 
     int ParallelJobs { get; }
 
-    InspectCodeOutputFormat Format { get; }
+    InspectCodeOutputFormat[] Format { get; }
     bool UseAbsolutePaths { get; }
     [CanBeNull]
     FileSystemPath OutputFile { get; }
@@ -46,6 +46,13 @@ namespace JetBrains.CommandLine.InspectCode.Unattended.Settings
   {
     Xml,
     Html,
-    Text
+    Text,
+    Sarif,
+    Qodana,
+    xml = Xml,
+    html = Html,
+    text = Text,
+    sarif = Sarif,
+    sarifv1 = Qodana
   }
 }

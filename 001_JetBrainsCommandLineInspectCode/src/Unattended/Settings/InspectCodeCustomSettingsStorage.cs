@@ -3,6 +3,7 @@ using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.Application.FileSystemTracker;
 using JetBrains.Application.Settings;
+using JetBrains.Application.Threading;
 using JetBrains.Application.Settings.Storage;
 using JetBrains.Application.Settings.Storage.Persistence;
 using JetBrains.Application.Settings.UserInterface;

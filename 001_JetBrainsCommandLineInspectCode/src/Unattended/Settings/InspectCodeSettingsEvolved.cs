@@ -61,6 +61,11 @@ public class InspectCodeSettingsEvolved : CommandLineToolSettings<InspectCodeSet
 
   public DaemonProcessKind DaemonProcessKind => SettingsData?.DaemonProcessKind ?? DaemonProcessKind.GLOBAL_WARNINGS;
 
+  /// <summary>
+  /// A null or empty toolset string gives null, which means the highest available toolset is used.
+  /// </summary>
+  public Version2 Toolset => SettingsData?.Toolset is { } t && t != "" ? Version2.TryParse(t) : null;
+
   public InspectCodeSettingsEvolved(
     [NotNull] ILogger logger,
     [NotNull] IProductCommandLine commandLine,
@@ -168,8 +173,9 @@ public class InspectCodeSettingsEvolved : CommandLineToolSettings<InspectCodeSet
         }
       }
 
-      // Any process kind other than GLOBAL_WARNINGS also needs the no-solution-wide-analysis flag.
-      if (SettingsData.DaemonProcessKind != DaemonProcessKind.GLOBAL_WARNINGS &&
+      // Any process kind other than the default SOLUTION_ANALYSIS also needs the
+      // no-solution-wide-analysis flag.
+      if (SettingsData.DaemonProcessKind != DaemonProcessKind.SOLUTION_ANALYSIS &&
           !SettingsData.NoSolutionWideAnalysis)
       {
         errorDescription =

@@ -1,6 +1,7 @@
 using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.Application.Settings;
+using JetBrains.Application.Threading;
 using JetBrains.CommandLine.InspectCode.Unattended.Settings;
 using JetBrains.DataFlow;
 using JetBrains.Diagnostics;
