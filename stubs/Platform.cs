@@ -204,7 +204,8 @@ namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.Util
         if (myCachesDirectory != null) return myCachesDirectory;
         var root = CustomCachesLocation.IsNullOrEmpty() ? FileSystemPath.Parse(Path.Combine(Path.GetTempPath(), "InspectCode", "Caches")) : CustomCachesLocation;
         var solutionPath = mySolution.SolutionFilePath.FullPath;
-        var directory = root.Combine(mySolution.SolutionFilePath.NameWithoutExtension + "." + (uint)solutionPath.GetHashCode());
+        var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(solutionPath)), 0, 4);
+        var directory = root.Combine(mySolution.SolutionFilePath.NameWithoutExtension + "." + hash);
         Directory.CreateDirectory(directory.FullPath);
         File.WriteAllLines(directory.Combine("files.idx").FullPath, new[] { solutionPath }.Concat(mySolution.Projects.SelectMany(p => p.Compilation.SyntaxTrees)
           .Select(t => t.FilePath).Where(File.Exists).Select(f => $"{f}\t{new FileInfo(f).Length}\t{File.GetLastWriteTimeUtc(f):O}")));
