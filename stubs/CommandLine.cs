@@ -175,7 +175,7 @@ namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.Util.Opt
       {
         var name = Enum.GetNames(underlying).FirstOrDefault(n => string.Equals(n, value, StringComparison.OrdinalIgnoreCase));
         return name != null ? Enum.Parse(underlying, name)
-          : throw new OptionException($"Invalid value '{value}' of option '{arg}'. Allowed: {string.Join(", ", Enum.GetNames(underlying))}");
+          : throw new OptionException($"Invalid value '{value}' of option '{arg}'. Allowed: {string.Join(", ", Enum.GetNames(underlying).Distinct(StringComparer.OrdinalIgnoreCase))}");
       }
       try { return TypeDescriptor.GetConverter(underlying).ConvertFromInvariantString(value); }
       catch (Exception) { throw new OptionException($"Invalid value '{value}' of option '{arg}'"); }
