@@ -381,6 +381,7 @@ namespace JetBrains.ReSharper.Daemon.SolutionAnalysis
     {
       symbol = symbol is IMethodSymbol { ReducedFrom: { } reduced } ? reduced : symbol;
       if (symbol is IMethodSymbol { AssociatedSymbol: { } associated }) symbol = associated;
+      if (symbol is not (INamedTypeSymbol or IMethodSymbol or IPropertySymbol or IFieldSymbol or IEventSymbol)) return;
       for (var s = symbol.OriginalDefinition; s != null && s is not INamespaceSymbol; s = s.ContainingSymbol)
         used.Add(KeyOf(s));
     }

@@ -1,0 +1,93 @@
+using Xunit;
+
+namespace InspectCode.Tests;
+
+public class AnalysisTests
+{
+  private static readonly string[] Expected = ["CS0219:Program.cs:12", "CS0162:Program.cs:15", "CS0168:Calc.cs:7", "UnusedMember.Global:Calc.cs:11"];
+
+  [Fact]
+  public void ReportsTheExpectedIssues()
+  {
+    Assert.Equal(Expected, Tool.Issues(Tool.Report(Tool.Sample)));
+    // Without solution-wide analysis there are no global warnings.
+    Assert.Equal(Expected.Take(3), Tool.Issues(Tool.Report(Tool.Sample, "--no-swea")));
+  }
+
+  [Fact]
+  public void PropertiesAndTargetFrameworkReachTheCompilation()
+  {
+    Assert.DoesNotContain("CS0219:Program.cs:12", Tool.Issues(Tool.Report(Tool.Sample, "--properties=Configuration=Release")));
+    Assert.Contains("CS0168:Calc.cs:16", Tool.Issues(Tool.Report(Tool.Sample, "--target-framework=netstandard2.0")));
+  }
+
+  [Fact]
+  public void ProjectsArePickedByNameAndWildcard()
+  {
+    Assert.Equal(["CS0168:Calc.cs:7", "UnusedMember.Global:Calc.cs:11"], Tool.Issues(Tool.Report(Tool.Sample, "--project=Lib")));
+    Assert.Equal(Expected, Tool.Issues(Tool.Report(Tool.Sample, "--project=*b", "--project=App")));
+
+    var (code, output) = Tool.Run("-o=" + Path.Combine(Tool.TempDir(), "r.xml"), "--project=Nope", Tool.Sample);
+    Assert.Equal(3, code);
+    Assert.Contains("Can't find project by name Nope", output);
+    Assert.Contains("No items were found to inspect.", output);
+  }
+
+  [Fact]
+  public void FileWildcardsPickFiles()
+  {
+    Assert.Equal(["CS0168:Calc.cs:7", "UnusedMember.Global:Calc.cs:11"], Tool.Issues(Tool.Report(Tool.Sample, "--exclude=App/**")));
+    Assert.Equal(Expected.Take(2), Tool.Issues(Tool.Report(Tool.Sample, "--include=Program.cs")));
+
+    var (code, output) = Tool.Run("-o=" + Path.Combine(Tool.TempDir(), "r.xml"), "--include=None.cs", Tool.Sample);
+    Assert.Equal(3, code);
+    Assert.Contains("No files to inspect were found.", output);
+  }
+
+  [Fact]
+  public void MinimumSeverityAndJobs()
+  {
+    Assert.Empty(Tool.Issues(Tool.Report(Tool.Sample, "--severity=ERROR")));
+    var one = Tool.Report(Tool.Sample, "--jobs=1").ToString();
+    Assert.Equal(one, Tool.Report(Tool.Sample, "--jobs=4").ToString());
+    Assert.Equal(Tool.Report(Tool.Sample, "--no-swea", "--jobs=1").ToString(), Tool.Report(Tool.Sample, "--no-swea", "--jobs=3").ToString());
+  }
+
+  [Fact]
+  public void SuppressedAndUsedDeclarationsAreNotReported()
+  {
+    var directory = Tool.Files(("P/P.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net8.0</TargetFramework></PropertyGroup></Project>"),
+      ("P/A.cs", """
+        public interface IShape { int Area(); }
+        public class Square : IShape
+        {
+            public int Area() { return Side * Side; }
+            public int Side { get; set; }
+            public override string ToString() => "square";
+        }
+        public static class Use
+        {
+            public static int Run(IShape shape)
+            {
+        #pragma warning disable CS0168
+                int ignored;
+        #pragma warning restore CS0168
+                return shape.Area() + new Square().Side;
+            }
+        }
+        """));
+    Assert.Equal(["UnusedType.Global:A.cs:8", "UnusedMember.Global:A.cs:10"], Tool.Issues(Tool.Report(Path.Combine(directory, "P", "P.csproj"))));
+  }
+
+  [Fact]
+  public void CatalogueListsEveryIssueType()
+  {
+    var file = Path.Combine(Tool.TempDir(), "types.xml");
+    Assert.Equal(0, Tool.Run("--dumpIssuesTypes", $"-o={file}", "-f=Xml").Code);
+    var ids = System.Xml.Linq.XDocument.Load(file).Descendants("IssueType").Select(t => (string)t.Attribute("Id")).ToList();
+    Assert.Contains("CS0168", ids);
+    Assert.Contains("CS0162", ids);
+    Assert.Contains("UnusedMember.Global", ids);
+    Assert.True(ids.Count > 1000);
+  }
+}
