@@ -16,6 +16,10 @@ using JetBrains.Application.Environment;
 using JetBrains.Application.Environment.Components;
 using JetBrains.Application.Environment.HostParameters;
 using JetBrains.Application.Hosting;
+using JetBrains.Application.Settings;
+using JetBrains.Application.Settings.Storage;
+using JetBrains.Application.Settings.Storage.Persistence;
+using JetBrains.Application.Settings.UserInterface;
 using JetBrains.Lifetimes;
 using JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.BatchTool.Settings;
 using JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.Util;
@@ -401,6 +405,30 @@ namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.BatchToo
     IReadOnlyDictionary<string, string> Properties { get; }
     string[] DisableSettingsLayers { get; }
     FileSystemPath CustomSettingsProfile { get; }
+    FileSystemPath[] CustomSettingsProfiles { get; }
+  }
+
+  /// <summary>The layers of the custom profiles after the first, which the tool mounts itself; a later one outranks an earlier.</summary>
+  [ShellComponent]
+  public sealed class CustomSettingsProfilesLayers : IProvider<ISettingsStorageMountPoint>
+  {
+    public CustomSettingsProfilesLayers(DataFlow.Lifetime lifetime, ICommandLineToolSettings settings, ILogger logger)
+    {
+      var items = settings.CustomSettingsProfiles.Skip(1).Where(p => p.ExistsFile).Select((profile, index) =>
+      {
+        var storage = new SettingsStorageFlat(profile.Name, logger);
+        FileSettingsStorageProviderBase.Load(profile, storage);
+        logger.Info("Custom settings layer is mounted. Used file {0}", profile);
+        return (ISettingsStorageMountPoint)new SettingsStorageMountPoint(storage, SettingsStorageMountPoint.MountPath.Default, MountPointFlags.None,
+          SettingsStorageMountPointPriorityClasses.TemporaryOverrideWriteOperations + 2 + index, JetBrains.Application.Settings.IsAvailable.Always,
+          new Dictionary<PropertyId, object> { { UserFriendlySettingsLayers.LayerId, profile.Name }, { UserFriendlySettingsLayers.DisplayName, profile.FullPath } });
+      }).ToList();
+      Item = items.FirstOrDefault();
+      Items = new DataFlow.CollectionEvents<ISettingsStorageMountPoint>(lifetime, "CustomSettingsProfiles", items);
+    }
+
+    public ISettingsStorageMountPoint Item { get; }
+    public DataFlow.ICollectionEvents<ISettingsStorageMountPoint> Items { get; }
   }
 
   /// <summary>The parsed options as the rest of the tool reads them; paths are absolute.</summary>

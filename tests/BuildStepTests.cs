@@ -13,7 +13,7 @@ public class BuildStepTests
   private static ProductHomeDirArtifact Home(out string script)
   {
     var home = Tool.TempDir();
-    script = Path.Combine(home, "ReSharperAutomationTools", "src", "InspectCode", "InspectCode", "inspectcode.sh");
+    script = Path.Combine(home, InspectCodeSubplatformName.Name.RelativePath.ToString(), "InspectCode", "inspectcode.sh");
     Directory.CreateDirectory(Path.GetDirectoryName(script));
     File.WriteAllText(script, "#!/bin/sh\n");
     return new ProductHomeDirArtifact(FileSystemPath.Parse(home));

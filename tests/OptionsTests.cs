@@ -112,6 +112,10 @@ public class OptionsTests
     Assert.Equal(["CS0219:Program.cs:12", "CS0168:Calc.cs:7"], Tool.Issues(report));
     Assert.Equal("ERROR", (string)report.Descendants("Issue").Last().Attribute("Severity"));
 
+    var second = Path.Combine(Tool.TempDir(), "second.DotSettings");
+    File.WriteAllText(second, File.ReadAllText(profile).Replace("CS0168/@EntryIndexedValue\">ERROR", "CS0219/@EntryIndexedValue\">DO_NOT_SHOW"));
+    Assert.Equal(["CS0168:Calc.cs:7"], Tool.Issues(Tool.Report(Tool.Sample, $"--settings={profile}", $"--profile={second}")));
+
     // The command line outranks the profile; a disabled layer counts for nothing.
     Assert.Contains("UnusedMember.Global:Calc.cs:11", Tool.Issues(Tool.Report(Tool.Sample, $"--settings={profile}", "--swea")));
     Assert.Equal(4, Tool.Issues(Tool.Report(Tool.Sample, $"--profile={profile}", "--disable-settings-layers=Inspect Code")).Length);
