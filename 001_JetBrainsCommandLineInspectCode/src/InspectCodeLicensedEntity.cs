@@ -1,5 +1,6 @@
 using JetBrains.Application;
 using JetBrains.Application.Environment;
+using JetBrains.Application.Environment.LicenseCheck;
 using JetBrains.Application.License2;
 using JetBrains.Util;
 using System;
