@@ -80,6 +80,19 @@ public class AnalysisTests
   }
 
   [Fact]
+  public void ProjectLoadErrorsAreReported()
+  {
+    var directory = Tool.Files(("S.sln", "Project(\"{}\") = \"A\", \"A/A.csproj\", \"{1}\"\nProject(\"{}\") = \"Broken\", \"B/B.csproj\", \"{2}\"\n"),
+      ("A/A.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"><ItemGroup><ProjectReference Include=\"../B/B.csproj\" /><ProjectReference Include=\"../C/C.csproj\" /></ItemGroup></Project>"),
+      ("A/K.cs", "internal class K { }"));
+    var (code, output) = Tool.Run($"-o={Path.Combine(directory, "r.xml")}", Path.Combine(directory, "S.sln"));
+    Assert.Equal(0, code);
+    Assert.Contains("Project 'Broken' can't be loaded", output);
+    Assert.Contains("Referenced project 'Broken' wasn't loaded", output);
+    Assert.Contains("Referenced project 'C' not found in the solution", output);
+  }
+
+  [Fact]
   public void CatalogueListsEveryIssueType()
   {
     var file = Path.Combine(Tool.TempDir(), "types.xml");
