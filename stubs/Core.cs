@@ -106,7 +106,6 @@ namespace JetBrains.DataFlow
   {
     private readonly List<Action<T>> myHandlers = new List<Action<T>>();
     public Signal(string name) { }
-    public Signal(Lifetime lifetime, string name) { }
 
     public void Advise(Lifetime lifetime, Action<T> handler)
     {
@@ -221,13 +220,6 @@ namespace JetBrains.Util
 
   public interface ILazy<out T> { T Value { get; } }
 
-  public sealed class Lazy<T> : ILazy<T>
-  {
-    private readonly System.Lazy<T> myLazy;
-    public Lazy(Func<T> factory) { myLazy = new System.Lazy<T>(factory); }
-    public T Value => myLazy.Value;
-  }
-
   /// <summary>A file system path; the empty path stands for none.</summary>
   public sealed class FileSystemPath : IEquatable<FileSystemPath>
   {
@@ -243,7 +235,6 @@ namespace JetBrains.Util
 
     public static FileSystemPath Parse(string path) => TryParse(path);
     public bool IsEmpty => FullPath.Length == 0;
-    public bool IsAbsolute => Path.IsPathRooted(FullPath);
     public string Name => Path.GetFileName(FullPath.TrimEnd('/'));
     public string NameWithoutExtension => Path.GetFileNameWithoutExtension(FullPath);
     public string ExtensionNoDot => Path.GetExtension(FullPath).TrimStart('.');
@@ -301,7 +292,6 @@ namespace JetBrains.Util
   public sealed class Version2 : IComparable<Version2>
   {
     private readonly Version myVersion;
-    public Version2(int major, int minor) { myVersion = new Version(major, minor); }
     private Version2(Version version) { myVersion = version; }
     public int Major => myVersion.Major;
     public int Minor => myVersion.Minor;

@@ -505,6 +505,7 @@ namespace JetBrains.ReSharper.Daemon.SolutionAnalysis
       => mySettingsStore.BindToContextTransient(null).GetValue((HighlightingSettings s) => s.AnalysisEnabled) == AnalysisScope.SOLUTION;
   }
 
+  /// <summary>The highlighting results of files; the analysis keeps its issues in the issue set at once, so there is nothing to sync.</summary>
   [SolutionComponent] public class HighlightingResultsMap { public void SyncUpdate() { } }
   public interface ISolutionAnalysisIndicator { }
   [SolutionComponent] public sealed class SolutionAnalysisIndicator : ISolutionAnalysisIndicator { }

@@ -117,7 +117,7 @@ namespace JetBrains.ProjectModel.Assemblies.Impl { [SolutionComponent] public se
 namespace JetBrains.ProjectModel.Model2.Transaction { public interface IEnsureWritableHandler { } }
 namespace JetBrains.ProjectModel.Tasks
 {
-  public interface ISolutionLoadTasksScheduler { void Enqueue(Action action); }
+  public interface ISolutionLoadTasksScheduler { }
   [SolutionComponent] public sealed class ProjectModelUpdateStates { }
 }
 namespace JetBrains.ProjectModel.NuGet { public interface INuGetZone : Application.BuildScript.Application.Zones.IZone { } }
@@ -385,7 +385,6 @@ namespace JetBrains.ReSharper.Daemon.Impl
     }
 
     public virtual bool InterruptFlag { get; set; }
-    public bool IsSuspended => mySuspended > 0;
 
     public IDisposable Suspend()
     {

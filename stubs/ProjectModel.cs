@@ -412,17 +412,15 @@ namespace JetBrains.ProjectModel.ProjectsHost.Impl
   /// <summary>A project of the solution; a project outside it gets another kind of mark.</summary>
   public class ProjectMark : IProjectMark
   {
-    public ProjectMark(string name, FileSystemPath location) { Name = name; Location = location; }
+    public ProjectMark(string name, FileSystemPath location) { Name = name; }
     public string Name { get; }
-    public FileSystemPath Location { get; }
     internal static IProjectMark CreateExternal(string name) => new ExternalProjectMark(name);
     private sealed class ExternalProjectMark : IProjectMark { public ExternalProjectMark(string name) { Name = name; } public string Name { get; } }
   }
 
   public sealed class SolutionMark : ISolutionMark
   {
-    public SolutionMark(FileSystemPath location) { Location = location; }
-    public FileSystemPath Location { get; }
+    public SolutionMark(FileSystemPath location) { }
   }
 
   public abstract class LoadErrorConsumerBase

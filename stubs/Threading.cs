@@ -207,7 +207,6 @@ namespace JetBrains.Application.Threading.TaskScheduler
   public sealed class SolutionLoadTasksSchedulerSync : ProjectModel.Tasks.ISolutionLoadTasksScheduler
   {
     public SolutionLoadTasksSchedulerSync(IShellLocks locks) { }
-    public void Enqueue(Action action) => action();
   }
 }
 
@@ -230,16 +229,14 @@ namespace JetBrains.Application.Progress
     IProgressIndicator CreateSubProgress(double units);
   }
 
-  /// <summary>Counts progress; a console run shows none of it.</summary>
+  /// <summary>A progress indicator that shows nothing: a console run has no progress bar.</summary>
   public sealed class NullProgressIndicator : IProgressIndicator
   {
     public static IProgressIndicator Create() => new NullProgressIndicator();
     public string CurrentItemText { get; set; }
-    public int Total { get; private set; }
-    public double Done { get; private set; }
-    public void Start(int units) { Total = units; Done = 0; }
+    public void Start(int units) { }
     public void Stop() { }
-    public void Advance(double units = 1) { lock (this) Done += units; }
+    public void Advance(double units = 1) { }
     public IProgressIndicator CreateSubProgress(double units) => new NullProgressIndicator();
   }
 
