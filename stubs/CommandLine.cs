@@ -491,6 +491,8 @@ namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.Application
     public static int Main(Assembly assembly, Type zone, HostInfo hostInfo, ICommandLineProductInfo productInfo, string[] args,
       params IJetHostMixin[] mixins)
     {
+      // MSBuild, which evaluates the projects, comes from the installed .NET SDK.
+      if (!Microsoft.Build.Locator.MSBuildLocator.IsRegistered) Microsoft.Build.Locator.MSBuildLocator.RegisterDefaults();
       var console = new ConsoleLoggerMixin();
       var previousLogger = JetBrains.Util.Logging.Logger.Interface;
       JetBrains.Util.Logging.Logger.Interface = console;

@@ -287,20 +287,23 @@ namespace JetBrains.ReSharper.Daemon.SolutionAnalysis
       var file = (ProjectFile)mySourceFile;
       var issues = kind == DaemonProcessKind.GLOBAL_WARNINGS
         ? (CustomData.GetData(SolutionAnalysisService.UsageCheckerInDaemonProcessKey)?.UnusedDeclarations(file) ?? Enumerable.Empty<(IssueType, string, Location)>())
+          .Select(i => (i.Item1, i.Item2, i.Item3, false))
         : CompilerDiagnostics(file);
-      foreach (var (type, message, location) in issues)
+      foreach (var (type, message, location, asError) in issues)
       {
         var severity = myIssueClasses.GetSeverity(type);
         if (severity == Severity.DO_NOT_SHOW) continue;
+        // A warning that the project makes an error is reported as one.
+        if (asError) severity = Severity.ERROR;
         var position = location.GetLineSpan().StartLinePosition;
         consumer(new IssuePointer(type, severity, message, mySourceFile, new TextRange(location.SourceSpan.Start, location.SourceSpan.End),
           position.Line + 1, position.Character + 1));
       }
     }
 
-    private IEnumerable<(IssueType, string, Location)> CompilerDiagnostics(ProjectFile file)
+    private IEnumerable<(IssueType, string, Location, bool)> CompilerDiagnostics(ProjectFile file)
     {
-      var infos = file.Project.DiagnosticsOf(file.SyntaxTree)
+      var infos = file.Project.DiagnosticsOf(file)
         .Select(d => new HighlightingInfo(new DocumentRange(file, new TextRange(d.Location.SourceSpan.Start, d.Location.SourceSpan.End)), new CompilerHighlighting(d)))
         .ToList();
       var resolver = myIssueClasses.OverlapResolverFactory.Create(file, file);
@@ -314,7 +317,7 @@ namespace JetBrains.ReSharper.Daemon.SolutionAnalysis
       return infos.Where(i => !hidden.Contains(i)).Select(i =>
       {
         var diagnostic = ((CompilerHighlighting)i.Highlighting).Diagnostic;
-        return (myIssueClasses.IssueTypesManager.GetIssueType(diagnostic), diagnostic.GetMessage(), diagnostic.Location);
+        return (myIssueClasses.IssueTypesManager.GetIssueType(diagnostic), diagnostic.GetMessage(), diagnostic.Location, diagnostic.IsWarningAsError);
       });
     }
 
@@ -331,29 +334,30 @@ namespace JetBrains.ReSharper.Daemon.SolutionAnalysis
   /// <summary>Which declarations nothing in the solution references, worked out once for all projects.</summary>
   public sealed class GlobalUsageChecker
   {
-    private readonly System.Lazy<ILookup<SyntaxTree, (IssueType, string, Location)>> myUnused;
+    private readonly System.Lazy<ILookup<string, (IssueType, string, Location)>> myUnused;
 
     public GlobalUsageChecker(ISolution solution)
     {
-      myUnused = new System.Lazy<ILookup<SyntaxTree, (IssueType, string, Location)>>(() => Compute(solution));
+      myUnused = new System.Lazy<ILookup<string, (IssueType, string, Location)>>(() => Compute(solution));
     }
 
-    internal IEnumerable<(IssueType, string, Location)> UnusedDeclarations(ProjectFile file) => myUnused.Value[file.SyntaxTree];
+    internal IEnumerable<(IssueType, string, Location)> UnusedDeclarations(ProjectFile file) => myUnused.Value[file.Location.FullPath];
 
     private static string KeyOf(ISymbol symbol) => symbol.ContainingAssembly?.Name + "|" + DocumentationCommentId.CreateDeclarationId(symbol);
 
-    private static ILookup<SyntaxTree, (IssueType, string, Location)> Compute(ISolution solution)
+    /// <summary>A declaration counts as used when any target of any project uses it.</summary>
+    private static ILookup<string, (IssueType, string, Location)> Compute(ISolution solution)
     {
       var used = new HashSet<string>();
       var declared = new List<ISymbol>();
-      foreach (var project in solution.Projects)
+      foreach (var target in solution.Projects.Cast<Project>().SelectMany(p => p.Targets))
       {
-        var compilation = project.Compilation;
+        var compilation = target.Compilation;
         var entryPoint = compilation.GetEntryPoint(default);
-        foreach (var file in ((Project)project).Files)
+        foreach (var tree in target.Trees)
         {
-          var model = compilation.GetSemanticModel(file.SyntaxTree);
-          foreach (var node in file.SyntaxTree.GetRoot().DescendantNodes())
+          var model = compilation.GetSemanticModel(tree);
+          foreach (var node in tree.GetRoot().DescendantNodes())
           {
             if (node is SimpleNameSyntax || node is BaseObjectCreationExpressionSyntax || node is ConstructorInitializerSyntax || node is PrimaryConstructorBaseTypeSyntax)
             {
@@ -370,11 +374,11 @@ namespace JetBrains.ReSharper.Daemon.SolutionAnalysis
         }
       }
 
-      return declared.Distinct(SymbolEqualityComparer.Default).Where(s => !used.Contains(KeyOf(s))).Select(s =>
+      return declared.Where(s => !used.Contains(KeyOf(s))).GroupBy(s => (KeyOf(s), s.Locations[0].SourceTree.FilePath, s.Locations[0].SourceSpan)).Select(g => g.First()).Select(s =>
       {
         var kind = s switch { INamedTypeSymbol => "Type", IMethodSymbol => "Method", IPropertySymbol => "Property", IFieldSymbol => "Field", _ => "Event" };
         return (s is INamedTypeSymbol ? IssueTypesManager.UnusedType : IssueTypesManager.UnusedMember, $"{kind} '{s.Name}' is never used", s.Locations[0]);
-      }).ToLookup(x => x.Item3.SourceTree);
+      }).ToLookup(x => x.Item3.SourceTree.FilePath);
     }
 
     private static void MarkUsed(ISymbol symbol, HashSet<string> used)

@@ -143,7 +143,7 @@ namespace JetBrains.ProjectModel.Model2.Assemblies.Interfaces
     public AssemblyCollection(ISolution solution) { mySolution = solution; }
     public void Dump(TextWriter writer)
     {
-      foreach (var reference in mySolution.Projects.SelectMany(p => p.Compilation.References).OfType<Microsoft.CodeAnalysis.PortableExecutableReference>()
+      foreach (var reference in mySolution.Projects.SelectMany(p => p.Compilations).SelectMany(c => c.References).OfType<Microsoft.CodeAnalysis.PortableExecutableReference>()
                  .Select(r => r.FilePath).Distinct().OrderBy(p => p))
         writer.WriteLine("Assembly {0}", reference);
     }
@@ -156,12 +156,33 @@ namespace JetBrains.ProjectModel.Packages
   [SolutionComponent] public sealed class PackagesDatabase { }
   [SolutionComponent] public sealed class NuGetRunningState { }
 
-  /// <summary>NuGet packages of the solution; a command-line run restores none.</summary>
+  /// <summary>NuGet packages of the solution: what a project's restore resolved; a command-line run restores none itself.</summary>
   public class NuGetSolutionManager
   {
+    private readonly ILogger myLogger;
+
     public NuGetSolutionManager(Lifetime lifetime, ChangeManager changeManager, ISolutionCaches persistentIndexManager, IShellLocks locks,
       IFileSystemTracker fileSystemTracker, ISolution solution, RepositorySettings repositorySettings, ILogger logger, PackagesDatabase database,
-      NuGetRunningState runningState) { }
+      NuGetRunningState runningState) { myLogger = logger; }
+
+    /// <summary>The compile assets of the project's packages for the framework, from its assets file; none, with a warning, before a restore.</summary>
+    public IEnumerable<string> GetCompileAssemblies(string projectName, string assetsFile, global::NuGet.Frameworks.NuGetFramework framework, bool hasPackageReferences)
+    {
+      if (!File.Exists(assetsFile))
+      {
+        if (hasPackageReferences && myWarned.Add(projectName))
+          myLogger.Warn("Project '{0}' is not restored: its package references are not resolved. Restore it, or run with --build", projectName);
+        return Enumerable.Empty<string>();
+      }
+      var lockFile = global::NuGet.ProjectModel.LockFileUtilities.GetLockFile(assetsFile, global::NuGet.Common.NullLogger.Instance);
+      var target = framework == null ? lockFile.Targets.FirstOrDefault() : lockFile.GetTarget(framework, null);
+      return (target?.Libraries ?? new List<global::NuGet.ProjectModel.LockFileTargetLibrary>()).Where(l => l.Type == "package")
+        .SelectMany(l => l.CompileTimeAssemblies.Where(a => Path.GetFileName(a.Path) != "_._")
+          .Select(a => lockFile.PackageFolders.Select(f => Path.Combine(f.Path, lockFile.GetLibrary(l.Name, l.Version).Path, a.Path)).FirstOrDefault(File.Exists)))
+        .Where(p => p != null);
+    }
+
+    private readonly HashSet<string> myWarned = new HashSet<string>();
   }
 }
 
@@ -207,8 +228,8 @@ namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.Util
         var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(solutionPath)), 0, 4);
         var directory = root.Combine(mySolution.SolutionFilePath.NameWithoutExtension + "." + hash);
         Directory.CreateDirectory(directory.FullPath);
-        File.WriteAllLines(directory.Combine("files.idx").FullPath, new[] { solutionPath }.Concat(mySolution.Projects.SelectMany(p => p.Compilation.SyntaxTrees)
-          .Select(t => t.FilePath).Where(File.Exists).Select(f => $"{f}\t{new FileInfo(f).Length}\t{File.GetLastWriteTimeUtc(f):O}")));
+        File.WriteAllLines(directory.Combine("files.idx").FullPath, new[] { solutionPath }.Concat(mySolution.Projects.SelectMany(p => p.Compilations).SelectMany(c => c.SyntaxTrees)
+          .Select(t => t.FilePath).Distinct().Where(File.Exists).Select(f => $"{f}\t{new FileInfo(f).Length}\t{File.GetLastWriteTimeUtc(f):O}")));
         myLogger.Verbose("Solution caches are kept in {0}", directory);
         return myCachesDirectory = directory;
       }

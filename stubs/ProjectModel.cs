@@ -1,6 +1,6 @@
 // Stand-in for the platform's project model and its MSBuild host: opens a .sln or one project file,
-// evaluates the projects plainly (properties, SDK globbing, Compile items, references, target
-// frameworks) and builds each project's Roslyn compilation. Not the platform's own code.
+// has MSBuild evaluate each project for each of its target frameworks and builds a Roslyn compilation
+// for each. Not the platform's own code.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,9 +28,14 @@ using JetBrains.ProjectModel.Search;
 using JetBrains.ProjectModel.SolutionStructure.SolutionConfigurations;
 using JetBrains.ProjectModel.ProjectsHost.SolutionHost.Impl;
 using JetBrains.ReSharper.Psi;
+using JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.BatchTool.Settings;
+using JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.Util;
 using JetBrains.ReSharperAutomationTools.CommandLine.Common.Util;
 using JetBrains.Util;
 using JetBrains.Util.Dotnet.TargetFrameworkIds;
+using Microsoft.Build.Evaluation;
+using Microsoft.Build.Exceptions;
+using Microsoft.Build.Execution;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using NuGet.Frameworks;
@@ -86,7 +91,7 @@ namespace JetBrains.ProjectModel
   {
     FileSystemPath ProjectFileLocation { get; }
     TargetFrameworkId TargetFramework { get; }
-    CSharpCompilation Compilation { get; }
+    IEnumerable<Compilation> Compilations { get; }
   }
 
   public interface IProjectFile : IProjectModelElement
@@ -104,7 +109,7 @@ namespace JetBrains.ProjectModel
     public static Lifetime GetLifetime(this ISolution solution) => solution.SolutionLifetimes.SolutionSolutionLifetime;
   }
 
-  /// <summary>Chooses the target framework of each project, asking the providers first.</summary>
+  /// <summary>Chooses the target frameworks of each project: the one a provider asks for, else all.</summary>
   [SolutionComponent]
   public sealed class ProjectContext
   {
@@ -115,12 +120,12 @@ namespace JetBrains.ProjectModel
       lifetime.OnTermination(() => myProviders.Remove(provider));
     }
 
-    public TargetFrameworkId ChooseTargetFramework(IProjectSearchDescriptor project, IReadOnlyList<TargetFrameworkId> available)
+    public IReadOnlyList<TargetFrameworkId> ChooseTargetFrameworks(IProjectSearchDescriptor project, IReadOnlyList<TargetFrameworkId> available)
     {
       foreach (var provider in myProviders)
         if (provider.TryGetCurrentTargetFrameworkId(project, out _) is { } chosen)
-          return available.FirstOrDefault(tf => tf.Framework.Equals(chosen.Framework)) ?? available.FirstOrDefault();
-      return available.FirstOrDefault();
+          return new[] { available.FirstOrDefault(tf => tf.Framework.Equals(chosen.Framework)) ?? available[0] };
+      return available;
     }
   }
 
@@ -135,7 +140,7 @@ namespace JetBrains.ProjectModel
     }
 
     public ComponentContainer Container { get; set; }
-    public string Name => "Solution";
+    public string Name => SolutionFilePath.NameWithoutExtension;
     public FileSystemPath SolutionFilePath { get; }
     public IShellLocks Locks { get; }
     public SolutionLifetimes SolutionLifetimes { get; }
@@ -149,12 +154,15 @@ namespace JetBrains.ProjectModel
       writer.WriteLine("Solution {0}", SolutionFilePath);
       foreach (Project project in myProjects)
       {
-        writer.WriteLine("  Project {0} ({1}) {2}", project.Name, project.ProjectFileLocation, project.TargetFramework?.GetUIPresentation());
-        writer.WriteLine("    Language version {0}; constants {1}", project.ParseOptions.LanguageVersion.ToDisplayString(),
-          string.Join(";", project.ParseOptions.PreprocessorSymbolNames));
-        foreach (var file in project.Files) writer.WriteLine("    File {0}", file.Location);
-        if ((flags & DumpFlags.DumpAssemblyReferences) != 0)
-          foreach (var reference in project.ProjectReferences) writer.WriteLine("    Project reference {0}", reference.Name);
+        writer.WriteLine("  Project {0} ({1})", project.Name, project.ProjectFileLocation);
+        foreach (var target in project.Targets)
+        {
+          writer.WriteLine("    Target {0}: language version {1}; constants {2}", target.TargetFramework?.GetUIPresentation(),
+            ((CSharpParseOptions)target.ParseOptions).LanguageVersion.ToDisplayString(), string.Join(";", target.ParseOptions.PreprocessorSymbolNames));
+          foreach (var tree in target.Trees) writer.WriteLine("      File {0}", tree.FilePath);
+          if ((flags & DumpFlags.DumpAssemblyReferences) != 0)
+            foreach (var reference in target.References) writer.WriteLine("      Project reference {0}", reference.Compilation.AssemblyName);
+        }
       }
     }
   }
@@ -177,56 +185,87 @@ namespace JetBrains.ProjectModel
     public void Add(IProjectModelElement item) => myItems.Add(item);
   }
 
-  /// <summary>A C# project and its compilation.</summary>
+  /// <summary>A C# project: its files and, for each of its target frameworks, a compilation.</summary>
   internal sealed class Project : ProjectFolder, IProject
   {
-    private readonly System.Lazy<CSharpCompilation> myCompilation;
-    private readonly System.Lazy<ILookup<SyntaxTree, Diagnostic>> myDiagnostics;
+    private readonly Dictionary<string, ProjectFile> myFiles = new Dictionary<string, ProjectFile>(StringComparer.OrdinalIgnoreCase);
+    public Project(string name, FileSystemPath location) : base(name) { ProjectFileLocation = location; }
+
+    public FileSystemPath ProjectFileLocation { get; }
+    public TargetFrameworkId TargetFramework => Targets.FirstOrDefault()?.TargetFramework;
+    public List<ProjectTarget> Targets { get; } = new List<ProjectTarget>();
+    public IEnumerable<ProjectFile> Files => myFiles.Values;
+    public IEnumerable<Compilation> Compilations => Targets.Select(t => t.Compilation);
+    public override void Accept(ProjectVisitor visitor) => visitor.VisitProject(this);
+
+    public ProjectFile GetOrAddFile(FileSystemPath location)
+    {
+      if (myFiles.TryGetValue(location.FullPath, out var file)) return file;
+      myFiles[location.FullPath] = file = new ProjectFile(this, location);
+      var relative = Path.GetRelativePath(ProjectFileLocation.Directory.FullPath, location.FullPath).Replace('\\', '/').Split('/');
+      relative.Take(relative.Length - 1).Aggregate((ProjectFolder)this, (folder, name) => folder.GetOrCreateFolder(name)).Add(file);
+      return file;
+    }
+
+    /// <summary>The file's diagnostics under every target that compiles it; one found identically under several targets counts once.</summary>
+    public IEnumerable<Diagnostic> DiagnosticsOf(ProjectFile file)
+      => Targets.Where(t => file.Trees.ContainsKey(t)).SelectMany(t => t.DiagnosticsOf(file.Trees[t]))
+        .GroupBy(d => (d.Id, d.Location.SourceSpan, d.GetMessage(), d.IsSuppressed, d.Severity)).Select(g => g.First());
+  }
+
+  /// <summary>A project as it builds for one target framework: its options, trees and references.</summary>
+  internal sealed class ProjectTarget
+  {
     private static readonly System.Lazy<MetadataReference[]> ourFrameworkReferences = new System.Lazy<MetadataReference[]>(() =>
     {
       var directory = Path.GetDirectoryName(typeof(object).Assembly.Location);
       return ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")).Split(Path.PathSeparator)
         .Where(p => Path.GetDirectoryName(p) == directory).OrderBy(p => p).Select(p => (MetadataReference)MetadataReference.CreateFromFile(p)).ToArray();
     });
+    private readonly System.Lazy<Compilation> myCompilation;
+    private readonly System.Lazy<ILookup<SyntaxTree, Diagnostic>> myDiagnostics;
 
-    public Project(string name, FileSystemPath location) : base(name)
+    public ProjectTarget(string assemblyName, TargetFrameworkId targetFramework)
     {
-      ProjectFileLocation = location;
-      myCompilation = new System.Lazy<CSharpCompilation>(() => CSharpCompilation.Create(AssemblyName,
-        Files.Select(f => f.SyntaxTree).Concat(ExtraTrees),
-        ourFrameworkReferences.Value.Concat(ProjectReferences.Select(p => p.Compilation.ToMetadataReference())), CompilationOptions));
+      TargetFramework = targetFramework;
+      myCompilation = new System.Lazy<Compilation>(() => CSharpCompilation.Create(assemblyName, Trees.Concat(ExtraTrees),
+        ourFrameworkReferences.Value.Concat(PackageReferences).Concat(References.Select(p => p.Compilation.ToMetadataReference())), (CSharpCompilationOptions)CompilationOptions));
       myDiagnostics = new System.Lazy<ILookup<SyntaxTree, Diagnostic>>(() =>
         Compilation.GetDiagnostics().Where(d => d.Location.IsInSource).ToLookup(d => d.Location.SourceTree));
     }
 
-    public FileSystemPath ProjectFileLocation { get; }
-    public string AssemblyName { get; set; }
-    public TargetFrameworkId TargetFramework { get; set; }
-    public CSharpParseOptions ParseOptions { get; set; }
-    public CSharpCompilationOptions CompilationOptions { get; set; }
-    public List<ProjectFile> Files { get; } = new List<ProjectFile>();
+    public TargetFrameworkId TargetFramework { get; }
+    public ParseOptions ParseOptions { get; set; }
+    public CompilationOptions CompilationOptions { get; set; }
+    public List<SyntaxTree> Trees { get; } = new List<SyntaxTree>();
     public List<SyntaxTree> ExtraTrees { get; } = new List<SyntaxTree>();
-    public List<Project> ProjectReferences { get; } = new List<Project>();
-    public CSharpCompilation Compilation => myCompilation.Value;
+    public List<MetadataReference> PackageReferences { get; } = new List<MetadataReference>();
+    public List<ProjectTarget> References { get; } = new List<ProjectTarget>();
+    public Compilation Compilation => myCompilation.Value;
     public IEnumerable<Diagnostic> DiagnosticsOf(SyntaxTree tree) => myDiagnostics.Value[tree];
-    public override void Accept(ProjectVisitor visitor) => visitor.VisitProject(this);
+
+    public void Add(ProjectFile file)
+    {
+      var tree = CSharpSyntaxTree.ParseText(Microsoft.CodeAnalysis.Text.SourceText.From(File.ReadAllText(file.Location.FullPath)),
+        (CSharpParseOptions)ParseOptions, file.Location.FullPath);
+      file.Trees[this] = tree;
+      Trees.Add(tree);
+    }
   }
 
   /// <summary>A source file of a project; also its PSI source file.</summary>
   internal sealed class ProjectFile : IProjectFile, IPsiSourceFile, IDocument
   {
-    private readonly System.Lazy<SyntaxTree> myTree;
     public ProjectFile(Project project, FileSystemPath location)
     {
       Project = project;
       Location = location;
-      myTree = new System.Lazy<SyntaxTree>(() =>
-        CSharpSyntaxTree.ParseText(Microsoft.CodeAnalysis.Text.SourceText.From(File.ReadAllText(location.FullPath)), project.ParseOptions, location.FullPath));
     }
 
     public Project Project { get; }
     public FileSystemPath Location { get; }
-    public SyntaxTree SyntaxTree => myTree.Value;
+    public Dictionary<ProjectTarget, SyntaxTree> Trees { get; } = new Dictionary<ProjectTarget, SyntaxTree>();
+    public SyntaxTree SyntaxTree => Trees.Values.First();
     public string Name => Location.Name;
     public string DisplayName => Project.Name + "/" + Location.MakeRelativeTo(Project.ProjectFileLocation.Directory);
     public IProject GetProject() => Project;
@@ -241,15 +280,14 @@ namespace JetBrains.ProjectModel
     public int GetTextLength() => SyntaxTree.Length;
   }
 
-  /// <summary>Reads solutions and projects the way a plain MSBuild evaluation would.</summary>
+  /// <summary>Reads solutions, and has MSBuild evaluate their projects for each target framework.</summary>
   internal sealed class SolutionLoader
   {
     private static readonly Regex ourProjectLine = new Regex("^Project\\(\"[^\"]*\"\\)\\s*=\\s*\"([^\"]*)\"\\s*,\\s*\"([^\"]*)\"", RegexOptions.Multiline);
     private readonly ComponentContainer myContainer;
     private readonly Solution mySolution;
     private readonly ILogger myLogger;
-    private readonly Dictionary<string, (Project project, XElement root, ProjectMark mark)> myLoaded =
-      new Dictionary<string, (Project, XElement, ProjectMark)>(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, Project> myLoaded = new Dictionary<string, Project>(StringComparer.OrdinalIgnoreCase);
     private bool myDiagnostic;
 
     public SolutionLoader(ComponentContainer container, Solution solution, ILogger logger)
@@ -267,130 +305,139 @@ namespace JetBrains.ProjectModel
 
       var path = mySolution.SolutionFilePath;
       var projects = path.ExtensionNoDot.Equals("sln", StringComparison.OrdinalIgnoreCase)
-        ? ourProjectLine.Matches(File.ReadAllText(path.FullPath)).Select(m => (name: m.Groups[1].Value, file: path.Directory.Combine(m.Groups[2].Value)))
+        ? ourProjectLine.Matches(File.ReadAllText(path.FullPath)).Select(m => (name: m.Groups[1].Value, file: path.Directory.Combine(m.Groups[2].Value.Replace('\\', '/'))))
           .Where(p => p.file.ExtensionNoDot.EndsWith("proj", StringComparison.OrdinalIgnoreCase)).ToList()
         : new List<(string name, FileSystemPath file)> { (path.NameWithoutExtension, path) };
 
+      var configuration = myContainer.GetComponent<DefaultActiveConfigurationManager>().ActiveConfigurationAndPlatform.Value;
+      var global = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+      if (!string.IsNullOrEmpty(configuration?.Configuration)) global["Configuration"] = configuration.Configuration;
+      if (!string.IsNullOrEmpty(configuration?.Platform)) global["Platform"] = configuration.Platform;
+      var profile = myContainer.GetComponent<MsBuildUserProfileBase>();
+      foreach (var pair in profile.GlobalProperties) global[pair.Key] = pair.Value;
+      if (myContainer.GetComponent<IProductCommandLineArguments<SettingsData>>().SettingsRaw.Build == true) Build(path, global);
+
       var errors = myContainer.GetAll(typeof(LoadErrorConsumerBase)).Cast<LoadErrorConsumerBase>().ToList();
       var failed = new Dictionary<string, ProjectMark>(StringComparer.OrdinalIgnoreCase);
+      var evaluated = new List<(Project project, ProjectMark mark, List<(Microsoft.Build.Evaluation.Project, ProjectInstance)> targets)>();
+      using var collection = new ProjectCollection(global);
       foreach (var (name, file) in projects)
       {
         var mark = new ProjectMark(name, file);
         try
         {
-          var root = XDocument.Load(file.FullPath).Root;
-          var project = new Project(name, file);
-          myLoaded[file.FullPath] = (project, root, mark);
+          evaluated.Add((myLoaded[file.FullPath] = new Project(name, file), mark, Evaluate(collection, file, global, profile)));
         }
-        catch (Exception e) when (e is IOException || e is System.Xml.XmlException || e is UnauthorizedAccessException)
+        catch (Exception e) when (e is InvalidProjectFileException || e is IOException || e is UnauthorizedAccessException)
         {
           failed[file.FullPath] = mark;
           errors.ForEach(c => c.Consume(mark, new IProjectLoadError[] { new LoadError($"Project '{name}' can't be loaded: {e.Message}") }));
         }
       }
 
-      foreach (var (project, root, _) in myLoaded.Values.ToList())
-        Evaluate(project, root, failed);
-      foreach (var (project, _, _) in myLoaded.Values)
+      foreach (var (project, _, targets) in evaluated)
+        foreach (var (msBuildProject, instance) in targets)
+          AddTarget(project, msBuildProject, instance);
+      foreach (var (project, _, targets) in evaluated)
+        ResolveReferences(project, targets.Select(t => t.Item2).ToList(), failed);
+      foreach (var (project, _, _) in evaluated)
         mySolution.Add(project);
       if (projects.Count == 0)
         errors.ForEach(c => c.Consume(new SolutionMark(path), new LoadError($"No projects were found in {path}")));
     }
 
-    private void Evaluate(Project project, XElement root, IReadOnlyDictionary<string, ProjectMark> failed)
+    /// <summary>Builds the solution, which restores it; a failed build only gives a warning.</summary>
+    private void Build(FileSystemPath path, IReadOnlyDictionary<string, string> global)
     {
-      var directory = project.ProjectFileLocation.Directory;
-      var sdkStyle = root.Attribute("Sdk") != null || root.Elements().Any(e => e.Name.LocalName == "Sdk");
-      var configuration = myContainer.GetComponent<DefaultActiveConfigurationManager>().ActiveConfigurationAndPlatform.Value;
-      var global = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+      myLogger.Info("Building {0}", path);
+      var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(Impl.Sdk.SdkManager.DotnetRoot, "dotnet")) { RedirectStandardOutput = true, RedirectStandardError = true };
+      foreach (var argument in new[] { "build", path.FullPath, "-nologo", "-v:q" }.Concat(global.Select(p => $"-p:{p.Key}={p.Value.Replace(";", "%3B")}")))
+        start.ArgumentList.Add(argument);
+      using var process = System.Diagnostics.Process.Start(start);
+      var output = process.StandardOutput.ReadToEndAsync();
+      var error = process.StandardError.ReadToEnd();
+      process.WaitForExit();
+      if (process.ExitCode != 0)
+        myLogger.Warn("Build of {0} failed; the inspection goes on{1}{2}{3}", path, System.Environment.NewLine, output.Result, error);
+    }
+
+    /// <summary>One project instance for each target framework that the project context lets through.</summary>
+    private List<(Microsoft.Build.Evaluation.Project, ProjectInstance)> Evaluate(ProjectCollection collection, FileSystemPath file, IReadOnlyDictionary<string, string> global, MsBuildUserProfileBase profile)
+    {
+      var outer = collection.LoadProject(file.FullPath);
+      var frameworks = outer.GetPropertyValue("TargetFrameworks").Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+      var chosen = frameworks.Length == 0 ? new[] { (string)null }
+        : myContainer.GetComponent<ProjectContext>().ChooseTargetFrameworks(myLoaded[file.FullPath], frameworks.Select(tf => TargetFrameworkId.Create(tf, null)).ToList())
+          .Select(id => frameworks.First(tf => TargetFrameworkId.Create(tf, null).Framework.Equals(id.Framework)));
+      return chosen.Select(tf =>
       {
-        ["Configuration"] = string.IsNullOrEmpty(configuration?.Configuration) ? "Debug" : configuration.Configuration,
-        ["Platform"] = string.IsNullOrEmpty(configuration?.Platform) ? "AnyCPU" : configuration.Platform,
-        ["MSBuildProjectDirectory"] = directory.FullPath,
-        ["MSBuildProjectName"] = project.Name,
-      };
-      foreach (var pair in myContainer.GetComponent<MsBuildUserProfileBase>().GlobalProperties) global[pair.Key] = pair.Value;
-      var properties = new Dictionary<string, string>(global, StringComparer.OrdinalIgnoreCase);
-      if (sdkStyle)
-        properties["DefineConstants"] = "TRACE;" + (properties["Configuration"].Equals("Debug", StringComparison.OrdinalIgnoreCase) ? "DEBUG" : properties["Configuration"].ToUpperInvariant());
+        var project = tf == null ? outer : collection.LoadProject(file.FullPath, new Dictionary<string, string>(global) { ["TargetFramework"] = tf }, null);
+        var instance = project.CreateProjectInstance();
+        foreach (var targets in new[] { new[] { "AddImplicitDefineConstants" }, profile.TargetsForItems, profile.TargetsForReferences })
+          if (targets.Any(instance.Targets.ContainsKey) && !instance.Build(targets.Where(instance.Targets.ContainsKey).ToArray(), null))
+            throw new InvalidProjectFileException($"Targets {string.Join(";", targets)} failed");
+        return (project, instance);
+      }).ToList();
+    }
 
-      string Expand(string text) => Regex.Replace(text ?? "", @"\$\((\w+)\)", m => properties.TryGetValue(m.Groups[1].Value, out var v) ? v : "");
-      bool Holds(XElement element)
-      {
-        var condition = (string)element.Attribute("Condition");
-        if (string.IsNullOrWhiteSpace(condition)) return true;
-        var match = Regex.Match(Expand(condition), @"^\s*'([^']*)'\s*(==|!=)\s*'([^']*)'\s*$");
-        return !match.Success || (string.Equals(match.Groups[1].Value.Trim(), match.Groups[3].Value.Trim(), StringComparison.OrdinalIgnoreCase) == (match.Groups[2].Value == "=="));
-      }
+    private void AddTarget(Project project, Microsoft.Build.Evaluation.Project msBuildProject, ProjectInstance instance)
+    {
+      string Property(string name) => instance.GetPropertyValue(name);
+      IEnumerable<string> List(string name) => Property(name).Split(';', ',').Select(c => c.Trim()).Where(c => c != "");
+      string DiagnosticId(string id) => int.TryParse(id, out var number) ? "CS" + number.ToString("D4") : id;
 
-      foreach (var group in root.Elements().Where(e => e.Name.LocalName == "PropertyGroup" && Holds(e)))
-        foreach (var property in group.Elements().Where(e => Holds(e) && !global.ContainsKey(e.Name.LocalName)))
-          properties[property.Name.LocalName] = Expand(property.Value).Trim();
+      var target = new ProjectTarget(Property("AssemblyName") is { Length: > 0 } assemblyName ? assemblyName : project.Name,
+        Property("TargetFrameworkMoniker") is { Length: > 0 } moniker ? TargetFrameworkId.Create(moniker, null) : null);
+      project.Targets.Add(target);
+      var languageLevel = myContainer.GetComponent<CSharpLanguageLevelProjectProperty>().GetLanguageLevel(project, Property("LangVersion"),
+        msBuildProject.GetProperty("LangVersion")?.Xml?.ContainingProject.FullPath.StartsWith(Property("MSBuildBinPath")) == true);
+      target.ParseOptions = new CSharpParseOptions(languageLevel, DocumentationMode.Parse, SourceCodeKind.Regular, List("DefineConstants").Distinct());
 
-      var frameworks = (properties.TryGetValue("TargetFrameworks", out var tfs) && tfs != "" ? tfs : properties.GetValueOrDefault("TargetFramework") ?? "")
-        .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(tf => TargetFrameworkId.Create(tf, null)).ToList();
-      project.TargetFramework = myContainer.GetComponent<ProjectContext>().ChooseTargetFramework(project, frameworks);
-
-      var constants = Expand(properties.GetValueOrDefault("DefineConstants")).Split(';', ',').Select(c => c.Trim()).Where(c => c != "").ToList();
-      if (project.TargetFramework != null) constants.AddRange(project.TargetFramework.PreprocessorSymbols());
-      var languageLevel = myContainer.GetComponent<CSharpLanguageLevelProjectProperty>().GetLanguageLevel(project, properties.GetValueOrDefault("LangVersion"));
-      project.ParseOptions = new CSharpParseOptions(languageLevel, DocumentationMode.Parse, SourceCodeKind.Regular, constants.Distinct());
-
-      var outputType = properties.GetValueOrDefault("OutputType") ?? "Library";
-      project.AssemblyName = properties.GetValueOrDefault("AssemblyName") is { Length: > 0 } assemblyName ? assemblyName : project.Name;
-      project.CompilationOptions = new CSharpCompilationOptions(
+      var outputType = Property("OutputType");
+      var specific = List("WarningsAsErrors").Select(DiagnosticId).Distinct().ToDictionary(id => id, _ => ReportDiagnostic.Error);
+      foreach (var id in List("NoWarn")) specific[DiagnosticId(id)] = ReportDiagnostic.Suppress;
+      target.CompilationOptions = new CSharpCompilationOptions(
           outputType.Equals("Exe", StringComparison.OrdinalIgnoreCase) || outputType.Equals("WinExe", StringComparison.OrdinalIgnoreCase)
             ? OutputKind.ConsoleApplication : OutputKind.DynamicallyLinkedLibrary,
           reportSuppressedDiagnostics: true,
-          nullableContextOptions: Enum.TryParse<NullableContextOptions>(properties.GetValueOrDefault("Nullable"), true, out var nullable) ? nullable : NullableContextOptions.Disable,
-          allowUnsafe: string.Equals(properties.GetValueOrDefault("AllowUnsafeBlocks"), "true", StringComparison.OrdinalIgnoreCase),
-          warningLevel: int.TryParse(properties.GetValueOrDefault("WarningLevel"), out var level) ? level : 4);
-      if (sdkStyle && string.Equals(properties.GetValueOrDefault("ImplicitUsings"), "enable", StringComparison.OrdinalIgnoreCase))
-        project.ExtraTrees.Add(CSharpSyntaxTree.ParseText(
-          "global using global::System; global using global::System.Collections.Generic; global using global::System.IO; global using global::System.Linq; " +
-          "global using global::System.Net.Http; global using global::System.Threading; global using global::System.Threading.Tasks;", project.ParseOptions, "ImplicitUsings.g.cs"));
+          nullableContextOptions: Enum.TryParse<NullableContextOptions>(Property("Nullable"), true, out var nullable) ? nullable : NullableContextOptions.Disable,
+          allowUnsafe: IsTrue(Property("AllowUnsafeBlocks")),
+          warningLevel: int.TryParse(Property("WarningLevel"), out var level) ? level : 4,
+          generalDiagnosticOption: IsTrue(Property("TreatWarningsAsErrors")) ? ReportDiagnostic.Error : ReportDiagnostic.Default,
+          specificDiagnosticOptions: specific);
+      var usings = instance.GetItems("Using").Select(u => u.GetMetadataValue("Alias") is { Length: > 0 } alias ? $"global using {alias} = global::{u.EvaluatedInclude};"
+        : $"global using {(IsTrue(u.GetMetadataValue("Static")) ? "static " : "")}global::{u.EvaluatedInclude};").ToList();
+      if (usings.Count > 0) target.ExtraTrees.Add(CSharpSyntaxTree.ParseText(string.Join("\n", usings), (CSharpParseOptions)target.ParseOptions, "ImplicitUsings.g.cs"));
 
-      var files = new List<string>();
-      if (sdkStyle && !string.Equals(properties.GetValueOrDefault("EnableDefaultCompileItems"), "false", StringComparison.OrdinalIgnoreCase))
-        files.AddRange(Directory.EnumerateFiles(directory.FullPath, "*.cs", SearchOption.AllDirectories)
-          .Where(f => !Regex.IsMatch(Path.GetRelativePath(directory.FullPath, f).Replace('\\', '/'), "^(bin|obj)/", RegexOptions.IgnoreCase)));
-      foreach (var item in root.Elements().Where(e => e.Name.LocalName == "ItemGroup" && Holds(e)).Elements().Where(e => e.Name.LocalName == "Compile" && Holds(e)))
-      {
-        var matching = (string pattern) => Glob(directory, Expand(pattern));
-        if ((string)item.Attribute("Include") is { } include) files.AddRange(include.Split(';').SelectMany(matching));
-        if ((string)item.Attribute("Remove") is { } remove) files = files.Except(remove.Split(';').SelectMany(matching), StringComparer.OrdinalIgnoreCase).ToList();
-      }
-
-      foreach (var file in files.Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(f => f, StringComparer.Ordinal))
-      {
-        var projectFile = new ProjectFile(project, FileSystemPath.Parse(file));
-        project.Files.Add(projectFile);
-        var relative = Path.GetRelativePath(directory.FullPath, file).Replace('\\', '/').Split('/');
-        relative.Take(relative.Length - 1).Aggregate((ProjectFolder)project, (folder, name) => folder.GetOrCreateFolder(name)).Add(projectFile);
-      }
-
-      var notifications = myContainer.GetAll(typeof(ProjectToOutputAssemblyNotification)).Cast<ProjectToOutputAssemblyNotification>().ToList();
-      foreach (var reference in root.Elements().Where(e => e.Name.LocalName == "ItemGroup").Elements().Where(e => e.Name.LocalName == "ProjectReference"))
-      {
-        var referenced = directory.Combine(Expand((string)reference.Attribute("Include")));
-        if (myLoaded.TryGetValue(referenced.FullPath, out var target))
-          project.ProjectReferences.Add(target.project);
-        else
-          notifications.ForEach(n => n.Notify(failed.TryGetValue(referenced.FullPath, out var mark) ? mark : ProjectMark.CreateExternal(referenced.NameWithoutExtension), null));
-      }
+      foreach (var item in instance.GetItems("Compile").Select(i => i.GetMetadataValue("FullPath")).Where(f => f.EndsWith(".cs", StringComparison.OrdinalIgnoreCase))
+                 .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(f => f, StringComparer.Ordinal))
+        target.Add(project.GetOrAddFile(FileSystemPath.Parse(item)));
+      target.PackageReferences.AddRange(myContainer.GetComponent<Packages.NuGetSolutionManager>().GetCompileAssemblies(project.Name, Property("ProjectAssetsFile"),
+        target.TargetFramework?.Framework, instance.GetItems("PackageReference").Any(p => !IsTrue(p.GetMetadataValue("IsImplicitlyDefined")))).Select(a => MetadataReference.CreateFromFile(a)));
 
       if (myDiagnostic)
         myLogger.Verbose("Evaluated project {0}: target framework {1}, configuration {2}, constants {3}, {4} files", project.Name,
-          project.TargetFramework?.GetUIPresentation(), properties["Configuration"], string.Join(";", project.ParseOptions.PreprocessorSymbolNames), project.Files.Count);
+          target.TargetFramework?.GetUIPresentation(), Property("Configuration"), string.Join(";", target.ParseOptions.PreprocessorSymbolNames), target.Trees.Count);
     }
 
-    private static IEnumerable<string> Glob(FileSystemPath directory, string pattern)
+    private static bool IsTrue(string value) => string.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Each target references the nearest target of each referenced project; a reference that can't be had is told to the notifications.</summary>
+    private void ResolveReferences(Project project, List<ProjectInstance> instances, IReadOnlyDictionary<string, ProjectMark> failed)
     {
-      pattern = pattern.Trim().Replace('\\', '/');
-      if (pattern.IndexOfAny(new[] { '*', '?' }) < 0) return new[] { directory.Combine(pattern).FullPath };
-      var wildcard = new PathWildcard(pattern);
-      return Directory.EnumerateFiles(directory.FullPath, "*", SearchOption.AllDirectories)
-        .Where(f => wildcard.Matches(Path.GetRelativePath(directory.FullPath, f).Replace('\\', '/')));
+      var notifications = myContainer.GetAll(typeof(ProjectToOutputAssemblyNotification)).Cast<ProjectToOutputAssemblyNotification>().ToList();
+      for (var i = 0; i < instances.Count; i++)
+        foreach (var referenced in instances[i].GetItems("ProjectReference").Select(r => FileSystemPath.Parse(r.GetMetadataValue("FullPath"))).Distinct())
+        {
+          if (myLoaded.TryGetValue(referenced.FullPath, out var target) && target.Targets.Count > 0)
+          {
+            var framework = project.Targets[i].TargetFramework?.Framework;
+            var nearest = framework == null ? null : new FrameworkReducer().GetNearest(framework, target.Targets.Select(t => t.TargetFramework?.Framework).Where(f => f != null));
+            project.Targets[i].References.Add(target.Targets.FirstOrDefault(t => Equals(t.TargetFramework?.Framework, nearest)) ?? target.Targets[0]);
+          }
+          else if (i == 0)
+            notifications.ForEach(n => n.Notify(failed.TryGetValue(referenced.FullPath, out var mark) ? mark : ProjectMark.CreateExternal(referenced.NameWithoutExtension), null));
+        }
     }
   }
 
@@ -664,22 +711,9 @@ namespace JetBrains.Util.Dotnet.TargetFrameworkIds
   {
     private TargetFrameworkId(NuGetFramework framework) { Framework = framework; }
     public NuGetFramework Framework { get; }
-    public static TargetFrameworkId Create(string name, string platform) => new TargetFrameworkId(NuGetFramework.ParseFolder(name));
+    public static TargetFrameworkId Create(string name, string platform) => new TargetFrameworkId(NuGetFramework.Parse(name));
     public string GetUIPresentation() => Framework.GetShortFolderName();
 
-    /// <summary>The constants the SDK defines for the framework, such as NET8_0 and NET8_0_OR_GREATER.</summary>
-    public IEnumerable<string> PreprocessorSymbols()
-    {
-      var family = Framework.Framework == FrameworkConstants.FrameworkIdentifiers.NetCoreApp
-        ? (Framework.Version.Major >= 5 ? "NET" : "NETCOREAPP")
-        : Framework.Framework == FrameworkConstants.FrameworkIdentifiers.NetStandard ? "NETSTANDARD" : "NET";
-      if (Framework.IsUnsupported) yield break;
-      yield return family == "NET" && Framework.Framework == FrameworkConstants.FrameworkIdentifiers.Net ? "NETFRAMEWORK" : family;
-      if (Framework.Framework == FrameworkConstants.FrameworkIdentifiers.NetCoreApp && Framework.Version.Major >= 5) yield return "NETCOREAPP";
-      var version = Framework.Framework == FrameworkConstants.FrameworkIdentifiers.Net
-        ? Framework.GetShortFolderName().Substring(3) : $"{Framework.Version.Major}_{Framework.Version.Minor}";
-      yield return $"{(Framework.Framework == FrameworkConstants.FrameworkIdentifiers.Net ? "NET" : family)}{version}";
-    }
   }
 
   public static class TargetFrameworkIdEx
@@ -690,7 +724,7 @@ namespace JetBrains.Util.Dotnet.TargetFrameworkIds
 
 namespace JetBrains.ProjectModel.Properties.CSharp
 {
-  /// <summary>The C# language level of a project: its LangVersion, else the default level.</summary>
+  /// <summary>The C# language level of a project: its own LangVersion, else the default level, else the one the SDK sets for its target.</summary>
   public abstract class CSharpLanguageLevelProjectProperty
   {
     protected CSharpLanguageLevelProjectProperty(Lifetime lifetime, Application.Settings.ISettingsStore settingsStore, IShellLocks locks,
@@ -699,14 +733,15 @@ namespace JetBrains.ProjectModel.Properties.CSharp
 
     protected abstract ReSharper.Psi.CSharp.CSharpLanguageLevel GetDefaultLanguageLevel(IProject project);
 
-    public LanguageVersion GetLanguageLevel(IProject project, string langVersion)
+    public LanguageVersion GetLanguageLevel(IProject project, string langVersion, bool setBySdk)
     {
-      if (!string.IsNullOrEmpty(langVersion) && LanguageVersionFacts.TryParse(langVersion, out var version)) return version;
+      var parsed = LanguageVersionFacts.TryParse(langVersion, out var version);
+      if (parsed && !setBySdk) return version;
       return GetDefaultLanguageLevel(project) switch
       {
         ReSharper.Psi.CSharp.CSharpLanguageLevel.CSharp50 => LanguageVersion.CSharp5,
         ReSharper.Psi.CSharp.CSharpLanguageLevel.CSharp60 => LanguageVersion.CSharp6,
-        _ => LanguageVersion.Default,
+        _ => parsed ? version : LanguageVersion.Default,
       };
     }
   }

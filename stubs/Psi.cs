@@ -75,19 +75,20 @@ namespace JetBrains.ReSharper.Psi
     /// <summary>Parses every source file, so that later reads see committed syntax trees.</summary>
     public void CommitAllDocuments()
     {
-      foreach (var project in mySolution.Projects) _ = project.Compilation.SyntaxTrees.Count();
+      foreach (var compilation in mySolution.Projects.SelectMany(p => p.Compilations)) _ = compilation.SyntaxTrees.Count();
     }
 
     public void Dump(TextWriter writer, Func<IPsiSourceFile, string> dumpFile, bool dumpFiles, Predicate<IPsiModule> filter)
     {
       foreach (var project in mySolution.Projects)
-      {
-        writer.WriteLine("Module {0} ({1})", project.Name, project.Compilation.AssemblyName);
-        foreach (var reference in project.Compilation.References.OfType<Microsoft.CodeAnalysis.CompilationReference>())
-          writer.WriteLine("  Reference {0}", reference.Compilation.AssemblyName);
-        if (dumpFiles)
-          foreach (var file in project.Compilation.SyntaxTrees) writer.WriteLine("  {0}", file.FilePath);
-      }
+        foreach (var compilation in project.Compilations)
+        {
+          writer.WriteLine("Module {0} ({1})", project.Name, compilation.AssemblyName);
+          foreach (var reference in compilation.References.OfType<Microsoft.CodeAnalysis.CompilationReference>())
+            writer.WriteLine("  Reference {0}", reference.Compilation.AssemblyName);
+          if (dumpFiles)
+            foreach (var file in compilation.SyntaxTrees) writer.WriteLine("  {0}", file.FilePath);
+        }
     }
   }
 

@@ -4,14 +4,17 @@ namespace InspectCode.Tests;
 
 public class AnalysisTests
 {
-  private static readonly string[] Expected = ["CS0219:Program.cs:12", "CS0162:Program.cs:15", "CS0168:Calc.cs:7", "UnusedMember.Global:Calc.cs:11"];
+  // Lib targets net8.0 and netstandard2.0: the last two lie under #if NETSTANDARD2_0.
+  private static readonly string[] Expected = ["CS0219:Program.cs:12", "CS0162:Program.cs:15", "CS0168:Calc.cs:7", "UnusedMember.Global:Calc.cs:11",
+    "UnusedMember.Global:Calc.cs:16", "CS0168:Calc.cs:16"];
+  private static readonly string[] Lib = ["CS0168:Calc.cs:7", "UnusedMember.Global:Calc.cs:11", "UnusedMember.Global:Calc.cs:16", "CS0168:Calc.cs:16"];
 
   [Fact]
   public void ReportsTheExpectedIssues()
   {
     Assert.Equal(Expected, Tool.Issues(Tool.Report(Tool.Sample)));
     // Without solution-wide analysis there are no global warnings.
-    Assert.Equal(Expected.Take(3), Tool.Issues(Tool.Report(Tool.Sample, "--no-swea")));
+    Assert.Equal(Expected.Take(3).Append("CS0168:Calc.cs:16"), Tool.Issues(Tool.Report(Tool.Sample, "--no-swea")));
   }
 
   [Fact]
@@ -19,12 +22,13 @@ public class AnalysisTests
   {
     Assert.DoesNotContain("CS0219:Program.cs:12", Tool.Issues(Tool.Report(Tool.Sample, "--properties=Configuration=Release")));
     Assert.Contains("CS0168:Calc.cs:16", Tool.Issues(Tool.Report(Tool.Sample, "--target-framework=netstandard2.0")));
+    Assert.Equal(Expected.Take(4), Tool.Issues(Tool.Report(Tool.Sample, "--target-framework=net8.0")));
   }
 
   [Fact]
   public void ProjectsArePickedByNameAndWildcard()
   {
-    Assert.Equal(["CS0168:Calc.cs:7", "UnusedMember.Global:Calc.cs:11"], Tool.Issues(Tool.Report(Tool.Sample, "--project=Lib")));
+    Assert.Equal(Lib, Tool.Issues(Tool.Report(Tool.Sample, "--project=Lib")));
     Assert.Equal(Expected, Tool.Issues(Tool.Report(Tool.Sample, "--project=*b", "--project=App")));
 
     var (code, output) = Tool.Run("-o=" + Path.Combine(Tool.TempDir(), "r.xml"), "--project=Nope", Tool.Sample);
@@ -36,7 +40,7 @@ public class AnalysisTests
   [Fact]
   public void FileWildcardsPickFiles()
   {
-    Assert.Equal(["CS0168:Calc.cs:7", "UnusedMember.Global:Calc.cs:11"], Tool.Issues(Tool.Report(Tool.Sample, "--exclude=App/**")));
+    Assert.Equal(Lib, Tool.Issues(Tool.Report(Tool.Sample, "--exclude=App/**")));
     Assert.Equal(Expected.Take(2), Tool.Issues(Tool.Report(Tool.Sample, "--include=Program.cs")));
 
     var (code, output) = Tool.Run("-o=" + Path.Combine(Tool.TempDir(), "r.xml"), "--include=None.cs", Tool.Sample);

@@ -87,7 +87,7 @@ public class OptionsTests
   [Fact]
   public void ToolsetSetsTheLanguageLevel()
   {
-    var directory = Tool.Files(("T/T.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net8.0</TargetFramework></PropertyGroup></Project>"),
+    var directory = Tool.Files(("T/T.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup></Project>"),
       ("T/A.cs", "public static class A { public static (int, int) Pair() => (1, 2); }"));
     var project = Path.Combine(directory, "T", "T.csproj");
     Assert.Empty(Tool.Issues(Tool.Report(project, "--no-swea")));
@@ -109,15 +109,15 @@ public class OptionsTests
       </wpf:ResourceDictionary>
       """);
     var report = Tool.Report(Tool.Sample, $"--settings={profile}");
-    Assert.Equal(["CS0219:Program.cs:12", "CS0168:Calc.cs:7"], Tool.Issues(report));
+    Assert.Equal(["CS0219:Program.cs:12", "CS0168:Calc.cs:7", "CS0168:Calc.cs:16"], Tool.Issues(report));
     Assert.Equal("ERROR", (string)report.Descendants("Issue").Last().Attribute("Severity"));
 
     var second = Path.Combine(Tool.TempDir(), "second.DotSettings");
     File.WriteAllText(second, File.ReadAllText(profile).Replace("CS0168/@EntryIndexedValue\">ERROR", "CS0219/@EntryIndexedValue\">DO_NOT_SHOW"));
-    Assert.Equal(["CS0168:Calc.cs:7"], Tool.Issues(Tool.Report(Tool.Sample, $"--settings={profile}", $"--profile={second}")));
+    Assert.Equal(["CS0168:Calc.cs:7", "CS0168:Calc.cs:16"], Tool.Issues(Tool.Report(Tool.Sample, $"--settings={profile}", $"--profile={second}")));
 
     // The command line outranks the profile; a disabled layer counts for nothing.
     Assert.Contains("UnusedMember.Global:Calc.cs:11", Tool.Issues(Tool.Report(Tool.Sample, $"--settings={profile}", "--swea")));
-    Assert.Equal(4, Tool.Issues(Tool.Report(Tool.Sample, $"--profile={profile}", "--disable-settings-layers=Inspect Code")).Length);
+    Assert.Equal(6, Tool.Issues(Tool.Report(Tool.Sample, $"--profile={profile}", "--disable-settings-layers=Inspect Code")).Length);
   }
 }

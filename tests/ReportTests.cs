@@ -17,7 +17,7 @@ public class ReportTests
     var log = ReadSarif(file);
     Assert.Equal(SarifVersion.Current, log.Version);
     var results = log.Runs.Single().Results;
-    Assert.Equal(["CS0219:12", "CS0162:15", "CS0168:7", "UnusedMember.Global:11"],
+    Assert.Equal(["CS0219:12", "CS0162:15", "CS0168:7", "UnusedMember.Global:11", "UnusedMember.Global:16", "CS0168:16"],
       results.Select(r => $"{r.RuleId}:{r.Locations[0].PhysicalLocation.Region.StartLine}"));
     Assert.Equal(FailureLevel.Warning, results[0].Level);
     Assert.EndsWith("App/Program.cs", results[0].Locations[0].PhysicalLocation.ArtifactLocation.Uri.OriginalString);
@@ -30,11 +30,11 @@ public class ReportTests
     var directory = Tool.TempDir();
     var (code, output) = Tool.Run($"-o={Path.Combine(directory, "out.xml")}", "--format=Xml", "--format=Html,Text", "-f=Qodana", Tool.Sample);
     Assert.True(code == 0, output);
-    Assert.Equal(4, System.Xml.Linq.XDocument.Load(Path.Combine(directory, "out.xml")).Descendants("Issue").Count());
+    Assert.Equal(6, System.Xml.Linq.XDocument.Load(Path.Combine(directory, "out.xml")).Descendants("Issue").Count());
     Assert.Contains("<td>CS0168</td>", File.ReadAllText(Path.Combine(directory, "out.html")));
     Assert.Contains("Calc.cs:7 WARNING CS0168", File.ReadAllText(Path.Combine(directory, "out.txt")));
     var qodana = ReadSarif(Path.Combine(directory, "out.sarif.json")).Runs.Single();
-    Assert.Equal(4, qodana.Results.Count);
+    Assert.Equal(6, qodana.Results.Count);
     Assert.All(qodana.Results, r => Assert.True(r.PartialFingerprints.ContainsKey("equalIndicator/v1")));
 
     // Without an extension the path is a folder of report files.
