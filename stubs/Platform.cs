@@ -106,7 +106,6 @@ namespace JetBrains.ProjectModel.Caches
 
 namespace JetBrains.ProjectModel.Settings.Storages
 {
-  [SolutionComponent] public sealed class SolutionSettingsReadyForSolutionInstanceComponent { }
   [SolutionComponent] public sealed class ProjectSettingsStorageComponent { }
 }
 

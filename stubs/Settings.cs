@@ -1,10 +1,11 @@
 // Stand-in for the platform's settings store: layers (mount points) with priorities, the defaults,
-// the command-line layer and .DotSettings profile files. Not the platform's own code.
+// the command-line layer, .DotSettings profile files and the solution's shared settings. Not the platform's own code.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using JetBrains.Application.DataContext;
 using JetBrains.Application.FileSystemTracker;
@@ -171,6 +172,7 @@ namespace JetBrains.Application.Settings.Storage
   public static class SettingsStorageMountPointPriorityClasses
   {
     public const double Defaults = 0;
+    public const double SolutionShared = 500;
     public const double TemporaryOverrideWriteOperations = 1000;
     public const double CommandLine = 1100;
   }
@@ -280,11 +282,37 @@ namespace JetBrains.Application.Settings.Storage.Persistence
       {
         var key = (string)entry.Attribute(xaml + "Key");
         if (key == null) continue;
-        var path = key.Trim('/');
+        // Key parts escape characters such as '.' as '_' and four hex digits: "UnusedType_002EGlobal".
+        var path = Regex.Replace(key.Trim('/'), "_([0-9A-Fa-f]{4})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
         path = path.StartsWith("Default/") ? path.Substring("Default/".Length) : path;
         var at = path.LastIndexOf("/@", StringComparison.Ordinal);
         storage.Set(at < 0 ? path : path.Substring(0, at), entry.Value);
       }
+    }
+  }
+}
+
+namespace JetBrains.ProjectModel.Settings.Storages
+{
+  /// <summary>Mounts the solution's shared settings, the .DotSettings file beside the solution file, while the solution is open:
+  /// above the defaults, below the custom profiles and the command line.</summary>
+  [SolutionComponent]
+  public sealed class SolutionSettingsReadyForSolutionInstanceComponent
+  {
+    public const string LayerId = "SolutionShared";
+
+    public SolutionSettingsReadyForSolutionInstanceComponent(Lifetime lifetime, ISolution solution, SettingsStorageMountPoints mountPoints, ILogger logger)
+    {
+      var file = FileSystemPath.Parse(solution.SolutionFilePath.FullPath + ".DotSettings");
+      if (!file.ExistsFile) return;
+      var storage = new SettingsStorageFlat(file.Name, logger);
+      FileSettingsStorageProviderBase.Load(file, storage);
+      var mountPoint = new SettingsStorageMountPoint(storage, SettingsStorageMountPoint.MountPath.Default, MountPointFlags.None,
+        SettingsStorageMountPointPriorityClasses.SolutionShared, Application.Settings.IsAvailable.Always,
+        new Dictionary<PropertyId, object> { { UserFriendlySettingsLayers.LayerId, LayerId }, { UserFriendlySettingsLayers.DisplayName, file.Name } });
+      mountPoints.MountPoints.Add(mountPoint);
+      lifetime.OnTermination(() => mountPoints.MountPoints.RemoveRange(new[] { mountPoint }));
+      logger.Verbose("Solution shared settings layer is mounted. Used file {0}", file);
     }
   }
 }

@@ -120,4 +120,30 @@ public class OptionsTests
     Assert.Contains("UnusedMember.Global:Calc.cs:11", Tool.Issues(Tool.Report(Tool.Sample, $"--settings={profile}", "--swea")));
     Assert.Equal(6, Tool.Issues(Tool.Report(Tool.Sample, $"--profile={profile}", "--disable-settings-layers=Inspect Code")).Length);
   }
+
+  private static string Severities(params (string Id, string Severity)[] entries)
+    => "<wpf:ResourceDictionary xml:space=\"preserve\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" xmlns:s=\"clr-namespace:System;assembly=mscorlib\" xmlns:wpf=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\">"
+      + string.Concat(entries.Select(e => $"<s:String x:Key=\"/Default/CodeInspection/Highlighting/InspectionSeverities/={e.Id}/@EntryIndexedValue\">{e.Severity}</s:String>"))
+      + "</wpf:ResourceDictionary>";
+
+  [Fact]
+  public void EscapedKeysAreRead()
+  {
+    var profile = Path.Combine(Tool.TempDir(), "p.DotSettings");
+    File.WriteAllText(profile, Severities(("UnusedMember_002EGlobal", "DO_NOT_SHOW")));
+    Assert.DoesNotContain("UnusedMember.Global:Calc.cs:11", Tool.Issues(Tool.Report(Tool.Sample, $"--profile={profile}")));
+  }
+
+  [Fact]
+  public void SolutionSharedSettingsRankBelowProfiles()
+  {
+    var directory = Tool.Files(("Shop.sln", "Project(\"{}\") = \"P\", \"P/P.csproj\", \"{1}\"\n"),
+      ("P/P.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup></Project>"),
+      ("P/A.cs", "public static class A { public static int M() { return 1; return 2; } }"),
+      ("Shop.sln.DotSettings", Severities(("CS0162", "ERROR"))), ("p.DotSettings", Severities(("CS0162", "WARNING"))));
+    string Severity(params string[] options) => (string)Tool.Report(Path.Combine(directory, "Shop.sln"), ["--no-swea", .. options]).Descendants("Issue").Single().Attribute("Severity");
+    Assert.Equal("ERROR", Severity());
+    Assert.Equal("WARNING", Severity($"--profile={Path.Combine(directory, "p.DotSettings")}"));
+    Assert.Equal("WARNING", Severity("--disable-settings-layers=SolutionShared"));
+  }
 }
