@@ -22,6 +22,7 @@ using JetBrains.Util;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
+using VB = Microsoft.CodeAnalysis.VisualBasic;
 
 namespace JetBrains.ReSharper.Feature.Services.Daemon
 {
@@ -106,7 +107,7 @@ namespace JetBrains.ReSharper.Feature.Services.Daemon
   public static class DaemonUtil
   {
     public static IEnumerable<DaemonBehavior> GetLanguageSpecificDaemonBehaviors(this IPsiSourceFile file)
-      => file.GetLanguages().OfType<Psi.CSharp.CSharpLanguage>().Select(_ => new DaemonBehavior { RunInFindCodeIssues = true, RunInSolutionAnalysis = true });
+      => file.GetLanguages().Select(_ => new DaemonBehavior { RunInFindCodeIssues = true, RunInSolutionAnalysis = true });
   }
 }
 
@@ -201,19 +202,27 @@ namespace JetBrains.ReSharper.Daemon.SolutionAnalysis
       _ => Severity.HINT,
     };
 
-    /// <summary>The compiler's own list of its diagnostics, with their titles.</summary>
+    /// <summary>The C# and VB compilers' own lists of their diagnostics, with their titles.</summary>
     private static Dictionary<string, IssueType> Load()
     {
-      var assembly = typeof(CSharpCompilation).Assembly;
-      var resources = new ResourceManager("Microsoft.CodeAnalysis.CSharp.CSharpResources", assembly);
-      var codes = assembly.GetType("Microsoft.CodeAnalysis.CSharp.ErrorCode");
       var types = new Dictionary<string, IssueType>();
+      Load(types, typeof(CSharpCompilation).Assembly, "Microsoft.CodeAnalysis.CSharp.CSharpResources", "Microsoft.CodeAnalysis.CSharp.ErrorCode", "CS", "D4");
+      Load(types, typeof(VB.VisualBasicCompilation).Assembly, "Microsoft.CodeAnalysis.VisualBasic.VBResources", "Microsoft.CodeAnalysis.VisualBasic.ERRID", "BC", "D5");
+      types[UnusedType.Id] = UnusedType;
+      types[UnusedMember.Id] = UnusedMember;
+      return types;
+    }
+
+    private static void Load(Dictionary<string, IssueType> types, Assembly assembly, string resourcesName, string codesName, string prefix, string format)
+    {
+      var resources = new ResourceManager(resourcesName, assembly);
+      var codes = assembly.GetType(codesName);
       foreach (var name in Enum.GetNames(codes))
       {
         var value = (int)Enum.Parse(codes, name);
         var kind = name.Split('_')[0];
         if (value <= 0 || !(kind is "ERR" or "WRN" or "INF" or "HDN" or "FTL")) continue;
-        var id = "CS" + value.ToString("D4");
+        var id = prefix + value.ToString(format);
         var (category, severity) = kind switch
         {
           "WRN" => ("Compiler Warnings", Severity.WARNING),
@@ -224,9 +233,6 @@ namespace JetBrains.ReSharper.Daemon.SolutionAnalysis
         var description = resources.GetString(name + "_Title") ?? resources.GetString(name) ?? name;
         types.TryAdd(id, new IssueType(id, category, severity, description));
       }
-      types[UnusedType.Id] = UnusedType;
-      types[UnusedMember.Id] = UnusedMember;
-      return types;
     }
   }
 
@@ -359,12 +365,14 @@ namespace JetBrains.ReSharper.Daemon.SolutionAnalysis
           var model = compilation.GetSemanticModel(tree);
           foreach (var node in tree.GetRoot().DescendantNodes())
           {
-            if (node is SimpleNameSyntax || node is BaseObjectCreationExpressionSyntax || node is ConstructorInitializerSyntax || node is PrimaryConstructorBaseTypeSyntax)
+            if (node is SimpleNameSyntax || node is BaseObjectCreationExpressionSyntax || node is ConstructorInitializerSyntax || node is PrimaryConstructorBaseTypeSyntax
+                || node is VB.Syntax.SimpleNameSyntax || node is VB.Syntax.ObjectCreationExpressionSyntax)
             {
               var info = model.GetSymbolInfo(node);
               foreach (var symbol in info.CandidateSymbols.Prepend(info.Symbol).Where(s => s != null)) MarkUsed(symbol, used);
             }
-            else if (node is MemberDeclarationSyntax || node is VariableDeclaratorSyntax)
+            else if (node is MemberDeclarationSyntax || node is VariableDeclaratorSyntax
+                     || node is VB.Syntax.TypeStatementSyntax || node is VB.Syntax.MethodBaseSyntax || node is VB.Syntax.ModifiedIdentifierSyntax)
             {
               var symbol = model.GetDeclaredSymbol(node);
               if (symbol is INamedTypeSymbol or IMethodSymbol or IPropertySymbol or IFieldSymbol or IEventSymbol && IsCandidate(symbol, entryPoint))
@@ -472,7 +480,7 @@ namespace JetBrains.ReSharper.Daemon.SolutionAnalysis
       foreach (var issue in issueSet.Get(file)) consumer((IssuePointer)issue);
     }
 
-    public static bool IsFileForGlobalAnalysis(IPsiSourceFile file) => file.GetLanguages().OfType<Psi.CSharp.CSharpLanguage>().Any();
+    public static bool IsFileForGlobalAnalysis(IPsiSourceFile file) => file.GetLanguages().Any();
 
     public static void RunGlobalWarningsDaemon(ISolution solution, IProgressIndicator progress, IPsiSourceFile file, GlobalUsageChecker usageChecker,
       Action<IssuePointer> consumer)
@@ -530,7 +538,7 @@ namespace JetBrains.ReSharper.Daemon.UsageChecking
 {
   public sealed class UsageCheckingService
   {
-    public bool GetUnusedDeclarationsSupported(IPsiSourceFile file) => file.GetLanguages().OfType<Psi.CSharp.CSharpLanguage>().Any();
+    public bool GetUnusedDeclarationsSupported(IPsiSourceFile file) => file.GetLanguages().Any();
   }
 
   [SolutionComponent]

@@ -39,6 +39,7 @@ using Microsoft.Build.Execution;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using NuGet.Frameworks;
+using VB = global::Microsoft.CodeAnalysis.VisualBasic;
 
 namespace JetBrains.ProjectModel
 {
@@ -158,7 +159,7 @@ namespace JetBrains.ProjectModel
         foreach (var target in project.Targets)
         {
           writer.WriteLine("    Target {0}: language version {1}; constants {2}", target.TargetFramework?.GetUIPresentation(),
-            ((CSharpParseOptions)target.ParseOptions).LanguageVersion.ToDisplayString(), string.Join(";", target.ParseOptions.PreprocessorSymbolNames));
+            target.ParseOptions is CSharpParseOptions options ? options.LanguageVersion.ToDisplayString() : VB.LanguageVersionFacts.ToDisplayString(((VB.VisualBasicParseOptions)target.ParseOptions).LanguageVersion), string.Join(";", target.ParseOptions.PreprocessorSymbolNames));
           foreach (var tree in target.Trees) writer.WriteLine("      File {0}", tree.FilePath);
           if ((flags & DumpFlags.DumpAssemblyReferences) != 0)
             foreach (var reference in target.References) writer.WriteLine("      Project reference {0}", reference.Compilation.AssemblyName);
@@ -185,13 +186,14 @@ namespace JetBrains.ProjectModel
     public void Add(IProjectModelElement item) => myItems.Add(item);
   }
 
-  /// <summary>A C# project: its files and, for each of its target frameworks, a compilation.</summary>
+  /// <summary>A C# or VB project: its files and, for each of its target frameworks, a compilation.</summary>
   internal sealed class Project : ProjectFolder, IProject
   {
     private readonly Dictionary<string, ProjectFile> myFiles = new Dictionary<string, ProjectFile>(StringComparer.OrdinalIgnoreCase);
     public Project(string name, FileSystemPath location) : base(name) { ProjectFileLocation = location; }
 
     public FileSystemPath ProjectFileLocation { get; }
+    public bool IsVisualBasic => ProjectFileLocation.ExtensionNoDot.Equals("vbproj", StringComparison.OrdinalIgnoreCase);
     public TargetFrameworkId TargetFramework => Targets.FirstOrDefault()?.TargetFramework;
     public List<ProjectTarget> Targets { get; } = new List<ProjectTarget>();
     public IEnumerable<ProjectFile> Files => myFiles.Values;
@@ -228,8 +230,13 @@ namespace JetBrains.ProjectModel
     public ProjectTarget(string assemblyName, TargetFrameworkId targetFramework)
     {
       TargetFramework = targetFramework;
-      myCompilation = new System.Lazy<Compilation>(() => CSharpCompilation.Create(assemblyName, Trees.Concat(ExtraTrees),
-        ourFrameworkReferences.Value.Concat(PackageReferences).Concat(References.Select(p => p.Compilation.ToMetadataReference())), (CSharpCompilationOptions)CompilationOptions));
+      myCompilation = new System.Lazy<Compilation>(() =>
+      {
+        var references = ourFrameworkReferences.Value.Concat(PackageReferences).Concat(References.Select(ReferenceTo));
+        return ParseOptions is VB.VisualBasicParseOptions
+          ? VB.VisualBasicCompilation.Create(assemblyName, Trees, references, (VB.VisualBasicCompilationOptions)CompilationOptions)
+          : CSharpCompilation.Create(assemblyName, Trees.Concat(ExtraTrees), references, (CSharpCompilationOptions)CompilationOptions);
+      });
       myDiagnostics = new System.Lazy<ILookup<SyntaxTree, Diagnostic>>(() =>
         Compilation.GetDiagnostics().Where(d => d.Location.IsInSource).ToLookup(d => d.Location.SourceTree));
     }
@@ -244,10 +251,20 @@ namespace JetBrains.ProjectModel
     public Compilation Compilation => myCompilation.Value;
     public IEnumerable<Diagnostic> DiagnosticsOf(SyntaxTree tree) => myDiagnostics.Value[tree];
 
+    /// <summary>A project of the same language is referenced as a compilation; one of the other language through its metadata.</summary>
+    private MetadataReference ReferenceTo(ProjectTarget target)
+    {
+      if (target.Compilation.Language == ParseOptions.Language) return target.Compilation.ToMetadataReference();
+      using var image = new MemoryStream();
+      target.Compilation.Emit(image, options: new Microsoft.CodeAnalysis.Emit.EmitOptions(metadataOnly: true));
+      return MetadataReference.CreateFromImage(image.ToArray());
+    }
+
     public void Add(ProjectFile file)
     {
-      var tree = CSharpSyntaxTree.ParseText(Microsoft.CodeAnalysis.Text.SourceText.From(File.ReadAllText(file.Location.FullPath)),
-        (CSharpParseOptions)ParseOptions, file.Location.FullPath);
+      var text = Microsoft.CodeAnalysis.Text.SourceText.From(File.ReadAllText(file.Location.FullPath));
+      var tree = ParseOptions is VB.VisualBasicParseOptions options ? VB.VisualBasicSyntaxTree.ParseText(text, options, file.Location.FullPath)
+        : CSharpSyntaxTree.ParseText(text, (CSharpParseOptions)ParseOptions, file.Location.FullPath);
       file.Trees[this] = tree;
       Trees.Add(tree);
     }
@@ -275,7 +292,8 @@ namespace JetBrains.ProjectModel
     public IPsiSourceFile ToSourceFile() => this;
     public string GetPersistentID() => Location.FullPath;
     public object ResolveContext => Project;
-    public IEnumerable<PsiLanguageType> GetLanguages() => new[] { (PsiLanguageType)ReSharper.Psi.CSharp.CSharpLanguage.Instance };
+    public IEnumerable<PsiLanguageType> GetLanguages()
+      => new[] { Project.IsVisualBasic ? ReSharper.Psi.VB.VBLanguage.Instance : (PsiLanguageType)ReSharper.Psi.CSharp.CSharpLanguage.Instance };
     public IDocument Document => this;
     public int GetTextLength() => SyntaxTree.Length;
   }
@@ -384,32 +402,21 @@ namespace JetBrains.ProjectModel
     {
       string Property(string name) => instance.GetPropertyValue(name);
       IEnumerable<string> List(string name) => Property(name).Split(';', ',').Select(c => c.Trim()).Where(c => c != "");
-      string DiagnosticId(string id) => int.TryParse(id, out var number) ? "CS" + number.ToString("D4") : id;
+      string DiagnosticId(string id) => !int.TryParse(id, out var number) ? id : project.IsVisualBasic ? "BC" + number.ToString("D5") : "CS" + number.ToString("D4");
 
       var target = new ProjectTarget(Property("AssemblyName") is { Length: > 0 } assemblyName ? assemblyName : project.Name,
         Property("TargetFrameworkMoniker") is { Length: > 0 } moniker ? TargetFrameworkId.Create(moniker, null) : null);
       project.Targets.Add(target);
-      var languageLevel = myContainer.GetComponent<CSharpLanguageLevelProjectProperty>().GetLanguageLevel(project, Property("LangVersion"),
-        msBuildProject.GetProperty("LangVersion")?.Xml?.ContainingProject.FullPath.StartsWith(Property("MSBuildBinPath")) == true);
-      target.ParseOptions = new CSharpParseOptions(languageLevel, DocumentationMode.Parse, SourceCodeKind.Regular, List("DefineConstants").Distinct());
-
       var outputType = Property("OutputType");
+      var outputKind = outputType.Equals("Exe", StringComparison.OrdinalIgnoreCase) || outputType.Equals("WinExe", StringComparison.OrdinalIgnoreCase)
+        ? OutputKind.ConsoleApplication : OutputKind.DynamicallyLinkedLibrary;
       var specific = List("WarningsAsErrors").Select(DiagnosticId).Distinct().ToDictionary(id => id, _ => ReportDiagnostic.Error);
       foreach (var id in List("NoWarn")) specific[DiagnosticId(id)] = ReportDiagnostic.Suppress;
-      target.CompilationOptions = new CSharpCompilationOptions(
-          outputType.Equals("Exe", StringComparison.OrdinalIgnoreCase) || outputType.Equals("WinExe", StringComparison.OrdinalIgnoreCase)
-            ? OutputKind.ConsoleApplication : OutputKind.DynamicallyLinkedLibrary,
-          reportSuppressedDiagnostics: true,
-          nullableContextOptions: Enum.TryParse<NullableContextOptions>(Property("Nullable"), true, out var nullable) ? nullable : NullableContextOptions.Disable,
-          allowUnsafe: IsTrue(Property("AllowUnsafeBlocks")),
-          warningLevel: int.TryParse(Property("WarningLevel"), out var level) ? level : 4,
-          generalDiagnosticOption: IsTrue(Property("TreatWarningsAsErrors")) ? ReportDiagnostic.Error : ReportDiagnostic.Default,
-          specificDiagnosticOptions: specific);
-      var usings = instance.GetItems("Using").Select(u => u.GetMetadataValue("Alias") is { Length: > 0 } alias ? $"global using {alias} = global::{u.EvaluatedInclude};"
-        : $"global using {(IsTrue(u.GetMetadataValue("Static")) ? "static " : "")}global::{u.EvaluatedInclude};").ToList();
-      if (usings.Count > 0) target.ExtraTrees.Add(CSharpSyntaxTree.ParseText(string.Join("\n", usings), (CSharpParseOptions)target.ParseOptions, "ImplicitUsings.g.cs"));
+      var general = IsTrue(Property("TreatWarningsAsErrors")) ? ReportDiagnostic.Error : ReportDiagnostic.Default;
+      if (project.IsVisualBasic) SetVisualBasicOptions(project, target, instance, outputKind, general, specific);
+      else SetCSharpOptions(project, target, msBuildProject, instance, outputKind, general, specific);
 
-      foreach (var item in instance.GetItems("Compile").Select(i => i.GetMetadataValue("FullPath")).Where(f => f.EndsWith(".cs", StringComparison.OrdinalIgnoreCase))
+      foreach (var item in instance.GetItems("Compile").Select(i => i.GetMetadataValue("FullPath")).Where(f => f.EndsWith(project.IsVisualBasic ? ".vb" : ".cs", StringComparison.OrdinalIgnoreCase))
                  .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(f => f, StringComparer.Ordinal))
         target.Add(project.GetOrAddFile(FileSystemPath.Parse(item)));
       target.PackageReferences.AddRange(myContainer.GetComponent<Packages.NuGetSolutionManager>().GetCompileAssemblies(project.Name, Property("ProjectAssetsFile"),
@@ -418,6 +425,45 @@ namespace JetBrains.ProjectModel
       if (myDiagnostic)
         myLogger.Verbose("Evaluated project {0}: target framework {1}, configuration {2}, constants {3}, {4} files", project.Name,
           target.TargetFramework?.GetUIPresentation(), Property("Configuration"), string.Join(";", target.ParseOptions.PreprocessorSymbolNames), target.Trees.Count);
+    }
+
+    private void SetCSharpOptions(Project project, ProjectTarget target, Microsoft.Build.Evaluation.Project msBuildProject, ProjectInstance instance,
+      OutputKind outputKind, ReportDiagnostic general, Dictionary<string, ReportDiagnostic> specific)
+    {
+      string Property(string name) => instance.GetPropertyValue(name);
+      var languageLevel = myContainer.GetComponent<CSharpLanguageLevelProjectProperty>().GetLanguageLevel(project, Property("LangVersion"),
+        msBuildProject.GetProperty("LangVersion")?.Xml?.ContainingProject.FullPath.StartsWith(Property("MSBuildBinPath")) == true);
+      target.ParseOptions = new CSharpParseOptions(languageLevel, DocumentationMode.Parse, SourceCodeKind.Regular,
+        Property("DefineConstants").Split(';', ',').Select(c => c.Trim()).Where(c => c != "").Distinct());
+      target.CompilationOptions = new CSharpCompilationOptions(outputKind,
+          reportSuppressedDiagnostics: true,
+          nullableContextOptions: Enum.TryParse<NullableContextOptions>(Property("Nullable"), true, out var nullable) ? nullable : NullableContextOptions.Disable,
+          allowUnsafe: IsTrue(Property("AllowUnsafeBlocks")),
+          warningLevel: int.TryParse(Property("WarningLevel"), out var level) ? level : 4,
+          generalDiagnosticOption: general,
+          specificDiagnosticOptions: specific);
+      var usings = instance.GetItems("Using").Select(u => u.GetMetadataValue("Alias") is { Length: > 0 } alias ? $"global using {alias} = global::{u.EvaluatedInclude};"
+        : $"global using {(IsTrue(u.GetMetadataValue("Static")) ? "static " : "")}global::{u.EvaluatedInclude};").ToList();
+      if (usings.Count > 0) target.ExtraTrees.Add(CSharpSyntaxTree.ParseText(string.Join("\n", usings), (CSharpParseOptions)target.ParseOptions, "ImplicitUsings.g.cs"));
+    }
+
+    /// <summary>Defines in the VB form (DEBUG=-1,CONFIG="Debug"), the language level, the project's imports and options.</summary>
+    private void SetVisualBasicOptions(Project project, ProjectTarget target, ProjectInstance instance, OutputKind outputKind, ReportDiagnostic general,
+      Dictionary<string, ReportDiagnostic> specific)
+    {
+      string Property(string name) => instance.GetPropertyValue(name);
+      bool IsOn(string name) => !Property(name).Equals("Off", StringComparison.OrdinalIgnoreCase);
+      object Constant(string value) => int.TryParse(value, out var number) ? number : bool.TryParse(value, out var flag) ? flag : value.Trim('"');
+      var defines = (Property("FinalDefineConstants") is { Length: > 0 } final ? final : Property("DefineConstants")).Split(',', ';').Select(d => d.Split('=', 2))
+        .Where(d => d[0].Trim() != "").GroupBy(d => d[0].Trim(), d => d.Length == 1 ? true : Constant(d[1].Trim()))
+        .Select(g => new KeyValuePair<string, object>(g.Key, g.Last()));
+      var languageLevel = myContainer.GetComponent<Properties.VB.VBLanguageLevelProjectProperty>().GetLanguageLevel(project, Property("LangVersion"));
+      target.ParseOptions = new VB.VisualBasicParseOptions(languageLevel, DocumentationMode.Parse, SourceCodeKind.Regular, defines);
+      target.CompilationOptions = new VB.VisualBasicCompilationOptions(outputKind, rootNamespace: Property("RootNamespace"),
+        globalImports: VB.GlobalImport.Parse(instance.GetItems("Import").Select(i => i.EvaluatedInclude)),
+        optionStrict: Enum.TryParse<VB.OptionStrict>(Property("OptionStrict"), true, out var strict) ? strict : VB.OptionStrict.Off,
+        optionInfer: IsOn("OptionInfer"), optionExplicit: IsOn("OptionExplicit"), optionCompareText: Property("OptionCompare").Equals("Text", StringComparison.OrdinalIgnoreCase),
+        generalDiagnosticOption: general, specificDiagnosticOptions: specific, reportSuppressedDiagnostics: true, metadataImportOptions: MetadataImportOptions.Public);
     }
 
     private static bool IsTrue(string value) => string.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
@@ -756,5 +802,19 @@ namespace JetBrains.ProjectModel.Properties.VB
       Persistence.PersistentProjectItemProperties persistentProjectItemProperties) { }
 
     protected abstract ReSharper.Psi.VB.VBLanguageLevel GetDefaultLanguageLevel(IProject project);
+
+    /// <summary>The VB language level of a project: its LangVersion, else the default level.</summary>
+    public Microsoft.CodeAnalysis.VisualBasic.LanguageVersion GetLanguageLevel(IProject project, string langVersion)
+    {
+      var version = Microsoft.CodeAnalysis.VisualBasic.LanguageVersion.Default;
+      if (Microsoft.CodeAnalysis.VisualBasic.LanguageVersionFacts.TryParse(langVersion, ref version)) return version;
+      return GetDefaultLanguageLevel(project) switch
+      {
+        ReSharper.Psi.VB.VBLanguageLevel.VB11 => Microsoft.CodeAnalysis.VisualBasic.LanguageVersion.VisualBasic11,
+        ReSharper.Psi.VB.VBLanguageLevel.VB12 => Microsoft.CodeAnalysis.VisualBasic.LanguageVersion.VisualBasic12,
+        ReSharper.Psi.VB.VBLanguageLevel.VB15 => Microsoft.CodeAnalysis.VisualBasic.LanguageVersion.VisualBasic15,
+        _ => Microsoft.CodeAnalysis.VisualBasic.LanguageVersion.Default,
+      };
+    }
   }
 }

@@ -164,5 +164,11 @@ namespace JetBrains.ReSharper.Psi.CSharp
 
 namespace JetBrains.ReSharper.Psi.VB
 {
+  public sealed class VBLanguage : PsiLanguageType
+  {
+    public static readonly VBLanguage Instance = new VBLanguage();
+    public override string Name => "VB";
+  }
+
   public enum VBLanguageLevel { Default, VB11, VB12, VB15 }
 }

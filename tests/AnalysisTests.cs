@@ -104,6 +104,7 @@ public class AnalysisTests
     var ids = System.Xml.Linq.XDocument.Load(file).Descendants("IssueType").Select(t => (string)t.Attribute("Id")).ToList();
     Assert.Contains("CS0168", ids);
     Assert.Contains("CS0162", ids);
+    Assert.Contains("BC42024", ids);
     Assert.Contains("UnusedMember.Global", ids);
     Assert.True(ids.Count > 1000);
   }

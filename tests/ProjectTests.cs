@@ -83,4 +83,26 @@ public class ProjectTests
     Assert.Equal(["CS0219:Old.cs:6", "CS0103:Old.cs:8"], Issues(directory, "S.sln"));
     Assert.Equal(["CS0168:E.cs:1", "CS0219:Old.cs:6"], Issues(directory, "S.sln", "--targets-for-items=AddExtra", "--targets-for-references=AddReference"));
   }
+
+  private const string Module = "Module M\n    Sub Main()\n        Dim unused As Integer\n        Dim name = \"x\"\n        Console.WriteLine($\"Hello {name}\")\n        Call New C().M()\n    End Sub\nEnd Module\n";
+
+  private static string VisualBasicSolution()
+    => Tool.Files(("S.sln", "Project(\"{}\") = \"V\", \"V/V.vbproj\", \"{1}\"\nProject(\"{}\") = \"C\", \"C/C.csproj\", \"{2}\"\n"),
+      ("V/V.vbproj", Sdk("net8.0", "<OutputType>Exe</OutputType>", "<ItemGroup><ProjectReference Include=\"../C/C.csproj\" /></ItemGroup>")), ("V/M.vb", Module),
+      ("C/C.csproj", Sdk("net8.0")), ("C/C.cs", "public class C { public void M() { int unused; } }"));
+
+  [Fact]
+  public void VisualBasicProjectsAreInspected()
+  {
+    // C is used from VB only, so it is not reported as unused.
+    Assert.Equal(["CS0168:C.cs:1", "BC42024:M.vb:3"], Tool.Issues(Tool.Report(Path.Combine(VisualBasicSolution(), "S.sln"))));
+  }
+
+  [Fact]
+  public void ToolsetSetsTheVisualBasicLevel()
+  {
+    var solution = Path.Combine(VisualBasicSolution(), "S.sln");
+    Assert.DoesNotContain("BC36716:M.vb:5", Tool.Issues(Tool.Report(solution)));
+    Assert.Contains("BC36716:M.vb:5", Tool.Issues(Tool.Report(solution, "--toolset=12.0")));
+  }
 }
