@@ -98,12 +98,7 @@ namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.Environment
   public interface IBatchToolEnvironmentZone : global::JetBrains.Application.BuildScript.Application.Zones.IZone { }
   public interface IConsoleEnvironmentZone : global::JetBrains.Application.BuildScript.Application.Zones.IZone { }
 
-  public interface ICommandLineProductInfo
-  {
-    string ProductTechnicalName { get; }
-    string ProductPresentableName { get; }
-    string VersionMarketingString { get; }
-  }
+  public interface ICommandLineProductInfo { }
 }
 
 namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.Util.Options
@@ -220,7 +215,6 @@ namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.Util
   public static class OutputUtil
   {
     public static void WriteLineOutput(string format, params object[] args) => System.Console.Out.WriteLine(format, args);
-    public static void WriteLineError(string format, params object[] args) => System.Console.Error.WriteLine(format, args);
   }
 
   public static class DumpUtil
@@ -377,9 +371,6 @@ namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.BatchToo
     [Option(Key = "properties", Description = "MSBuild properties, Name=Value;Name2=Value2")]
     public string[] Properties { get; set; } = Array.Empty<string>();
 
-    [Option(Key = "eXtensions", ShortKey = "x", Description = "Install and use the given extensions")]
-    public string[] Extensions { get; set; } = Array.Empty<string>();
-
     [Option(Key = "targets-for-references", Description = "MSBuild targets run to resolve references")]
     public string[] TargetsForReferences { get; set; } = Array.Empty<string>();
 
@@ -423,11 +414,9 @@ namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.BatchToo
           SettingsStorageMountPointPriorityClasses.TemporaryOverrideWriteOperations + 2 + index, JetBrains.Application.Settings.IsAvailable.Always,
           new Dictionary<PropertyId, object> { { UserFriendlySettingsLayers.LayerId, profile.Name }, { UserFriendlySettingsLayers.DisplayName, profile.FullPath } });
       }).ToList();
-      Item = items.FirstOrDefault();
       Items = new DataFlow.CollectionEvents<ISettingsStorageMountPoint>(lifetime, "CustomSettingsProfiles", items);
     }
 
-    public ISettingsStorageMountPoint Item { get; }
     public DataFlow.ICollectionEvents<ISettingsStorageMountPoint> Items { get; }
   }
 
@@ -507,13 +496,8 @@ namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.Application
                    new ProductCommandLine(args, FileSystemPath.TryParse(Directory.GetCurrentDirectory())) }.Concat(mixins))
           environment.Register(instance);
 
-        var arguments = environment.GetComponent<IProductCommandLineArguments>();
-        switch (arguments.Process())
-        {
-          case ParseCommandLineResult.CommandLineRequestHandled: return (int)ExitCodes.Success;
-          case ParseCommandLineResult.CommandLineError: return (int)ExitCodes.CriticalError;
-        }
-
+        // A handled request (help, version) or a command-line error goes on to the tool's main too, which decides the exit code.
+        environment.GetComponent<IProductCommandLineArguments>().Process();
         environment.Compose();
         environment.Register(environment.GetComponent<InitializationStrategyProvider>().InitializationStrategy(environmentLifetime.Lifetime));
 

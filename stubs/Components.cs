@@ -135,8 +135,6 @@ namespace JetBrains.Application.Components
       }
     }
 
-    public IReadOnlyCollection<Type> ActiveZones => myActiveZones;
-    public IEnumerable<Type> AllTypes => myTypes;
 
     private void AddZone(Type zone)
     {

@@ -121,12 +121,11 @@ namespace JetBrains.DataFlow
     }
   }
 
-  public interface ISimpleSignal { void Advise(Lifetime lifetime, Action handler); }
+  public interface ISimpleSignal { }
 
   public class SimpleSignal : Signal<object>, ISimpleSignal
   {
     public SimpleSignal(Lifetime lifetime, string name) : base(name) { }
-    public void Advise(Lifetime lifetime, Action handler) => Advise(lifetime, _ => handler());
   }
 
   /// <summary>A collection that asks its listeners before an item is added or removed.</summary>
@@ -227,7 +226,7 @@ namespace JetBrains.Util
     public string FullPath { get; }
     private FileSystemPath(string path) { FullPath = path; }
 
-    public static FileSystemPath TryParse(string path, FileSystemPathInternStrategy strategy = default)
+    public static FileSystemPath TryParse(string path)
     {
       if (string.IsNullOrWhiteSpace(path) || path.IndexOfAny(Path.GetInvalidPathChars()) >= 0) return Empty;
       return new FileSystemPath(path.Replace('\\', '/'));
@@ -260,15 +259,12 @@ namespace JetBrains.Util
     public override int GetHashCode() => FullPath.GetHashCode();
   }
 
-  public enum FileSystemPathInternStrategy { INTERN, DONT_INTERN }
-
   /// <summary>A path relative to some root; backslashes and slashes both separate its parts.</summary>
   public sealed class RelativePath
   {
     private readonly string myPath;
     private RelativePath(string path) { myPath = path; }
     public static RelativePath Parse(string path) => new RelativePath(path.Replace('\\', '/').Trim('/'));
-    public static RelativePath operator /(RelativePath path, string relative) => Parse(path.myPath + "/" + relative);
     public override string ToString() => myPath;
     public override bool Equals(object obj) => obj is RelativePath other && other.myPath == myPath;
     public override int GetHashCode() => myPath.GetHashCode();
@@ -307,7 +303,6 @@ namespace JetBrains.Util
     public static readonly IReadOnlyCollection<T> ReadOnly = Array.Empty<T>();
   }
 
-  public static class EmptyArray<T> { public static readonly T[] Instance = Array.Empty<T>(); }
   public static class EmptyArray { public static T[] GetInstance<T>() => Array.Empty<T>(); }
 
   public static class ArrayUtil

@@ -40,7 +40,7 @@ namespace JetBrains.ReSharper.Feature.Services.Daemon
 
   public interface DaemonZone : Application.BuildScript.Application.Zones.IZone { }
 
-  public interface IHighlighting { string ToolTip { get; } }
+  public interface IHighlighting { }
 
   public interface IRoslynDiagnosticHighlighting : IHighlighting
   {
@@ -77,7 +77,6 @@ namespace JetBrains.ReSharper.Feature.Services.Daemon
       Layer layer, IContextBoundSettingsStore settingsStore, Func<bool> interruptChecker,
       out IReadOnlyCollection<HighlightingInfo> overlappedPreviousHighlightingInfos, out IReadOnlyCollection<HighlightingInfo> restoredPreviousHighlightingInfos);
 
-    void Clear(Layer layerMask);
   }
 
   /// <summary>Makes the resolver that hides highlightings another one covers; by default none is hidden.</summary>
@@ -101,13 +100,12 @@ namespace JetBrains.ReSharper.Feature.Services.Daemon
   public sealed class DaemonBehavior
   {
     public bool RunInFindCodeIssues { get; init; }
-    public bool RunInSolutionAnalysis { get; init; }
   }
 
   public static class DaemonUtil
   {
     public static IEnumerable<DaemonBehavior> GetLanguageSpecificDaemonBehaviors(this IPsiSourceFile file)
-      => file.GetLanguages().Select(_ => new DaemonBehavior { RunInFindCodeIssues = true, RunInSolutionAnalysis = true });
+      => file.GetLanguages().Select(_ => new DaemonBehavior { RunInFindCodeIssues = true });
   }
 }
 
@@ -331,7 +329,6 @@ namespace JetBrains.ReSharper.Daemon.SolutionAnalysis
     {
       public CompilerHighlighting(Diagnostic diagnostic) { Diagnostic = diagnostic; }
       public Diagnostic Diagnostic { get; }
-      public string ToolTip => Diagnostic.GetMessage();
       public bool IsSuppressed => Diagnostic.IsSuppressed;
       public string CompilerId => Diagnostic.Id;
     }

@@ -90,8 +90,6 @@ namespace JetBrains.ProjectModel
 
   public interface IProject : IProjectFolder, IProjectSearchDescriptor
   {
-    FileSystemPath ProjectFileLocation { get; }
-    TargetFrameworkId TargetFramework { get; }
     IEnumerable<Compilation> Compilations { get; }
   }
 
@@ -194,7 +192,6 @@ namespace JetBrains.ProjectModel
 
     public FileSystemPath ProjectFileLocation { get; }
     public bool IsVisualBasic => ProjectFileLocation.ExtensionNoDot.Equals("vbproj", StringComparison.OrdinalIgnoreCase);
-    public TargetFrameworkId TargetFramework => Targets.FirstOrDefault()?.TargetFramework;
     public List<ProjectTarget> Targets { get; } = new List<ProjectTarget>();
     public IEnumerable<ProjectFile> Files => myFiles.Values;
     public IEnumerable<Compilation> Compilations => Targets.Select(t => t.Compilation);
@@ -289,12 +286,10 @@ namespace JetBrains.ProjectModel
     public bool IsValid() => Location.ExistsFile;
     public void Accept(ProjectVisitor visitor) => visitor.VisitProjectFile(this);
     public IProjectFile ToProjectFile() => this;
-    public IPsiSourceFile ToSourceFile() => this;
     public string GetPersistentID() => Location.FullPath;
     public object ResolveContext => Project;
     public IEnumerable<PsiLanguageType> GetLanguages()
       => new[] { Project.IsVisualBasic ? ReSharper.Psi.VB.VBLanguage.Instance : (PsiLanguageType)ReSharper.Psi.CSharp.CSharpLanguage.Instance };
-    public IDocument Document => this;
     public int GetTextLength() => SyntaxTree.Length;
   }
 
@@ -715,24 +710,11 @@ namespace JetBrains.ProjectModel.BuildTools
     }
   }
 
-  public interface ISolutionToolset
-  {
-    IBuildTool CurrentBuildTool { get; }
-    DataFlow.ISimpleSignal Changed { get; }
-  }
+  public interface ISolutionToolset { }
 
-  /// <summary>The toolset of a solution when nothing better is loaded: the highest one.</summary>
+  /// <summary>The toolset of a solution when nothing better is loaded.</summary>
   [SolutionInstanceComponent]
-  public sealed class DefaultSolutionToolsetStub : ISolutionToolset
-  {
-    public DefaultSolutionToolsetStub(Lifetime lifetime, BuildToolContainer container)
-    {
-      CurrentBuildTool = container.GetHighest(BuildToolEnvironment.EmptyEnvironment);
-      Changed = new SimpleSignal(lifetime, "DefaultSolutionToolsetStub.Changed");
-    }
-    public IBuildTool CurrentBuildTool { get; }
-    public DataFlow.ISimpleSignal Changed { get; }
-  }
+  public sealed class DefaultSolutionToolsetStub : ISolutionToolset { }
 }
 
 namespace JetBrains.ProjectModel.Search
@@ -744,9 +726,7 @@ namespace JetBrains.ProjectModel.Interfaces
 {
   public interface IProjectContextProvider
   {
-    ISignal<IProjectSearchDescriptor> ContextChanged { get; }
     TargetFrameworkId TryGetCurrentTargetFrameworkId(IProjectSearchDescriptor projectSearchDescriptor, out bool isAutomatic);
-    bool TrySetCurrentTargetFrameworkId(IProjectSearchDescriptor projectSearchDescriptor, TargetFrameworkId targetFrameworkId);
   }
 }
 

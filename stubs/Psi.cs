@@ -39,7 +39,7 @@ namespace JetBrains.DocumentModel.Storage { public interface IDocumentStorageHel
 
 namespace JetBrains.ReSharper.Psi
 {
-  public abstract class PsiLanguageType { public abstract string Name { get; } }
+  public abstract class PsiLanguageType { }
 
   public interface IPsiLanguageZone : Application.BuildScript.Application.Zones.IZone { }
 
@@ -51,7 +51,6 @@ namespace JetBrains.ReSharper.Psi
     object ResolveContext { get; }
     IEnumerable<PsiLanguageType> GetLanguages();
     IProjectFile ToProjectFile();
-    IDocument Document { get; }
   }
 
   public interface IPsiServices
@@ -156,7 +155,6 @@ namespace JetBrains.ReSharper.Psi.CSharp
   public sealed class CSharpLanguage : PsiLanguageType
   {
     public static readonly CSharpLanguage Instance = new CSharpLanguage();
-    public override string Name => "C#";
   }
 
   public enum CSharpLanguageLevel { Default, CSharp50, CSharp60 }
@@ -167,7 +165,6 @@ namespace JetBrains.ReSharper.Psi.VB
   public sealed class VBLanguage : PsiLanguageType
   {
     public static readonly VBLanguage Instance = new VBLanguage();
-    public override string Name => "VB";
   }
 
   public enum VBLanguageLevel { Default, VB11, VB12, VB15 }

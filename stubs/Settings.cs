@@ -22,7 +22,6 @@ namespace JetBrains.Application
 {
   public interface IProvider<T>
   {
-    T Item { get; }
     ICollectionEvents<T> Items { get; }
   }
 }
@@ -239,11 +238,9 @@ namespace JetBrains.Application.Settings.Implementation
         d.InitDefaultSettings(mountPoint);
         return (ISettingsStorageMountPoint)mountPoint;
       }).ToList();
-      Item = items.FirstOrDefault();
       Items = new CollectionEvents<ISettingsStorageMountPoint>(lifetime, "Defaults", items);
     }
 
-    public ISettingsStorageMountPoint Item { get; }
     public ICollectionEvents<ISettingsStorageMountPoint> Items { get; }
   }
 }

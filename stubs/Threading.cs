@@ -159,7 +159,6 @@ namespace JetBrains.Application.Threading.Tasks
   public interface ITaskBarrier : IDisposable
   {
     void EnqueueJob(Action action);
-    ITaskBarrier RestrictConcurrentTaskCount(int count);
   }
 
   internal sealed class TaskHost : ITaskHost

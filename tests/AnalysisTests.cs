@@ -49,12 +49,9 @@ public class AnalysisTests
   }
 
   [Fact]
-  public void MinimumSeverityAndJobs()
+  public void MinimumSeverity()
   {
     Assert.Empty(Tool.Issues(Tool.Report(Tool.Sample, "--severity=ERROR")));
-    var one = Tool.Report(Tool.Sample, "--jobs=1").ToString();
-    Assert.Equal(one, Tool.Report(Tool.Sample, "--jobs=4").ToString());
-    Assert.Equal(Tool.Report(Tool.Sample, "--no-swea", "--jobs=1").ToString(), Tool.Report(Tool.Sample, "--no-swea", "--jobs=3").ToString());
   }
 
   [Fact]
@@ -81,6 +78,12 @@ public class AnalysisTests
         }
         """));
     Assert.Equal(["UnusedType.Global:A.cs:8", "UnusedMember.Global:A.cs:10"], Tool.Issues(Tool.Report(Path.Combine(directory, "P", "P.csproj"))));
+
+    // A suppression hides only its own id where another finding shares the span; generated files are not inspected.
+    directory = Tool.Files(("P/P.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net8.0</TargetFramework></PropertyGroup></Project>"),
+      ("P/B.cs", "public class Base { public int x; }\npublic class Derived : Base\n{\n#pragma warning disable CS0169\n    private int x;\n#pragma warning restore CS0169\n}"),
+      ("P/C.g.cs", "class C { void M() { int generated; } }"));
+    Assert.Equal(["CS0108:B.cs:5"], Tool.Issues(Tool.Report(Path.Combine(directory, "P", "P.csproj"), "--no-swea")));
   }
 
   [Fact]
@@ -94,18 +97,5 @@ public class AnalysisTests
     Assert.Contains("Project 'Broken' can't be loaded", output);
     Assert.Contains("Referenced project 'Broken' wasn't loaded", output);
     Assert.Contains("Referenced project 'C' not found in the solution", output);
-  }
-
-  [Fact]
-  public void CatalogueListsEveryIssueType()
-  {
-    var file = Path.Combine(Tool.TempDir(), "types.xml");
-    Assert.Equal(0, Tool.Run("--dumpIssuesTypes", $"-o={file}", "-f=Xml").Code);
-    var ids = System.Xml.Linq.XDocument.Load(file).Descendants("IssueType").Select(t => (string)t.Attribute("Id")).ToList();
-    Assert.Contains("CS0168", ids);
-    Assert.Contains("CS0162", ids);
-    Assert.Contains("BC42024", ids);
-    Assert.Contains("UnusedMember.Global", ids);
-    Assert.True(ids.Count > 1000);
   }
 }

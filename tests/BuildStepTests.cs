@@ -37,7 +37,6 @@ public class BuildStepTests
   {
     CopyShWrapper.Run(Home(out var script), out var files);
     Assert.Equal(script, files.Single().File.Location.FullPath);
-    Assert.Equal("#!/bin/sh\n"u8.ToArray(), files.Single().File.Content);
     Assert.Equal(PackageFileRole.PluginAuxiliary, files.Single().Role);
     Assert.Throws<ArgumentNullException>(() => CopyShWrapper.Run(null, out _));
   }

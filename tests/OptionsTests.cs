@@ -23,6 +23,10 @@ public class OptionsTests
     var directory = Tool.TempDir();
     var config = Path.Combine(directory, "options.xml");
     var report = Path.Combine(directory, "report.txt");
+    // Saving needs no solution.
+    Assert.Equal(0, Tool.Run($"--config-create={config}").Code);
+    Assert.True(File.Exists(config));
+
     var (code, output) = Tool.Run($"--config-create={config}", $"-o={report}", "--format=text", "--severity=ERROR", Tool.Sample);
     Assert.Equal(0, code);
     Assert.False(File.Exists(report));
@@ -82,6 +86,10 @@ public class OptionsTests
     }
 
     Assert.Equal(0, Tool.Run(report, "--daemon=VISIBLE_DOCUMENT", "--no-swea", Tool.Sample).Code);
+
+    var (missingCode, missingOutput) = Tool.Run(report, "Missing.sln");
+    Assert.Equal(1, missingCode);
+    Assert.Contains("Unable to find target solution file in path", missingOutput);
   }
 
   [Fact]

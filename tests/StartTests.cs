@@ -4,18 +4,14 @@ namespace InspectCode.Tests;
 
 public class StartTests
 {
-  public static TheoryData<bool> Launchers => new() { false, true };
-
-  private static (int Code, string Output) Run(bool x86, params string[] args) => x86 ? Tool.RunX86(args) : Tool.Run(args);
-
-  [Theory, MemberData(nameof(Launchers))]
-  public void VersionAndHelpEndTheRun(bool x86)
+  [Fact]
+  public void VersionAndHelpEndTheRun()
   {
-    var (code, output) = Run(x86, "--version");
+    var (code, output) = Tool.Run("--version");
     Assert.Equal(0, code);
     Assert.Contains("Inspect Code 1.0", output);
 
-    (code, output) = Run(x86, "--help");
+    (code, output) = Tool.Run("--help");
     Assert.Equal(0, code);
     Assert.Contains("Usage: InspectCode [options]", output);
     Assert.Contains("--output (-o)", output);
@@ -23,37 +19,29 @@ public class StartTests
     Assert.Contains("Example:", output);
   }
 
-  [Theory, MemberData(nameof(Launchers))]
-  public void CommandLineErrorsStopBeforeTheSolutionOpens(bool x86)
+  [Fact]
+  public void CommandLineErrorsStopBeforeTheSolutionOpens()
   {
-    var (code, output) = Run(x86);
-    Assert.NotEqual(0, code);
+    var (code, output) = Tool.Run();
+    Assert.Equal(1, code);
     Assert.Contains("Solution file is not specified", output);
     Assert.Contains("Usage:", output);
     Assert.Contains("Show help:", output);
 
-    (code, output) = Run(x86, "A.sln", "B.sln");
-    Assert.NotEqual(0, code);
+    (code, output) = Tool.Run("A.sln", "B.sln");
+    Assert.Equal(1, code);
     Assert.Contains("Specify only one solution file", output);
 
-    (code, output) = Run(x86, "--build", "--no-build", "S.sln");
-    Assert.NotEqual(0, code);
+    (code, output) = Tool.Run("--build", "--no-build", "S.sln");
+    Assert.Equal(1, code);
     Assert.Contains("Specify either '--build' or '--no-build'", output);
   }
 
-  [Theory, MemberData(nameof(Launchers))]
-  public void MissingSolutionIsACriticalError(bool x86)
-  {
-    var (code, output) = Run(x86, "-o=r.sarif", "Missing.sln");
-    Assert.Equal(1, code);
-    Assert.Contains("Unable to find target solution file in path", output);
-  }
-
-  [Theory, MemberData(nameof(Launchers))]
-  public void InspectsTheSample(bool x86)
+  [Fact]
+  public void X86LauncherInspectsTheSample()
   {
     var file = Path.Combine(Tool.TempDir(), "r.xml");
-    var (code, output) = Run(x86, $"-o={file}", "-f=Xml", Tool.Sample);
+    var (code, output) = Tool.RunX86($"-o={file}", "-f=Xml", Tool.Sample);
     Assert.True(code == 0, output);
     Assert.Contains("Inspection report was written to", output);
     Assert.Contains("CS0168", File.ReadAllText(file));

@@ -98,9 +98,9 @@ namespace JetBrains.CommandLine.InspectCode.Unattended
                 (result.Highlighting as IHighlightingWithCustomDisableRange)?.GetDisableRange().TextRange ??
                 result.Range.TextRange;
               // The match needs both an equal range and the suppression's compiler id among the
-              // compiler ids resolved here for C#.
+              // earlier finding's compiler ids, resolved here for C#.
               if (resultDisableRange.Equals(info.Range.TextRange)
-                  && info.GetCompilerIds(myHighlightingSettingsManager, mySourceFile, CSharpLanguage.Instance)
+                  && result.GetCompilerIds(myHighlightingSettingsManager, mySourceFile, CSharpLanguage.Instance)
                     .Contains(compilerId))
               {
                 localList.Add(result);
