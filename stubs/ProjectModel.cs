@@ -364,7 +364,7 @@ namespace JetBrains.ProjectModel
     {
       myLogger.Info("Building {0}", path);
       var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(Impl.Sdk.SdkManager.DotnetRoot, "dotnet")) { RedirectStandardOutput = true, RedirectStandardError = true };
-      foreach (var argument in new[] { "build", path.FullPath, "-nologo", "-v:q" }.Concat(global.Select(p => $"-p:{p.Key}={p.Value.Replace(";", "%3B")}")))
+      foreach (var argument in new[] { "build", path.FullPath, "-nologo", "-v:q", "-nodeReuse:false" }.Concat(global.Select(p => $"-p:{p.Key}={p.Value.Replace(";", "%3B")}")))
         start.ArgumentList.Add(argument);
       using var process = System.Diagnostics.Process.Start(start);
       var output = process.StandardOutput.ReadToEndAsync();
