@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using JetBrains.Application;
 using JetBrains.Application.Components;
@@ -33,6 +32,7 @@ using JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.Util;
 using JetBrains.ReSharperAutomationTools.CommandLine.Common.Util;
 using JetBrains.Util;
 using JetBrains.Util.Dotnet.TargetFrameworkIds;
+using Microsoft.Build.Construction;
 using Microsoft.Build.Evaluation;
 using Microsoft.Build.Exceptions;
 using Microsoft.Build.Execution;
@@ -193,6 +193,8 @@ namespace JetBrains.ProjectModel
     public FileSystemPath ProjectFileLocation { get; }
     public bool IsVisualBasic => ProjectFileLocation.ExtensionNoDot.Equals("vbproj", StringComparison.OrdinalIgnoreCase);
     public List<ProjectTarget> Targets { get; } = new List<ProjectTarget>();
+    /// <summary>Every target framework of the project, inspected or not: references resolve to the nearest of them.</summary>
+    public List<ProjectTarget> AllTargets { get; } = new List<ProjectTarget>();
     public IEnumerable<ProjectFile> Files => myFiles.Values;
     public IEnumerable<Compilation> Compilations => Targets.Select(t => t.Compilation);
     public override void Accept(ProjectVisitor visitor) => visitor.VisitProject(this);
@@ -206,21 +208,18 @@ namespace JetBrains.ProjectModel
       return file;
     }
 
-    /// <summary>The file's diagnostics under every target that compiles it; one found identically under several targets counts once.</summary>
+    /// <summary>The file's diagnostics under every target that compiles it; one found identically under several targets counts once,
+    /// unsuppressed when it is so under any of them.</summary>
     public IEnumerable<Diagnostic> DiagnosticsOf(ProjectFile file)
       => Targets.Where(t => file.Trees.ContainsKey(t)).SelectMany(t => t.DiagnosticsOf(file.Trees[t]))
-        .GroupBy(d => (d.Id, d.Location.SourceSpan, d.GetMessage(), d.IsSuppressed, d.Severity)).Select(g => g.First());
+        .GroupBy(d => (d.Id, d.Location.SourceSpan, d.GetMessage(), d.Severity)).Select(g => g.FirstOrDefault(d => !d.IsSuppressed) ?? g.First());
   }
 
   /// <summary>A project as it builds for one target framework: its options, trees and references.</summary>
   internal sealed class ProjectTarget
   {
-    private static readonly System.Lazy<MetadataReference[]> ourFrameworkReferences = new System.Lazy<MetadataReference[]>(() =>
-    {
-      var directory = Path.GetDirectoryName(typeof(object).Assembly.Location);
-      return ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")).Split(Path.PathSeparator)
-        .Where(p => Path.GetDirectoryName(p) == directory).OrderBy(p => p).Select(p => (MetadataReference)MetadataReference.CreateFromFile(p)).ToArray();
-    });
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, MetadataReference[]> ourSharedFrameworks =
+      new System.Collections.Concurrent.ConcurrentDictionary<string, MetadataReference[]>();
     private readonly System.Lazy<Compilation> myCompilation;
     private readonly System.Lazy<ILookup<SyntaxTree, Diagnostic>> myDiagnostics;
 
@@ -229,9 +228,14 @@ namespace JetBrains.ProjectModel
       TargetFramework = targetFramework;
       myCompilation = new System.Lazy<Compilation>(() =>
       {
-        var references = ourFrameworkReferences.Value.Concat(PackageReferences).Concat(References.Select(ReferenceTo));
+        var referenced = new HashSet<ProjectTarget>();
+        CollectReferences(referenced);
+        var assemblies = SharedFramework("Microsoft.NETCore.App").Concat(PackageReferences)
+          .Concat(referenced.Prepend(this).SelectMany(t => t.AssemblyReferences)).GroupBy(r => r.Display).Select(g => g.First());
+        var references = assemblies.Concat(referenced.Select(ReferenceTo));
         return ParseOptions is VB.VisualBasicParseOptions
-          ? VB.VisualBasicCompilation.Create(assemblyName, Trees, references, (VB.VisualBasicCompilationOptions)CompilationOptions)
+          ? VB.VisualBasicCompilation.Create(assemblyName, Trees.Concat(ExtraTrees), references,
+            (VB.VisualBasicCompilationOptions)CompilationOptions)
           : CSharpCompilation.Create(assemblyName, Trees.Concat(ExtraTrees), references, (CSharpCompilationOptions)CompilationOptions);
       });
       myDiagnostics = new System.Lazy<ILookup<SyntaxTree, Diagnostic>>(() =>
@@ -244,9 +248,30 @@ namespace JetBrains.ProjectModel
     public List<SyntaxTree> Trees { get; } = new List<SyntaxTree>();
     public List<SyntaxTree> ExtraTrees { get; } = new List<SyntaxTree>();
     public List<MetadataReference> PackageReferences { get; } = new List<MetadataReference>();
+    /// <summary>Output assemblies and shared frameworks. Unlike packages, which the restore already gathers,
+    /// they pass on to the targets that reference this one.</summary>
+    public List<MetadataReference> AssemblyReferences { get; } = new List<MetadataReference>();
     public List<ProjectTarget> References { get; } = new List<ProjectTarget>();
     public Compilation Compilation => myCompilation.Value;
     public IEnumerable<Diagnostic> DiagnosticsOf(SyntaxTree tree) => myDiagnostics.Value[tree];
+
+    /// <summary>The assemblies of a shared framework of the running .NET: the folder of that name beside its
+    /// Microsoft.NETCore.App, same version.</summary>
+    public static MetadataReference[] SharedFramework(string name) => ourSharedFrameworks.GetOrAdd(name, _ =>
+    {
+      var runtime = Path.GetDirectoryName(typeof(object).Assembly.Location);
+      var directory = Path.Combine(runtime, "..", "..", name, Path.GetFileName(runtime));
+      if (!Directory.Exists(directory)) return Array.Empty<MetadataReference>();
+      return Directory.GetFiles(directory, "*.dll").OrderBy(p => p).Select(p => (MetadataReference)MetadataReference.CreateFromFile(p)).ToArray();
+    });
+
+    /// <summary>The targets this one references, and theirs, all the way down.</summary>
+    private void CollectReferences(HashSet<ProjectTarget> all)
+    {
+      foreach (var reference in References)
+        if (all.Add(reference))
+          reference.CollectReferences(all);
+    }
 
     /// <summary>A project of the same language is referenced as a compilation; one of the other language through its metadata.</summary>
     private MetadataReference ReferenceTo(ProjectTarget target)
@@ -296,7 +321,6 @@ namespace JetBrains.ProjectModel
   /// <summary>Reads solutions, and has MSBuild evaluate their projects for each target framework.</summary>
   internal sealed class SolutionLoader
   {
-    private static readonly Regex ourProjectLine = new Regex("^Project\\(\"[^\"]*\"\\)\\s*=\\s*\"([^\"]*)\"\\s*,\\s*\"([^\"]*)\"", RegexOptions.Multiline);
     private readonly ComponentContainer myContainer;
     private readonly Solution mySolution;
     private readonly ILogger myLogger;
@@ -317,11 +341,6 @@ namespace JetBrains.ProjectModel
       myDiagnostic = session.Connection.ProtocolModel.LoggingLevel.Value == RdLoggingLevel.Diagnostic;
 
       var path = mySolution.SolutionFilePath;
-      var projects = path.ExtensionNoDot.Equals("sln", StringComparison.OrdinalIgnoreCase)
-        ? ourProjectLine.Matches(File.ReadAllText(path.FullPath)).Select(m => (name: m.Groups[1].Value, file: path.Directory.Combine(m.Groups[2].Value.Replace('\\', '/'))))
-          .Where(p => p.file.ExtensionNoDot.EndsWith("proj", StringComparison.OrdinalIgnoreCase)).ToList()
-        : new List<(string name, FileSystemPath file)> { (path.NameWithoutExtension, path) };
-
       var configuration = myContainer.GetComponent<DefaultActiveConfigurationManager>().ActiveConfigurationAndPlatform.Value;
       var global = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
       if (!string.IsNullOrEmpty(configuration?.Configuration)) global["Configuration"] = configuration.Configuration;
@@ -330,16 +349,33 @@ namespace JetBrains.ProjectModel
       foreach (var pair in profile.GlobalProperties) global[pair.Key] = pair.Value;
       if (myContainer.GetComponent<IProductCommandLineArguments<SettingsData>>().SettingsRaw.Build == true) Build(path, global);
 
+      // A project of a solution takes the configuration and platform that the solution maps the active solution configuration to.
+      var projects = new List<(string name, FileSystemPath file, IDictionary<string, string> global)> { (path.NameWithoutExtension, path, global) };
+      if (path.ExtensionNoDot.Equals("sln", StringComparison.OrdinalIgnoreCase))
+      {
+        var solutionFile = SolutionFile.Parse(path.FullPath);
+        var active = (string.IsNullOrEmpty(configuration?.Configuration) ? solutionFile.GetDefaultConfigurationName() : configuration.Configuration)
+          + "|" + (string.IsNullOrEmpty(configuration?.Platform) ? solutionFile.GetDefaultPlatformName() : configuration.Platform);
+        IDictionary<string, string> Mapped(ProjectInSolution project) => !project.ProjectConfigurations.TryGetValue(active, out var mapped) ? global
+          : new Dictionary<string, string>(global, StringComparer.OrdinalIgnoreCase)
+          {
+            ["Configuration"] = mapped.ConfigurationName,
+            ["Platform"] = mapped.PlatformName,
+          };
+        projects = solutionFile.ProjectsInOrder.Where(p => p.ProjectType != SolutionProjectType.SolutionFolder)
+          .Select(p => (p.ProjectName, FileSystemPath.Parse(p.AbsolutePath), Mapped(p))).ToList();
+      }
+
       var errors = myContainer.GetAll(typeof(LoadErrorConsumerBase)).Cast<LoadErrorConsumerBase>().ToList();
       var failed = new Dictionary<string, ProjectMark>(StringComparer.OrdinalIgnoreCase);
-      var evaluated = new List<(Project project, ProjectMark mark, List<(Microsoft.Build.Evaluation.Project, ProjectInstance)> targets)>();
+      var evaluated = new List<(Project project, ProjectMark mark, List<(Microsoft.Build.Evaluation.Project, ProjectInstance, bool)> targets)>();
       using var collection = new ProjectCollection(global);
-      foreach (var (name, file) in projects)
+      foreach (var (name, file, properties) in projects)
       {
         var mark = new ProjectMark(name, file);
         try
         {
-          evaluated.Add((myLoaded[file.FullPath] = new Project(name, file), mark, Evaluate(collection, file, global, profile)));
+          evaluated.Add((myLoaded[file.FullPath] = new Project(name, file), mark, Evaluate(collection, file, properties, profile)));
         }
         catch (Exception e) when (e is InvalidProjectFileException || e is IOException || e is UnauthorizedAccessException)
         {
@@ -348,11 +384,9 @@ namespace JetBrains.ProjectModel
         }
       }
 
-      foreach (var (project, _, targets) in evaluated)
-        foreach (var (msBuildProject, instance) in targets)
-          AddTarget(project, msBuildProject, instance);
-      foreach (var (project, _, targets) in evaluated)
-        ResolveReferences(project, targets.Select(t => t.Item2).ToList(), failed);
+      var added = evaluated.Select(e => e.targets.Select(t => (AddTarget(e.project, t.Item1, t.Item2, t.Item3), t.Item2)).ToList()).ToList();
+      foreach (var targets in added)
+        ResolveReferences(collection, targets, failed);
       foreach (var (project, _, _) in evaluated)
         mySolution.Add(project);
       if (projects.Count == 0)
@@ -374,52 +408,70 @@ namespace JetBrains.ProjectModel
         myLogger.Warn("Build of {0} failed; the inspection goes on{1}{2}{3}", path, System.Environment.NewLine, output.Result, error);
     }
 
-    /// <summary>One project instance for each target framework that the project context lets through.</summary>
-    private List<(Microsoft.Build.Evaluation.Project, ProjectInstance)> Evaluate(ProjectCollection collection, FileSystemPath file, IReadOnlyDictionary<string, string> global, MsBuildUserProfileBase profile)
+    /// <summary>One project instance for each target framework, and whether the project context lets it through to be inspected.</summary>
+    private List<(Microsoft.Build.Evaluation.Project, ProjectInstance, bool)> Evaluate(ProjectCollection collection, FileSystemPath file,
+      IDictionary<string, string> global, MsBuildUserProfileBase profile)
     {
-      var outer = collection.LoadProject(file.FullPath);
+      var outer = collection.LoadProject(file.FullPath, global, null);
       var frameworks = outer.GetPropertyValue("TargetFrameworks").Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
       var chosen = frameworks.Length == 0 ? new[] { (string)null }
         : myContainer.GetComponent<ProjectContext>().ChooseTargetFrameworks(myLoaded[file.FullPath], frameworks.Select(tf => TargetFrameworkId.Create(tf, null)).ToList())
-          .Select(id => frameworks.First(tf => TargetFrameworkId.Create(tf, null).Framework.Equals(id.Framework)));
-      return chosen.Select(tf =>
+          .Select(id => frameworks.First(tf => TargetFrameworkId.Create(tf, null).Framework.Equals(id.Framework))).ToArray();
+      return (frameworks.Length == 0 ? chosen : frameworks).Select(tf =>
       {
         var project = tf == null ? outer : collection.LoadProject(file.FullPath, new Dictionary<string, string>(global) { ["TargetFramework"] = tf }, null);
         var instance = project.CreateProjectInstance();
         foreach (var targets in new[] { new[] { "AddImplicitDefineConstants" }, profile.TargetsForItems, profile.TargetsForReferences })
           if (targets.Any(instance.Targets.ContainsKey) && !instance.Build(targets.Where(instance.Targets.ContainsKey).ToArray(), null))
             throw new InvalidProjectFileException($"Targets {string.Join(";", targets)} failed");
-        return (project, instance);
+        return (project, instance, chosen.Contains(tf));
       }).ToList();
     }
 
-    private void AddTarget(Project project, Microsoft.Build.Evaluation.Project msBuildProject, ProjectInstance instance)
+    /// <summary>The target of one framework; only an inspected one adds its files to the project.</summary>
+    private ProjectTarget AddTarget(Project project, Microsoft.Build.Evaluation.Project msBuildProject, ProjectInstance instance, bool inspected)
     {
       string Property(string name) => instance.GetPropertyValue(name);
-      IEnumerable<string> List(string name) => Property(name).Split(';', ',').Select(c => c.Trim()).Where(c => c != "");
-      string DiagnosticId(string id) => !int.TryParse(id, out var number) ? id : project.IsVisualBasic ? "BC" + number.ToString("D5") : "CS" + number.ToString("D4");
 
       var target = new ProjectTarget(Property("AssemblyName") is { Length: > 0 } assemblyName ? assemblyName : project.Name,
         Property("TargetFrameworkMoniker") is { Length: > 0 } moniker ? TargetFrameworkId.Create(moniker, null) : null);
-      project.Targets.Add(target);
+      if (inspected) project.Targets.Add(target);
+      project.AllTargets.Add(target);
       var outputType = Property("OutputType");
       var outputKind = outputType.Equals("Exe", StringComparison.OrdinalIgnoreCase) || outputType.Equals("WinExe", StringComparison.OrdinalIgnoreCase)
         ? OutputKind.ConsoleApplication : OutputKind.DynamicallyLinkedLibrary;
-      var specific = List("WarningsAsErrors").Select(DiagnosticId).Distinct().ToDictionary(id => id, _ => ReportDiagnostic.Error);
-      foreach (var id in List("NoWarn")) specific[DiagnosticId(id)] = ReportDiagnostic.Suppress;
-      var general = IsTrue(Property("TreatWarningsAsErrors")) ? ReportDiagnostic.Error : ReportDiagnostic.Default;
-      if (project.IsVisualBasic) SetVisualBasicOptions(project, target, instance, outputKind, general, specific);
-      else SetCSharpOptions(project, target, msBuildProject, instance, outputKind, general, specific);
+      // The compiler's own command-line parser reads the warning options: ids, numbers and words such as "nullable" mean what they mean to it.
+      var arguments = new List<string> { "/warnaserror+:" + Property("WarningsAsErrors"), "/nowarn:" + Property("NoWarn") };
+      if (IsTrue(Property("TreatWarningsAsErrors"))) arguments.Add("/warnaserror+");
+      var parsed = (project.IsVisualBasic ? (CommandLineParser)VB.VisualBasicCommandLineParser.Default : CSharpCommandLineParser.Default)
+        .Parse(arguments, project.ProjectFileLocation.Directory.FullPath, null, null).CompilationOptions;
+      var specific = parsed.SpecificDiagnosticOptions.ToDictionary(p => p.Key, p => p.Value);
+      if (project.IsVisualBasic) SetVisualBasicOptions(project, target, instance, outputKind, parsed.GeneralDiagnosticOption, specific);
+      else SetCSharpOptions(project, target, msBuildProject, instance, outputKind, parsed.GeneralDiagnosticOption, specific);
 
       foreach (var item in instance.GetItems("Compile").Select(i => i.GetMetadataValue("FullPath")).Where(f => f.EndsWith(project.IsVisualBasic ? ".vb" : ".cs", StringComparison.OrdinalIgnoreCase))
-                 .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(f => f, StringComparer.Ordinal))
-        target.Add(project.GetOrAddFile(FileSystemPath.Parse(item)));
+                 .Where(File.Exists).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(f => f, StringComparer.Ordinal))
+        target.Add(inspected ? project.GetOrAddFile(FileSystemPath.Parse(item)) : new ProjectFile(project, FileSystemPath.Parse(item)));
       target.PackageReferences.AddRange(myContainer.GetComponent<Packages.NuGetSolutionManager>().GetCompileAssemblies(project.Name, Property("ProjectAssetsFile"),
         target.TargetFramework?.Framework, instance.GetItems("PackageReference").Any(p => !IsTrue(p.GetMetadataValue("IsImplicitlyDefined")))).Select(a => MetadataReference.CreateFromFile(a)));
+      foreach (var framework in instance.GetItems("FrameworkReference"))
+        target.AssemblyReferences.AddRange(ProjectTarget.SharedFramework(framework.EvaluatedInclude));
+      // The attribute that the SDK generates for each InternalsVisibleTo item.
+      string PublicKey(ProjectItemInstance item) => item.GetMetadataValue("Key") is { Length: > 0 } key ? key : Property("PublicKey");
+      var friends = instance.GetItems("InternalsVisibleTo")
+        .Select(i => PublicKey(i) is { Length: > 0 } publicKey ? $"{i.EvaluatedInclude}, PublicKey={publicKey}" : i.EvaluatedInclude)
+        .Select(friend => $"System.Runtime.CompilerServices.InternalsVisibleTo(\"{friend}\")").ToList();
+      if (friends.Count > 0 && !Property("GenerateAssemblyInfo").Equals("false", StringComparison.OrdinalIgnoreCase))
+        target.ExtraTrees.Add(project.IsVisualBasic
+          ? VB.VisualBasicSyntaxTree.ParseText(string.Concat(friends.Select(f => $"<Assembly: Global.{f}>\n")),
+            (VB.VisualBasicParseOptions)target.ParseOptions, "AssemblyInfo.g.vb")
+          : CSharpSyntaxTree.ParseText(string.Concat(friends.Select(f => $"[assembly: global::{f}]\n")), (CSharpParseOptions)target.ParseOptions,
+            "AssemblyInfo.g.cs"));
 
       if (myDiagnostic)
         myLogger.Verbose("Evaluated project {0}: target framework {1}, configuration {2}, constants {3}, {4} files", project.Name,
           target.TargetFramework?.GetUIPresentation(), Property("Configuration"), string.Join(";", target.ParseOptions.PreprocessorSymbolNames), target.Trees.Count);
+      return target;
     }
 
     private void SetCSharpOptions(Project project, ProjectTarget target, Microsoft.Build.Evaluation.Project msBuildProject, ProjectInstance instance,
@@ -463,22 +515,59 @@ namespace JetBrains.ProjectModel
 
     private static bool IsTrue(string value) => string.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>Each target references the nearest target of each referenced project; a reference that can't be had is told to the notifications.</summary>
-    private void ResolveReferences(Project project, List<ProjectInstance> instances, IReadOnlyDictionary<string, ProjectMark> failed)
+    /// <summary>Each target references the nearest target of each referenced project, else that project's output assembly;
+    /// a reference that isn't loaded is told to the notifications.</summary>
+    private void ResolveReferences(ProjectCollection collection, List<(ProjectTarget target, ProjectInstance instance)> targets,
+      IReadOnlyDictionary<string, ProjectMark> failed)
     {
       var notifications = myContainer.GetAll(typeof(ProjectToOutputAssemblyNotification)).Cast<ProjectToOutputAssemblyNotification>().ToList();
-      for (var i = 0; i < instances.Count; i++)
-        foreach (var referenced in instances[i].GetItems("ProjectReference").Select(r => FileSystemPath.Parse(r.GetMetadataValue("FullPath"))).Distinct())
+      foreach (var (target, instance) in targets)
+        foreach (var referenced in instance.GetItems("ProjectReference").Select(r => FileSystemPath.Parse(r.GetMetadataValue("FullPath")))
+                   .Distinct())
         {
-          if (myLoaded.TryGetValue(referenced.FullPath, out var target) && target.Targets.Count > 0)
+          if (myLoaded.TryGetValue(referenced.FullPath, out var project) && project.AllTargets.Count > 0)
           {
-            var framework = project.Targets[i].TargetFramework?.Framework;
-            var nearest = framework == null ? null : new FrameworkReducer().GetNearest(framework, target.Targets.Select(t => t.TargetFramework?.Framework).Where(f => f != null));
-            project.Targets[i].References.Add(target.Targets.FirstOrDefault(t => Equals(t.TargetFramework?.Framework, nearest)) ?? target.Targets[0]);
+            target.References.Add(Nearest(project.AllTargets, t => t.TargetFramework?.Framework, target.TargetFramework?.Framework));
+            continue;
           }
-          else if (i == 0)
-            notifications.ForEach(n => n.Notify(failed.TryGetValue(referenced.FullPath, out var mark) ? mark : ProjectMark.CreateExternal(referenced.NameWithoutExtension), null));
+          var output = OutputAssembly(collection, referenced, instance.GlobalProperties, target.TargetFramework?.Framework);
+          if (output != null) target.AssemblyReferences.Add(MetadataReference.CreateFromFile(output.FullPath));
+          var mark = failed.TryGetValue(referenced.FullPath, out var failedMark) ? failedMark
+            : ProjectMark.CreateExternal(referenced.NameWithoutExtension);
+          if (target == targets[0].target)
+            notifications.ForEach(n => n.Notify(mark, output));
         }
+    }
+
+    /// <summary>The output assembly of a project that isn't loaded, built for the target framework nearest the given one;
+    /// null when there is none.</summary>
+    private static FileSystemPath OutputAssembly(ProjectCollection collection, FileSystemPath file, IDictionary<string, string> properties,
+      NuGetFramework framework)
+    {
+      var global = properties.Where(p => p.Key != "TargetFramework").ToDictionary(p => p.Key, p => p.Value);
+      try
+      {
+        var project = collection.LoadProject(file.FullPath, global, null);
+        var frameworks = project.GetPropertyValue("TargetFrameworks")
+          .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        if (frameworks.Length > 0)
+        {
+          var inner = new Dictionary<string, string>(global) { ["TargetFramework"] = Nearest(frameworks, NuGetFramework.Parse, framework) };
+          project = collection.LoadProject(file.FullPath, inner, null);
+        }
+        return File.Exists(project.GetPropertyValue("TargetPath")) ? FileSystemPath.Parse(project.GetPropertyValue("TargetPath")) : null;
+      }
+      catch (Exception e) when (e is InvalidProjectFileException || e is IOException || e is UnauthorizedAccessException)
+      {
+        return null;
+      }
+    }
+
+    /// <summary>The candidate whose framework is nearest the given one, else the first.</summary>
+    private static T Nearest<T>(IReadOnlyList<T> candidates, Func<T, NuGetFramework> frameworkOf, NuGetFramework framework) where T : class
+    {
+      var nearest = framework == null ? null : new FrameworkReducer().GetNearest(framework, candidates.Select(frameworkOf).Where(f => f != null));
+      return candidates.FirstOrDefault(c => Equals(frameworkOf(c), nearest)) ?? candidates[0];
     }
   }
 
@@ -640,7 +729,8 @@ namespace JetBrains.ProjectModel.ProjectsHost.SolutionHost.Impl
         foreach (ISolutionCaches caches in container.GetAll(typeof(ISolutionCaches))) _ = caches.CachesDirectory;
         CurrentSolution = solution;
       }
-      catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is System.Xml.XmlException)
+      catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is System.Xml.XmlException
+                                || e is InvalidProjectFileException)
       {
         myLogger.Error(e.Message);
         mySolutionLifetime.Terminate();

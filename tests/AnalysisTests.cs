@@ -89,7 +89,7 @@ public class AnalysisTests
   [Fact]
   public void ProjectLoadErrorsAreReported()
   {
-    var directory = Tool.Files(("S.sln", "Project(\"{}\") = \"A\", \"A/A.csproj\", \"{1}\"\nProject(\"{}\") = \"Broken\", \"B/B.csproj\", \"{2}\"\n"),
+    var directory = Tool.Files(("S.sln", Tool.Solution("", ("A", "A/A.csproj"), ("Broken", "B/B.csproj"))),
       ("A/A.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"><ItemGroup><ProjectReference Include=\"../B/B.csproj\" /><ProjectReference Include=\"../C/C.csproj\" /></ItemGroup></Project>"),
       ("A/K.cs", "internal class K { }"));
     var (code, output) = Tool.Run($"-o={Path.Combine(directory, "r.xml")}", Path.Combine(directory, "S.sln"));

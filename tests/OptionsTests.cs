@@ -145,7 +145,7 @@ public class OptionsTests
   [Fact]
   public void SolutionSharedSettingsRankBelowProfiles()
   {
-    var directory = Tool.Files(("Shop.sln", "Project(\"{}\") = \"P\", \"P/P.csproj\", \"{1}\"\n"),
+    var directory = Tool.Files(("Shop.sln", Tool.Solution("", ("P", "P/P.csproj"))),
       ("P/P.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup></Project>"),
       ("P/A.cs", "public static class A { public static int M() { return 1; return 2; } }"),
       ("Shop.sln.DotSettings", Severities(("CS0162", "ERROR"))), ("p.DotSettings", Severities(("CS0162", "WARNING"))));

@@ -46,6 +46,13 @@ internal static class Tool
     return directory;
   }
 
+  /// <summary>A solution file that lists the projects, the first with the id {00000000-0000-0000-0000-000000000001};
+  /// its Global section follows them.</summary>
+  public static string Solution(string global, params (string Name, string Path)[] projects)
+    => "Microsoft Visual Studio Solution File, Format Version 12.00\n" + string.Concat(projects.Select((p, i) =>
+      $"Project(\"{{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}}\") = \"{p.Name}\", \"{p.Path}\", \"{{00000000-0000-0000-0000-00000000000{i + 1}}}\"\n"
+      + "EndProject\n")) + global;
+
   public static XDocument Report(string solution, params string[] options)
   {
     var file = Path.Combine(TempDir(), "report.xml");
