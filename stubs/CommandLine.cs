@@ -263,7 +263,7 @@ namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.Util
     protected abstract ProductCanBeStartedVerdict ProcessSettings(ICommandLine commandLine);
     protected abstract bool IsShowHelp();
     protected abstract bool IsShowVersion();
-    protected virtual LoggingLevel? Verbosity => null;
+    protected abstract LoggingLevel? Verbosity { get; }
 
     protected virtual void ShowHelp()
     {
@@ -298,7 +298,7 @@ namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.Util
         return CommandLineResult = ParseCommandLineResult.CommandLineError;
       }
 
-      if (myConsoleLogger != null && Verbosity is { } verbosity) myConsoleLogger.Level = verbosity;
+      if (Verbosity is { } verbosity) myConsoleLogger.Level = verbosity;
 
       if (IsShowHelp())
       {
@@ -447,18 +447,13 @@ namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.BatchToo
     public IReadOnlyDictionary<string, string> Properties { get; }
     public string[] DisableSettingsLayers => myData?.DisableSettingsLayers ?? Array.Empty<string>();
 
-    public FileSystemPath[] CustomSettingsProfiles
-      => (GetCustomSettingsProfiles() ?? Array.Empty<string>()).Select(p => myStartupDirectory.Combine(p)).ToArray();
+    public FileSystemPath[] CustomSettingsProfiles => GetCustomSettingsProfiles().Select(p => myStartupDirectory.Combine(p)).ToArray();
 
     public FileSystemPath CustomSettingsProfile => CustomSettingsProfiles.FirstOrDefault() ?? FileSystemPath.Empty;
 
-    protected virtual string[] GetCustomSettingsProfiles() => null;
+    protected abstract string[] GetCustomSettingsProfiles();
 
-    public virtual bool IsValid(out string errorDescription)
-    {
-      errorDescription = "";
-      return myData != null;
-    }
+    public abstract bool IsValid(out string errorDescription);
   }
 }
 

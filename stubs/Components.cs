@@ -182,7 +182,6 @@ namespace JetBrains.Application.Components
     private readonly IList<Type> myTypes;
     private readonly List<object> myInstances = new List<object>();
     private readonly Dictionary<Type, object> myCreated = new Dictionary<Type, object>();
-    private readonly HashSet<Type> myInProgress = new HashSet<Type>();
 
     public ComponentContainer(string name, ComponentContainer parent, Lifetime lifetime, IList<Type> types)
     {
@@ -217,10 +216,8 @@ namespace JetBrains.Application.Components
       {
         var instance = myInstances.FirstOrDefault(type.IsInstanceOfType);
         if (instance != null) return instance;
-        var candidates = myTypes.Where(type.IsAssignableFrom).ToList();
-        if (candidates.Count > 1)
-          throw new InvalidOperationException($"Several components serve {type.FullName}: {string.Join(", ", candidates)}");
-        if (candidates.Count == 1) return GetOrCreate(candidates[0]);
+        var candidate = myTypes.FirstOrDefault(type.IsAssignableFrom);
+        if (candidate != null) return GetOrCreate(candidate);
       }
       return myParent?.TryGetComponent(type);
     }
@@ -245,25 +242,13 @@ namespace JetBrains.Application.Components
       lock (this)
       {
         if (myCreated.TryGetValue(type, out var existing)) return existing;
-        if (!myInProgress.Add(type)) throw new InvalidOperationException($"Circular dependency while creating {type.FullName}");
-        try
-        {
-          var constructor = type.GetConstructors(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
-            .OrderByDescending(c => c.IsPublic).ThenByDescending(c => c.GetParameters().Length).First();
-          var component = constructor.Invoke(constructor.GetParameters().Select(p => Resolve(p, type)).ToArray());
-          myCreated[type] = component;
-          if (component is IDisposable disposable) Lifetime.OnTermination(disposable);
-          return component;
-        }
-        catch (TargetInvocationException e)
-        {
-          System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
-          throw;
-        }
-        finally
-        {
-          myInProgress.Remove(type);
-        }
+        var constructor = type.GetConstructors(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+          .OrderByDescending(c => c.IsPublic).ThenByDescending(c => c.GetParameters().Length).First();
+        var arguments = constructor.GetParameters().Select(p => Resolve(p, type)).ToArray();
+        var component = constructor.Invoke(BindingFlags.DoNotWrapExceptions, null, arguments, null);
+        myCreated[type] = component;
+        if (component is IDisposable disposable) Lifetime.OnTermination(disposable);
+        return component;
       }
     }
 

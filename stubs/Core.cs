@@ -75,8 +75,7 @@ namespace JetBrains.DataFlow
 
   public sealed class PropertyChangeEventArgs<T>
   {
-    public PropertyChangeEventArgs(T old, T @new) { Old = old; New = @new; }
-    public T Old { get; }
+    public PropertyChangeEventArgs(T @new) { New = @new; }
     public T New { get; }
   }
 
@@ -90,10 +89,9 @@ namespace JetBrains.DataFlow
     public T Value { get => myValue; set => SetValue(value); }
     public void SetValue(T value)
     {
-      var old = myValue;
-      if (EqualityComparer<T>.Default.Equals(old, value)) return;
+      if (EqualityComparer<T>.Default.Equals(myValue, value)) return;
       myValue = value;
-      ((Signal<PropertyChangeEventArgs<T>>)Change).Fire(new PropertyChangeEventArgs<T>(old, value));
+      ((Signal<PropertyChangeEventArgs<T>>)Change).Fire(new PropertyChangeEventArgs<T>(value));
     }
   }
 

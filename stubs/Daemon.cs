@@ -188,17 +188,7 @@ namespace JetBrains.ReSharper.Daemon.SolutionAnalysis
 
     public IEnumerable<IssueType> AllIssueTypes => myTypes.Value.Values;
 
-    public IssueType GetIssueType(Diagnostic diagnostic)
-      => myTypes.Value.TryGetValue(diagnostic.Id, out var type) ? type
-        : new IssueType(diagnostic.Id, "Compiler Messages", SeverityOf(diagnostic.DefaultSeverity), diagnostic.Descriptor.Title.ToString());
-
-    public static Severity SeverityOf(DiagnosticSeverity severity) => severity switch
-    {
-      DiagnosticSeverity.Error => Severity.ERROR,
-      DiagnosticSeverity.Warning => Severity.WARNING,
-      DiagnosticSeverity.Info => Severity.SUGGESTION,
-      _ => Severity.HINT,
-    };
+    public IssueType GetIssueType(Diagnostic diagnostic) => myTypes.Value[diagnostic.Id];
 
     /// <summary>The C# and VB compilers' own lists of their diagnostics, with their titles.</summary>
     private static Dictionary<string, IssueType> Load()
@@ -240,18 +230,15 @@ namespace JetBrains.ReSharper.Daemon.SolutionAnalysis
   {
     private readonly ISettingsStore mySettingsStore;
 
-    public IssueClasses(ISettingsStore settingsStore, IssueTypesManager issueTypesManager, HighlightingOverlapResolverFactory overlapResolverFactory,
-      IHighlightingSettingsManager highlightingSettingsManager)
+    public IssueClasses(ISettingsStore settingsStore, IssueTypesManager issueTypesManager, HighlightingOverlapResolverFactory overlapResolverFactory)
     {
       mySettingsStore = settingsStore;
       IssueTypesManager = issueTypesManager;
       OverlapResolverFactory = overlapResolverFactory;
-      HighlightingSettingsManager = highlightingSettingsManager;
     }
 
     public IssueTypesManager IssueTypesManager { get; }
     public HighlightingOverlapResolverFactory OverlapResolverFactory { get; }
-    public IHighlightingSettingsManager HighlightingSettingsManager { get; }
 
     /// <summary>The severity a profile sets for the type, else the type's own.</summary>
     public Severity GetSeverity(IssueType type)
@@ -261,8 +248,6 @@ namespace JetBrains.ReSharper.Daemon.SolutionAnalysis
 
   public sealed class Key<T>
   {
-    public Key(string name) { Name = name; }
-    public string Name { get; }
   }
 
   public sealed class UserDataHolder
@@ -415,12 +400,11 @@ namespace JetBrains.ReSharper.Daemon.SolutionAnalysis
   [SolutionComponent]
   public class SolutionAnalysisService
   {
-    public static readonly Key<GlobalUsageChecker> UsageCheckerInDaemonProcessKey = new Key<GlobalUsageChecker>("UsageChecker");
+    public static readonly Key<GlobalUsageChecker> UsageCheckerInDaemonProcessKey = new Key<GlobalUsageChecker>();
     private readonly ISolution mySolution;
     private readonly IssueClasses myIssueClasses;
     private readonly FileImages.FileImages myFileImages;
     private readonly ILogger myLogger;
-    private int myRunning;
 
     public SolutionAnalysisService(ISolution solution, IssueClasses issueClasses, FileImages.FileImages fileImages, ILogger logger)
     {
@@ -447,17 +431,11 @@ namespace JetBrains.ReSharper.Daemon.SolutionAnalysis
 
     public void AllFilesAnalyzed() => myLogger.Verbose("Solution-wide analysis has analyzed {0} files", SolutionAnalysisManager.GetInstance(mySolution).IssueSet.FileCount);
 
-    public IDisposable RunAnalysisCookie()
-    {
-      System.Threading.Interlocked.Increment(ref myRunning);
-      return new Cookie(() => System.Threading.Interlocked.Decrement(ref myRunning));
-    }
+    public IDisposable RunAnalysisCookie() => new Cookie();
 
     private sealed class Cookie : IDisposable
     {
-      private readonly Action myAction;
-      public Cookie(Action action) { myAction = action; }
-      public void Dispose() => myAction();
+      public void Dispose() { }
     }
   }
 

@@ -101,7 +101,7 @@ namespace JetBrains.Application.Environment.Components
   {
     private readonly ReentrancyGuard myGuard;
     public DelayedInitializationStrategy(Lifetime lifetime, ReentrancyGuard guard) { myGuard = guard; }
-    public void Wait(Action ready, Lifetime lifetime) => myGuard.Queue("Initialization done", ready);
+    public void Wait(Action ready, Lifetime lifetime) => myGuard.Queue(ready);
   }
 }
 

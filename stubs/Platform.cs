@@ -389,7 +389,6 @@ namespace JetBrains.ReSharper.Daemon.Impl
   {
     protected readonly object mySyncRoot = new object();
     protected readonly List<IDaemonProcess> myDaemonProcesses = new List<IDaemonProcess>();
-    private int mySuspended;
 
     public DaemonImpl(ISolution solution, Lifetime lifetime, IPsiServices psiServices, DocumentManagers.DocumentManager documentManager, IShellLocks locks,
       TextControl.ITextControlManager textControlManager, Feature.Services.TextControl.InvisibleTextControlsTracker invisibleTextControls,
@@ -406,11 +405,7 @@ namespace JetBrains.ReSharper.Daemon.Impl
 
     public virtual bool InterruptFlag { get; set; }
 
-    public IDisposable Suspend()
-    {
-      System.Threading.Interlocked.Increment(ref mySuspended);
-      return new Resume(() => System.Threading.Interlocked.Decrement(ref mySuspended));
-    }
+    public IDisposable Suspend() => new Resume();
 
     protected virtual void OnStagesChanged() { }
     protected void RemoveDaemonFromDocument(IDocument document) { }
@@ -423,9 +418,7 @@ namespace JetBrains.ReSharper.Daemon.Impl
 
     private sealed class Resume : IDisposable
     {
-      private readonly Action myAction;
-      public Resume(Action action) { myAction = action; }
-      public void Dispose() => myAction();
+      public void Dispose() { }
     }
   }
 }

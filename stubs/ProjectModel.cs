@@ -372,7 +372,7 @@ namespace JetBrains.ProjectModel
       using var collection = new ProjectCollection(global);
       foreach (var (name, file, properties) in projects)
       {
-        var mark = new ProjectMark(name, file);
+        var mark = new ProjectMark(name);
         try
         {
           evaluated.Add((myLoaded[file.FullPath] = new Project(name, file), mark, Evaluate(collection, file, properties, profile)));
@@ -390,7 +390,7 @@ namespace JetBrains.ProjectModel
       foreach (var (project, _, _) in evaluated)
         mySolution.Add(project);
       if (projects.Count == 0)
-        errors.ForEach(c => c.Consume(new SolutionMark(path), new LoadError($"No projects were found in {path}")));
+        errors.ForEach(c => c.Consume(new SolutionMark(), new LoadError($"No projects were found in {path}")));
     }
 
     /// <summary>Builds the solution, which restores it; a failed build only gives a warning.</summary>
@@ -589,7 +589,7 @@ namespace JetBrains.ProjectModel.ProjectsHost.Impl
   /// <summary>A project of the solution; a project outside it gets another kind of mark.</summary>
   public class ProjectMark : IProjectMark
   {
-    public ProjectMark(string name, FileSystemPath location) { Name = name; }
+    public ProjectMark(string name) { Name = name; }
     public string Name { get; }
     internal static IProjectMark CreateExternal(string name) => new ExternalProjectMark(name);
     private sealed class ExternalProjectMark : IProjectMark { public ExternalProjectMark(string name) { Name = name; } public string Name { get; } }
@@ -597,7 +597,6 @@ namespace JetBrains.ProjectModel.ProjectsHost.Impl
 
   public sealed class SolutionMark : ISolutionMark
   {
-    public SolutionMark(FileSystemPath location) { }
   }
 
   public abstract class LoadErrorConsumerBase
@@ -702,7 +701,7 @@ namespace JetBrains.ProjectModel.ProjectsHost.SolutionHost.Impl
     private readonly SolutionHostLoadTasksSchedulerProvider mySchedulerProvider;
     private LifetimeDefinition mySolutionLifetime;
 
-    public SolutionHostManager(Lifetime lifetime, IComponentContainer shell, PartCatalog catalog, IShellLocks locks, ILogger logger,
+    public SolutionHostManager(IComponentContainer shell, PartCatalog catalog, IShellLocks locks, ILogger logger,
       SolutionHostLoadTasksSchedulerProvider schedulerProvider)
     {
       myShell = shell;
@@ -729,8 +728,7 @@ namespace JetBrains.ProjectModel.ProjectsHost.SolutionHost.Impl
         foreach (ISolutionCaches caches in container.GetAll(typeof(ISolutionCaches))) _ = caches.CachesDirectory;
         CurrentSolution = solution;
       }
-      catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is System.Xml.XmlException
-                                || e is InvalidProjectFileException)
+      catch (Exception e) when (e is System.Xml.XmlException || e is InvalidProjectFileException)
       {
         myLogger.Error(e.Message);
         mySolutionLifetime.Terminate();

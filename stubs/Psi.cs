@@ -16,15 +16,13 @@ namespace JetBrains.DocumentModel
 {
   public interface IDocument { int GetTextLength(); }
 
-  public readonly struct TextRange : IEquatable<TextRange>
+  public readonly struct TextRange
   {
     public TextRange(int startOffset, int endOffset) { StartOffset = startOffset; EndOffset = endOffset; }
     public int StartOffset { get; }
     public int EndOffset { get; }
     public bool Intersects(TextRange other) => StartOffset <= other.EndOffset && other.StartOffset <= EndOffset;
     public bool Equals(TextRange other) => StartOffset == other.StartOffset && EndOffset == other.EndOffset;
-    public override bool Equals(object obj) => obj is TextRange other && Equals(other);
-    public override int GetHashCode() => StartOffset * 397 ^ EndOffset;
   }
 
   public readonly struct DocumentRange

@@ -143,14 +143,12 @@ namespace JetBrains.Application.Settings.UserInterface
 {
   public sealed class PropertyId
   {
-    public PropertyId(string name) { Name = name; }
-    public string Name { get; }
   }
 
   public static class UserFriendlySettingsLayers
   {
-    public static readonly PropertyId LayerId = new PropertyId("LayerId");
-    public static readonly PropertyId DisplayName = new PropertyId("DisplayName");
+    public static readonly PropertyId LayerId = new PropertyId();
+    public static readonly PropertyId DisplayName = new PropertyId();
   }
 }
 
@@ -160,8 +158,7 @@ namespace JetBrains.Application.Settings.Storage
   public sealed class SettingsStorageFlat
   {
     private readonly Dictionary<string, string> myEntries = new Dictionary<string, string>(StringComparer.Ordinal);
-    public SettingsStorageFlat(string name, ILogger logger) { Name = name; }
-    public string Name { get; }
+    public SettingsStorageFlat(string name, ILogger logger) { }
     public string TryGet(string path) { lock (myEntries) return myEntries.TryGetValue(path, out var value) ? value : null; }
     public void Set(string path, string value) { lock (myEntries) myEntries[path] = value; }
   }
@@ -265,11 +262,11 @@ namespace JetBrains.Application.Settings.Storage.Persistence
     {
       var storage = new SettingsStorageFlat(name, null);
       if (path.Value is { ExistsFile: true } file) Load(file, storage);
-      Item = new SettingsStorageMountPoint(storage, SettingsStorageMountPoint.MountPath.Default, MountPointFlags.None, priority, isAvailable, metadata);
-      Items = new CollectionEvents<ISettingsStorageMountPoint>(lifetime, name, new[] { Item });
+      var item = new SettingsStorageMountPoint(storage, SettingsStorageMountPoint.MountPath.Default, MountPointFlags.None, priority, isAvailable,
+        metadata);
+      Items = new CollectionEvents<ISettingsStorageMountPoint>(lifetime, name, new[] { item });
     }
 
-    public ISettingsStorageMountPoint Item { get; }
     public ICollectionEvents<ISettingsStorageMountPoint> Items { get; }
 
     public static void Load(FileSystemPath file, SettingsStorageFlat storage)

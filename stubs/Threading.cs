@@ -68,7 +68,7 @@ namespace JetBrains.Application.Threading
   {
     public void Execute(string name, Action action) => action();
     public T Execute<T>(string name, IProgressIndicator progress, Func<IProgressIndicator, T> action) => action(progress);
-    public void Queue(string name, Action action) => JetDispatcher.Post(action);
+    public void Queue(Action action) => JetDispatcher.Post(action);
   }
 
   public sealed class BeforeAcquiringWriteLockEventArgs : EventArgs { }

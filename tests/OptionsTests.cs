@@ -114,6 +114,7 @@ public class OptionsTests
         <s:String x:Key="/Default/CodeInspection/Highlighting/InspectionSeverities/=CS0168/@EntryIndexedValue">ERROR</s:String>
         <s:String x:Key="/Default/CodeInspection/Highlighting/InspectionSeverities/=CS0162/@EntryIndexedValue">DO_NOT_SHOW</s:String>
         <s:String x:Key="/Default/CodeInspection/Highlighting/AnalysisEnabled/@EntryValue">NONE</s:String>
+        <s:String x:Key="/Default/CodeInspection/Highlighting/InspectionSeverities/=UnusedMember_002EGlobal/@EntryIndexedValue">ERROR</s:String>
       </wpf:ResourceDictionary>
       """);
     var report = Tool.Report(Tool.Sample, $"--settings={profile}");
@@ -124,8 +125,10 @@ public class OptionsTests
     File.WriteAllText(second, File.ReadAllText(profile).Replace("CS0168/@EntryIndexedValue\">ERROR", "CS0219/@EntryIndexedValue\">DO_NOT_SHOW"));
     Assert.Equal(["CS0168:Calc.cs:7", "CS0168:Calc.cs:16"], Tool.Issues(Tool.Report(Tool.Sample, $"--settings={profile}", $"--profile={second}")));
 
-    // The command line outranks the profile; a disabled layer counts for nothing.
-    Assert.Contains("UnusedMember.Global:Calc.cs:11", Tool.Issues(Tool.Report(Tool.Sample, $"--settings={profile}", "--swea")));
+    // The command line outranks the profile, whose escaped key is read; a disabled layer counts for nothing.
+    var unused = Tool.Report(Tool.Sample, $"--settings={profile}", "--swea").Descendants("Issue")
+      .First(i => (string)i.Attribute("TypeId") == "UnusedMember.Global");
+    Assert.Equal("ERROR", (string)unused.Attribute("Severity"));
     Assert.Equal(6, Tool.Issues(Tool.Report(Tool.Sample, $"--profile={profile}", "--disable-settings-layers=Inspect Code")).Length);
   }
 
@@ -133,14 +136,6 @@ public class OptionsTests
     => "<wpf:ResourceDictionary xml:space=\"preserve\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" xmlns:s=\"clr-namespace:System;assembly=mscorlib\" xmlns:wpf=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\">"
       + string.Concat(entries.Select(e => $"<s:String x:Key=\"/Default/CodeInspection/Highlighting/InspectionSeverities/={e.Id}/@EntryIndexedValue\">{e.Severity}</s:String>"))
       + "</wpf:ResourceDictionary>";
-
-  [Fact]
-  public void EscapedKeysAreRead()
-  {
-    var profile = Path.Combine(Tool.TempDir(), "p.DotSettings");
-    File.WriteAllText(profile, Severities(("UnusedMember_002EGlobal", "DO_NOT_SHOW")));
-    Assert.DoesNotContain("UnusedMember.Global:Calc.cs:11", Tool.Issues(Tool.Report(Tool.Sample, $"--profile={profile}")));
-  }
 
   [Fact]
   public void SolutionSharedSettingsRankBelowProfiles()

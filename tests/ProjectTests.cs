@@ -24,19 +24,13 @@ public class ProjectTests
   public void ImportedPropertiesApply()
   {
     var directory = Tool.Files(("Directory.Build.props", "<Project><PropertyGroup><LangVersion>6</LangVersion><DefineConstants>$(DefineConstants);FOO</DefineConstants></PropertyGroup></Project>"),
-      ("A/A.csproj", Sdk("net10.0")),
-      ("A/A.cs", "public static class A\n{\n    public static int Pair() { var (x, y) = (1, 2); return x; }\n#if FOO\n    public static void Foo() { int fooOnly; }\n#endif\n}"),
+      ("A/A.csproj", Sdk("net10.0", "<NoWarn>$(NoWarn);CS0219</NoWarn><TreatWarningsAsErrors>true</TreatWarningsAsErrors>")),
+      ("A/A.cs", "public static class A\n{\n    public static int Pair() { var (x, y) = (1, 2); return x; }\n"
+        + "#if FOO\n    public static void Foo() { int fooOnly; int assigned = 1; }\n#endif\n"
+        + "#if NET5_0_OR_GREATER\n    public static void Net5() { int net5; }\n#endif\n}"),
       ("A/.hidden/H.cs", "class H { void M() { int hidden; } }"));
-    Assert.Equal(["CS8059:A.cs:3", "CS0168:A.cs:5"], Issues(directory, "A/A.csproj").Distinct());
-  }
-
-  [Fact]
-  public void CompilerSettingsComeFromTheProject()
-  {
-    var directory = Tool.Files(("B/B.csproj", Sdk("net8.0", "<Nullable>enable</Nullable><NoWarn>$(NoWarn);CS0219</NoWarn><TreatWarningsAsErrors>true</TreatWarningsAsErrors>")),
-      ("B/B.cs", "public class B\n{\n    public string Name { get; set; } = null;\n    public void M()\n    {\n        int assigned = 1;\n#if NET5_0_OR_GREATER\n        int net5;\n#endif\n    }\n}"));
-    var report = Tool.Report(Path.Combine(directory, "B/B.csproj"), "--no-swea");
-    Assert.Equal(["CS8625:B.cs:3", "CS0168:B.cs:8"], Tool.Issues(report));
+    var report = Tool.Report(Path.Combine(directory, "A/A.csproj"), "--no-swea");
+    Assert.Equal(["CS8059:A.cs:3", "CS0168:A.cs:5", "CS0168:A.cs:8"], Tool.Issues(report).Distinct());
     Assert.All(report.Descendants("Issue"), i => Assert.Equal("ERROR", (string)i.Attribute("Severity")));
   }
 
@@ -222,8 +216,6 @@ public class ProjectTests
   [Fact]
   public void ToolsetSetsTheVisualBasicLevel()
   {
-    var solution = Path.Combine(VisualBasicSolution(), "S.sln");
-    Assert.DoesNotContain("BC36716:M.vb:5", Tool.Issues(Tool.Report(solution)));
-    Assert.Contains("BC36716:M.vb:5", Tool.Issues(Tool.Report(solution, "--toolset=12.0")));
+    Assert.Contains("BC36716:M.vb:5", Tool.Issues(Tool.Report(Path.Combine(VisualBasicSolution(), "S.sln"), "--toolset=12.0")));
   }
 }

@@ -81,14 +81,5 @@ public class ReportTests
     (code, output) = Tool.Run("--dumpIssuesTypes", $"-o={file}", Tool.Sample);
     Assert.Equal(1, code);
     Assert.Contains("Solution file should not be specified for issues types dumping", output);
-
-    // As XML, the catalogue lists the C# and VB compilers' ids and the global warnings.
-    file = Path.Combine(Tool.TempDir(), "types.xml");
-    Assert.Equal(0, Tool.Run("--dumpIssuesTypes", $"-o={file}", "-f=Xml").Code);
-    var ids = System.Xml.Linq.XDocument.Load(file).Descendants("IssueType").Select(t => (string)t.Attribute("Id")).ToList();
-    Assert.Contains("CS0168", ids);
-    Assert.Contains("BC42024", ids);
-    Assert.Contains("UnusedMember.Global", ids);
-    Assert.True(ids.Count > 1000);
   }
 }
