@@ -160,11 +160,12 @@ namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.Util.Opt
           property.SetValue(target, array);
         }
         else
-          property.SetValue(target, Convert(value, type, arg));
+          property.SetValue(target, Convert(value, type, arg, TypeDescriptor.GetProperties(target)[property.Name].Converter));
       }
     }
 
-    private static object Convert(string value, Type type, string arg)
+    /// <summary>A value of a single option goes through its property's converter, the one its [TypeConverter] names.</summary>
+    private static object Convert(string value, Type type, string arg, TypeConverter converter = null)
     {
       var underlying = Nullable.GetUnderlyingType(type) ?? type;
       if (underlying == typeof(bool) && value == null) return true;
@@ -176,7 +177,7 @@ namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.Util.Opt
         return name != null ? Enum.Parse(underlying, name)
           : throw new OptionException($"Invalid value '{value}' of option '{arg}'. Allowed: {string.Join(", ", Enum.GetNames(underlying).Distinct(StringComparer.OrdinalIgnoreCase))}");
       }
-      try { return TypeDescriptor.GetConverter(underlying).ConvertFromInvariantString(value); }
+      try { return (converter ?? TypeDescriptor.GetConverter(underlying)).ConvertFromInvariantString(value); }
       catch (Exception) { throw new OptionException($"Invalid value '{value}' of option '{arg}'"); }
     }
 

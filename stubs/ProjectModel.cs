@@ -880,6 +880,7 @@ namespace JetBrains.ProjectModel.Properties.VB
       {
         ReSharper.Psi.VB.VBLanguageLevel.VB11 => Microsoft.CodeAnalysis.VisualBasic.LanguageVersion.VisualBasic11,
         ReSharper.Psi.VB.VBLanguageLevel.VB12 => Microsoft.CodeAnalysis.VisualBasic.LanguageVersion.VisualBasic12,
+        ReSharper.Psi.VB.VBLanguageLevel.VB14 => Microsoft.CodeAnalysis.VisualBasic.LanguageVersion.VisualBasic14,
         ReSharper.Psi.VB.VBLanguageLevel.VB15 => Microsoft.CodeAnalysis.VisualBasic.LanguageVersion.VisualBasic15,
         _ => Microsoft.CodeAnalysis.VisualBasic.LanguageVersion.Default,
       };

@@ -165,5 +165,5 @@ namespace JetBrains.ReSharper.Psi.VB
     public static readonly VBLanguage Instance = new VBLanguage();
   }
 
-  public enum VBLanguageLevel { Default, VB11, VB12, VB15 }
+  public enum VBLanguageLevel { Default, VB11, VB12, VB14, VB15 }
 }

@@ -30,7 +30,8 @@ public class AnalysisTests
     Assert.Equal(Lib, Tool.Issues(Tool.Report(Tool.Sample, "--project=Lib")));
     Assert.Equal(Expected, Tool.Issues(Tool.Report(Tool.Sample, "--project=*b", "--project=App")));
 
-    var (code, output) = Tool.Run("-o=" + Path.Combine(Tool.TempDir(), "r.xml"), "--project=Nope", Tool.Sample);
+    // A wildcard matches the whole name as written: neither i* nor L.b* picks Lib.
+    var (code, output) = Tool.Run("-o=" + Path.Combine(Tool.TempDir(), "r.xml"), "--project=Nope", "--project=i*", "--project=L.b*", Tool.Sample);
     Assert.Equal(3, code);
     Assert.Contains("Can't find project by name Nope", output);
     Assert.Contains("No items were found to inspect.", output);

@@ -199,7 +199,8 @@ public class ProjectTests
     Assert.Equal(["CS0168:M.cs:6", "CS0168:M.cs:15"], Issues(directory, "S.sln", "--properties=Configuration=Release"));
   }
 
-  private const string Module = "Module M\n    Sub Main()\n        Dim unused As Integer\n        Dim name = \"x\"\n        Console.WriteLine($\"Hello {name}\")\n        Call New C().M()\n    End Sub\nEnd Module\n";
+  private const string Module = "Module M\n    Sub Main()\n        Dim unused As Integer\n        Dim name = \"x\"\n        Console.WriteLine($\"Hello {name}\")\n"
+    + "        Console.WriteLine(&B101)\n        Call New C().M()\n    End Sub\nEnd Module\n";
 
   private static string VisualBasicSolution()
     => Tool.Files(("S.sln", Tool.Solution("", ("V", "V/V.vbproj"), ("C", "C/C.csproj"))),
@@ -217,5 +218,8 @@ public class ProjectTests
   public void ToolsetSetsTheVisualBasicLevel()
   {
     Assert.Contains("BC36716:M.vb:5", Tool.Issues(Tool.Report(Path.Combine(VisualBasicSolution(), "S.sln"), "--toolset=12.0")));
+    // Toolset 14 is VB 14: interpolated strings, but no binary literals.
+    var issues = Tool.Issues(Tool.Report(Path.Combine(VisualBasicSolution(), "S.sln"), "--toolset=14.0"));
+    Assert.Equal(["BC36716:M.vb:6"], issues.Where(i => i.StartsWith("BC36716")));
   }
 }

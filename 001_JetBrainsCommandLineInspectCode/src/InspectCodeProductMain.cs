@@ -301,9 +301,9 @@ namespace JetBrains.CommandLine.InspectCode
     
     private static bool Match([NotNull] string name, [NotNull] string wildcard)
     {
-      // Only "*" is rewritten, to ".*". For example, "Core*" becomes the pattern "Core.*". The
-      // rest of the wildcard is used as a regular expression as written.
-      return Regex.IsMatch(name, wildcard.Replace(PROJECT_NAME_WILDCARD_CHAR, ".*"));
+      // Only "*" is rewritten, to ".*". For example, "Core*" becomes the pattern "^Core.*$". The
+      // rest of the wildcard is matched as written, and the whole name must match.
+      return Regex.IsMatch(name, "^" + Regex.Escape(wildcard).Replace(Regex.Escape(PROJECT_NAME_WILDCARD_CHAR), ".*") + "$");
     }
   }
 }

@@ -88,7 +88,7 @@ namespace JetBrains.CommandLine.InspectCode.Unattended
             info.Overlapped = OverlapKind.Identical;
             localList.Add(info);
 
-            // Handles findings that arrived before this suppression; the loop at 107 handles those
+            // Handles findings that arrived before this suppression; the loop below handles those
             // that arrive after, so the order of arrival does not matter.
             foreach (var result in myHighlightings.GetAllInRange(info.Range.TextRange))
             {

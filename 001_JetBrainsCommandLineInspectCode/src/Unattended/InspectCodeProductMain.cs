@@ -397,9 +397,9 @@ namespace JetBrains.CommandLine.InspectCode.Unattended
 
     private static bool Match([NotNull] string name, [NotNull] string wildcard)
     {
-      // Every "*" becomes ".*" and the rest is used as a regex. Regex.IsMatch matches anywhere in
-      // the name, so "Core*" also matches "MyCore.Tests".
-      return Regex.IsMatch(name, wildcard.Replace(PROJECT_NAME_WILDCARD_CHAR, ".*"));
+      // Every "*" becomes ".*" and the rest is matched as written. The pattern is anchored, so
+      // "Core*" matches "Core.Tests" but not "MyCore.Tests".
+      return Regex.IsMatch(name, "^" + Regex.Escape(wildcard).Replace(Regex.Escape(PROJECT_NAME_WILDCARD_CHAR), ".*") + "$");
     }
   }
 }

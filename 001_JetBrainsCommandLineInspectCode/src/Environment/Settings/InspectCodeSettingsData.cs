@@ -21,7 +21,7 @@ namespace JetBrains.CommandLine.InspectCode.Environment.Settings
         /// no jobs.
         /// </summary>
         [XmlElement]
-        [TypeConverter(typeof(EnumConverter))]
+        [TypeConverter(typeof(Int32Converter))]
         [Option(Key = "jobs", ShortKey = "j",
             Description = "Run up to N jobs in parallel. 0 means as many as possible", DefaultValue = 0)]
         public int ParallelJobs { get; set; }

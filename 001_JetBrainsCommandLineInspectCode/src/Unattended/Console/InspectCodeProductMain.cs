@@ -370,12 +370,12 @@ namespace JetBrains.CommandLine.InspectCode.Unattended.Console
     }
 
     /// <summary>
-    /// Only the star is turned into .*, and the rest is used as a regex. With no anchors the
-    /// pattern can match anywhere in the name, so a*b also matches xaxb.
+    /// Only the star is turned into .*, and the rest is matched as written. The pattern is
+    /// anchored to the whole name, so a*b does not match xaxb.
     /// </summary>
     static bool Match([NotNull] string name, [NotNull] string wildcard)
     {
-      return Regex.IsMatch(name, wildcard.Replace(PROJECT_NAME_WILDCARD_CHAR, ".*"));
+      return Regex.IsMatch(name, "^" + Regex.Escape(wildcard).Replace(Regex.Escape(PROJECT_NAME_WILDCARD_CHAR), ".*") + "$");
     }
 
     /// <summary>

@@ -43,7 +43,7 @@ namespace JetBrains.CommandLine.InspectCode.Unattended.Settings
     ///   Number of jobs to run inspections
     /// </summary>
     [System.Xml.Serialization.XmlElement(nameof(ParallelJobs))]
-    [TypeConverter(typeof(EnumConverter))]
+    [TypeConverter(typeof(Int32Converter))]
     [Option(Key = "jobs", ShortKey = "j",
         Description = "Run up to N jobs in parallel. 0 means as many as possible",
         DefaultValue = 0)]

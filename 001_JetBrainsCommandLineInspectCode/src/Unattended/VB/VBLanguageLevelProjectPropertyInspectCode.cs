@@ -52,10 +52,8 @@ namespace JetBrains.CommandLine.InspectCode.Unattended.VB
             {
                 case 4: return VBLanguageLevel.VB11;
                 case 12: return VBLanguageLevel.VB12;
-                // Toolset 14 maps to VB15, not VB14.
-                case 14: return VBLanguageLevel.VB15;
-                // Unlike the C# mapping, an unknown major gives VB15, the same level as toolset
-                // 14, rather than the default.
+                case 14: return VBLanguageLevel.VB14;
+                // Unlike the C# mapping, an unknown major gives VB15 rather than the default.
                 default: return VBLanguageLevel.VB15;
             }
         }
