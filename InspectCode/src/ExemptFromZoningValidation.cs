@@ -13,9 +13,9 @@ namespace JetBrains.CommandLine.InspectCode
     /// assembly.
     /// </summary>
     [BuildStep]
-    public static PackageZoningInvalid MyZoningIsInvalid(AllAssembliesOnEverything param1)
+    public static PackageZoningInvalid MyZoningIsInvalid(AllAssembliesOnEverything allAssemblies)
     {
-      return PackageZoningInvalid.CreateForPackageOfAssembly(Assembly.GetExecutingAssembly(), param1);
+      return PackageZoningInvalid.CreateForPackageOfAssembly(Assembly.GetExecutingAssembly(), allAssemblies);
     }
   }
 }

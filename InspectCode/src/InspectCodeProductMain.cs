@@ -76,11 +76,11 @@ namespace JetBrains.CommandLine.InspectCode
 
       if (mySettings.Debug)
       {
-        using (var postponement = myLogger.OpenBlock("Dump platforms"))
+        using (var block = myLogger.OpenBlock("Dump platforms"))
         {
-          var sw = new StringWriter();
-          myPlatformManager.Dump(sw, null, null);
-          postponement.Debug(sw.ToString());
+          var writer = new StringWriter();
+          myPlatformManager.Dump(writer, null, null);
+          block.Debug(writer.ToString());
         }
 
         using (var block = myLogger.OpenBlock("Dump SDK manager"))
@@ -90,9 +90,9 @@ namespace JetBrains.CommandLine.InspectCode
           block.Debug(writer.ToString());
         }
 
-        using (var sb = myLogger.OpenBlock("Running with options"))
+        using (var block = myLogger.OpenBlock("Running with options"))
         {
-          sb.Debug(myArgumentsRaw.Serialize());
+          block.Debug(myArgumentsRaw.Serialize());
         }        
       }
         

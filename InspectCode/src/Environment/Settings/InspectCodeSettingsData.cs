@@ -108,7 +108,7 @@ namespace JetBrains.CommandLine.InspectCode.Environment.Settings
         /// </summary>
         [XmlElement]
         [TypeConverter(typeof(EnumConverter))]
-        [Option(Key = "sEverity", ShortKey = "e", Description =
+        [Option(Key = "severity", ShortKey = "e", Description =
             "Minimal severity level to report [INFO, HINT, SUGGESTION, WARNING, ERROR]", DefaultValue = Severity.WARNING)]
         public Severity MinSeverity { get; set; } = Severity.WARNING;
 
