@@ -199,8 +199,7 @@ namespace JetBrains.CommandLine.InspectCode {
                     CollectInspectionResults.CollectIssuesFromSolutionAnalysis(solutionAnalysisManager, solutionAnalysisManager.IssueSet, file,
                         pointer => issues.Add(pointer));
                     if (CollectInspectionResults.IsFileForGlobalAnalysis(file)) {
-                      var pi = NullProgressIndicator.Instance;
-                      CollectInspectionResults.RunGlobalWarningsDaemon(pi, file, usageChecker,
+                      CollectInspectionResults.RunGlobalWarningsDaemon(NullProgressIndicator.Instance, file, usageChecker,
                         pointer => issues.Add(pointer));
                     }
 
@@ -242,8 +241,7 @@ namespace JetBrains.CommandLine.InspectCode {
         myDaemon.InterruptFlag = false; //allow inspections to work 
         using (ReadLockCookie.Create()) {
           progress.StartStop(2, "Running inspections", () => {
-            var allfiles = files.AsArray();
-            RunInspections(allfiles, issueConsumer, progress.CreateSubProgress());
+            RunInspections(files.AsArray(), issueConsumer, progress.CreateSubProgress());
           });
         }
       }
@@ -258,8 +256,8 @@ namespace JetBrains.CommandLine.InspectCode {
       progress.StartStop(sourceFiles.Length, "Running inspections", () => {
         foreach (var sourceFile in sourceFiles) {
           progress.CurrentItemText = $"Inspecting {sourceFile.DisplayName}";
-          var cerate = new InspectCodeDaemon(myAnalysisManager, mySettings, sourceFile, myFileImagesManager);
-          cerate.DoHighlighting(DaemonProcessKind.SOLUTION_ANALYSIS, issueConsumer);
+          var daemon = new InspectCodeDaemon(myAnalysisManager, mySettings, sourceFile, myFileImagesManager);
+          daemon.DoHighlighting(DaemonProcessKind.SOLUTION_ANALYSIS, issueConsumer);
           progress.Advance();
         }
       });
@@ -276,11 +274,11 @@ namespace JetBrains.CommandLine.InspectCode {
         foreach (var sourceFile in sourceFiles) {
           progress.CurrentItemText = $"Analyzing {sourceFile.DisplayName}";
           
-          var crd = new InspectCodeDaemon(myAnalysisManager, mySettings, sourceFile, myFileImagesManager);
+          var daemon = new InspectCodeDaemon(myAnalysisManager, mySettings, sourceFile, myFileImagesManager);
           // The daemon is given the solution-wide usage checker, so usage warnings take the whole
           // solution into account and not just this file.
-          crd.CustomData.PutData(SolutionAnalysisService.UsageCheckerInDaemonProcessKey, globalUsageChecker);
-          crd.DoHighlighting(DaemonProcessKind.GLOBAL_WARNINGS, issueConsumer);
+          daemon.CustomData.PutData(SolutionAnalysisService.UsageCheckerInDaemonProcessKey, globalUsageChecker);
+          daemon.DoHighlighting(DaemonProcessKind.GLOBAL_WARNINGS, issueConsumer);
           progress.Advance();
         }
       });

@@ -151,10 +151,8 @@ namespace JetBrains.CommandLine.InspectCode.Unattended
             {
                 sweaFinished = myShellLocks.ReentrancyGuard.Execute("InspectCodeRunner.ExecuteSWEA", progress, indicator =>
                 {
-                    Action body = () => ExecuteSWEAUnderProgress(indicator);
-
                     using (myShellLocks.UsingReadLock())
-                        body();
+                        ExecuteSWEAUnderProgress(indicator);
                     return true;
                 });
             }) && sweaFinished;
@@ -272,12 +270,8 @@ namespace JetBrains.CommandLine.InspectCode.Unattended
                                                     // inspected directly with a visible-document daemon.
                                                     if (daemonEnablePolicy.IsSwaEnabled(sourceFile))
                                                     {
-                                                        var solutionAnalysisManager2 = solutionAnalysisManager;
-                                                        var issueSet = solutionAnalysisManager.IssueSet;
-                                                        var file = sourceFile;
-                                                        Action<IssuePointer> issueConsumer2 = pointer => issueConsumer(pointer);
-                                                        CollectInspectionResults.CollectIssuesFromSolutionAnalysis(solutionAnalysisManager2, issueSet,
-                                                            file, issueConsumer2);
+                                                        CollectInspectionResults.CollectIssuesFromSolutionAnalysis(solutionAnalysisManager,
+                                                            solutionAnalysisManager.IssueSet, sourceFile, issueConsumer);
                                                     }
                                                     else
                                                     {
@@ -290,13 +284,8 @@ namespace JetBrains.CommandLine.InspectCode.Unattended
                                                     // separately from the local issues collected above.
                                                     if (CollectInspectionResults.IsFileForGlobalAnalysis(sourceFile))
                                                     {
-                                                        var solution2 = mySolution;
-                                                        var nullProgressIndicator2 = NullProgressIndicator.Create();
-                                                        var file2 = sourceFile;
-                                                        var globalUsageChecker2 = usageChecker;
-                                                        Action<IssuePointer> issueConsumer2 = pointer => issueConsumer(pointer);
-                                                        CollectInspectionResults.RunGlobalWarningsDaemon(solution2, nullProgressIndicator2, file2,
-                                                            globalUsageChecker2, issueConsumer2);
+                                                        CollectInspectionResults.RunGlobalWarningsDaemon(mySolution, NullProgressIndicator.Create(),
+                                                            sourceFile, usageChecker, issueConsumer);
                                                     }
                                                 }
                                             }
@@ -379,11 +368,11 @@ namespace JetBrains.CommandLine.InspectCode.Unattended
                     foreach (var sourceFile in sourceFiles)
                     {
                         progress.CurrentItemText = "Analyzing " + sourceFile.DisplayName;
-                        var inspectCodeCache = new InspectCodeDaemon(myIssueClasses, sourceFile, myFileImages);
+                        var inspectCodeDaemon = new InspectCodeDaemon(myIssueClasses, sourceFile, myFileImages);
                         // The daemon is given the shared solution-wide usage checker, so its
                         // global warnings are based on solution-wide usage data.
-                        inspectCodeCache.CustomData.PutData(SolutionAnalysisService.UsageCheckerInDaemonProcessKey, globalUsageChecker);
-                        inspectCodeCache.DoHighlighting(DaemonProcessKind.GLOBAL_WARNINGS, issueConsumer);
+                        inspectCodeDaemon.CustomData.PutData(SolutionAnalysisService.UsageCheckerInDaemonProcessKey, globalUsageChecker);
+                        inspectCodeDaemon.DoHighlighting(DaemonProcessKind.GLOBAL_WARNINGS, issueConsumer);
                         progress.Advance();
                     }
                 }
